@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using BluetoothUtility.Core.Models;
+
+namespace BluetoothUtility.Core.Interfaces
+{
+    public interface ITabService
+    {
+        IEnumerable<TabModel> TabCollection { get; }
+    }
+}

@@ -1,0 +1,17 @@
+namespace DeviceLibrary.Core.DeviceInterfaces
+{
+    /// <summary>
+    /// This does not extend IDeviceInterface, so it can be implemented on its own.
+    /// </summary>
+    public interface IEepromDeviceInteface
+	{
+		void EnterFTM();
+		void ExitFTM();
+
+		/// <summary>
+		/// The value is pushed in before IsValidEepromVersion is asked.
+		/// </summary>
+		void PushInEepromVersion(int value);
+		bool IsValidEepromVersion();
+	}
+}

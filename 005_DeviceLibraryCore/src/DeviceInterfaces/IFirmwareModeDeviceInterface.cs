@@ -1,0 +1,10 @@
+using System.ComponentModel;
+
+namespace DeviceLibrary.Core.DeviceInterfaces
+{
+	public interface IFirmwareModeDeviceInterface : IDeviceInterface, INotifyPropertyChanged
+	{
+		void EnterFirmwareMode();
+		void ExitFirmwareMode();
+	}
+}
