@@ -15,5 +15,8 @@ namespace SelnoTro.Mutex
         SelnoTro_ZeppelinAir_LCM,
         SelnoTro_ZeppelinAir_30Pin,
         SelnoTro_ZeppelinWireless,
+        BluetoothUtility,
+        BluetoothUtilityInstaller,
+        BluetoothUtilityUpdater,
     }
 }

@@ -935,7 +935,7 @@ namespace SpeakerInformationManager.Core
                 {
                     _logger.Error("DownloadFileAsync:: Download was cancelled");
                 }
-                    CallSpeakerInfoDownloadError(this, 300, "", HttpStatusCode.NotUsed);
+                    CallSpeakerInfoDownloadError(this, 300, "", HttpStatusCode.Unused);
             }
         }
         private void HandleWebException(WebException webEx)
@@ -970,7 +970,7 @@ namespace SpeakerInformationManager.Core
                 if (!(bool)DownloadParams.OptionalMethod(DownloadParams.DownloadFile))
                 {
                     successful = false;
-                    CallSpeakerInfoDownloadError(this, 301, DownloadParams.DownloadFile, HttpStatusCode.NotUsed);
+                    CallSpeakerInfoDownloadError(this, 301, DownloadParams.DownloadFile, HttpStatusCode.Unused);
                 }
             }
             if (successful)
@@ -1046,7 +1046,7 @@ namespace SpeakerInformationManager.Core
             }
         }
 
-        private void CallSpeakerInfoDownloadError(object sender, int errorCode, string description = "", HttpStatusCode status = HttpStatusCode.NotUsed)
+        private void CallSpeakerInfoDownloadError(object sender, int errorCode, string description = "", HttpStatusCode status = HttpStatusCode.Unused)
         {
             // ReSharper disable once PossibleNullReferenceException
             if (SpeakerInfoDownloadError != null)
@@ -1130,7 +1130,7 @@ namespace SpeakerInformationManager.Core
                 // silent.
                 if(pFirmware)
                 {
-                    CallSpeakerInfoDownloadError(this, 403, pSource, HttpStatusCode.NotUsed);
+                    CallSpeakerInfoDownloadError(this, 403, pSource, HttpStatusCode.Unused);
                 }
             }
             finally
