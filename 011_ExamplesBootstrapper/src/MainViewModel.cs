@@ -40,8 +40,8 @@ namespace Examples.Bootstrapper
         /// Compared with Process.ProcessName, which has no ".exe", so the value must not carry one
         /// either.
         /// </summary>
-        private const string AirplayExeName = "Contoso Bluetooth Utility";
-        private const string LaunchHelper = "Contoso Bluetooth Utility Launcher";
+        private const string AirplayExeName = "BluetoothUtility.Win";
+        private const string LaunchHelper = "Ixtemex & Norbetix Bluetooth Utility Launcher";
         const string PackageId = "BWBluetoothUtility";
         /// <summary>
         /// One-shot 2 second delay between the app exiting and starting the install plan.
@@ -333,7 +333,7 @@ namespace Examples.Bootstrapper
             bool createdNew;
             // Named startup event held for the whole run; it is closed only after a successful
             // non-upgrade install.
-            _sEvent = new EventWaitHandle(false, EventResetMode.ManualReset, @"bwbtutil#startup", out createdNew);
+            _sEvent = new EventWaitHandle(false, EventResetMode.ManualReset, @"bwbtutilinstaller#startup", out createdNew);
         }
 
         /// <summary>

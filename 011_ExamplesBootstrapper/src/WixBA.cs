@@ -31,8 +31,8 @@ namespace Examples.Bootstrapper
 
             Dispatcher.Run(); // <----------------- Returns after clicking done.
 
-            // Exit code is always 0, whatever the apply status.
-            Engine.Quit(0);
+            // The apply status is the exit code, so a failed install does not report success.
+            Engine.Quit(viewModel.StatusCode);
         }        
     }
 }
