@@ -128,7 +128,7 @@ namespace DdsBase.Portable
       }
       else
       {
-        urlPath = string.Format(CultureInfo.InvariantCulture, "{0}{1}", urlPath, input.PathAndQuery);
+        urlPath = string.Format(CultureInfo.InvariantCulture, "{0}{1}", host, input.PathAndQuery);
       }
 
       return new Uri(urlPath);

@@ -97,9 +97,8 @@ namespace DeviceLibrary.Core
 
                 interfacesAdded.AppendFormat(" [" + interfaceName + "],");
                 Interfaces[interfaceName].Add(newInterface);
-                // Priority is looked up on each list member using the new interface's type, so
-                // every entry is ranked by its own table for the incoming type. OrderByDescending
-                // is stable, so equal priorities keep insertion order.
+                // Each list member is ranked by its own priority for the contract being filed.
+                // OrderByDescending is stable, so equal priorities keep insertion order.
                 Interfaces[interfaceName] = Interfaces[interfaceName].OrderByDescending(o =>
                 {
                     var deviceInterface = o as DeviceInterface;
@@ -111,7 +110,7 @@ namespace DeviceLibrary.Core
                         return 0;
                     }
                     //return the device's registered priority for the interface
-                    return deviceInterface.PriorityForInterface(newInterface);
+                    return deviceInterface.PriorityForInterface(interfaceName);
                 }).ToList();
             }
             Log.DebugFormat("Added device interfaces -{0}", interfacesAdded.ToString().TrimEnd(','));

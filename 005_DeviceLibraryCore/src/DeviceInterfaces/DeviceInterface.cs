@@ -26,12 +26,10 @@ namespace DeviceLibrary.Core.DeviceInterfaces
         public abstract void Init();
 
         /// <summary>
-        /// Looks up by concrete type name, while registration stores contract names, so a match
-        /// needs one to equal the other; otherwise NoPriority.
+        /// Looks up the priority registered for a contract name; NoPriority when none was.
         /// </summary>
-        public int PriorityForInterface(IDeviceInterface deviceInterface)
+        public int PriorityForInterface(string interfaceName)
         {
-            var interfaceName = deviceInterface.GetType().Name;
             if (!_interfaceToPriorityDictionary.ContainsKey(interfaceName))
             {
                 return NoPriority;
