@@ -379,7 +379,7 @@ namespace BluetoothUtility.Core
 
                     if (error)
                     {
-                        if (_boxService.Display(MainResource.MSG_06_T, MainResource.MSG_06_B, MainResource.BTN_05, MainResource.BTN_04) == MessageBoxResult.ButtonOne)
+                        if (_boxService.Display(MainResource.MSG_06_T, MainResource.MSG_06_B, MainResource.BTN_05, MainResource.BTN_04) == MessageBoxResult.Confirm)
                         {
                             Log.Info("Retrying get release notes");
                             continue;
@@ -401,7 +401,7 @@ namespace BluetoothUtility.Core
 
                 if (!package.ApplicationHighEnoughForFirmware(infoInterface.FirmwareVersion))
                 {
-                    if (_boxService.Display(MainResource.MSG_17_T, MainResource.MSG_17_B, MainResource.BTN_09, MainResource.BTN_04) == MessageBoxResult.ButtonOne)
+                    if (_boxService.Display(MainResource.MSG_17_T, MainResource.MSG_17_B, MainResource.BTN_09, MainResource.BTN_04) == MessageBoxResult.Confirm)
                     {
                         _updateService.PerformManualUpdateCheck();
                     }
@@ -733,8 +733,8 @@ namespace BluetoothUtility.Core
             {
                 _ejectHandler.EjectAllowed = true;
             }
-            Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceFoundMessengerToken, DeviceFoundInDfu);
-            Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceFoundMessengerToken, DeviceFoundAfterUpdate);
+            Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceUpdated, DeviceFoundInDfu);
+            Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceUpdated, DeviceFoundAfterUpdate);
             base.Cleanup();
         }
 
@@ -794,7 +794,7 @@ namespace BluetoothUtility.Core
                 AllowNavigationEvents(true);
 
                 // handle dialog box
-                if (result == MessageBoxResult.ButtonOne)
+                if (result == MessageBoxResult.Confirm)
                 {
                     // retry
                     Update();
@@ -837,7 +837,7 @@ namespace BluetoothUtility.Core
                 // check if forced update (dialog box clicked by user or this is update page first state)
                 if (!_forcedUpdateDevice && !DeviceHelpers.IsDeviceRpc(_device))
                 {
-                    Messenger.Default.Register<IDevice>(this, MessengerTokens.DeviceFoundMessengerToken, DeviceFoundInDfu);
+                    Messenger.Default.Register<IDevice>(this, MessengerTokens.DeviceUpdated, DeviceFoundInDfu);
 
                     var firmwareInterface = _device.BestInterfaceForProtocol<IFirmwareModeDeviceInterface>();
 
@@ -876,7 +876,7 @@ namespace BluetoothUtility.Core
             fwDriver.FirmwareUpdateSucceeded -= FirmwareUpdateSucceeded;
 
                 // Register for broadcast in case device hits Update again
-                Messenger.Default.Register<IDevice>(this, MessengerTokens.DeviceFoundMessengerToken, DeviceFoundInDfu);
+                Messenger.Default.Register<IDevice>(this, MessengerTokens.DeviceUpdated, DeviceFoundInDfu);
 
             _boxService.DisplayAsync(MainResource.MSG_04_T, MainResource.MSG_08_B, MainResource.BTN_04,
                 () =>
@@ -884,11 +884,11 @@ namespace BluetoothUtility.Core
                     Log.Debug("Firmware error message box click [Start]");
                     AllowNavigationEvents(true);
                     // Unregister
-                    Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceFoundMessengerToken, DeviceFoundInDfu);
+                    Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceUpdated, DeviceFoundInDfu);
 
                     Messenger.Default.Send<object>(null, MessengerTokens.FirmwareUpdateFailed);
 
-                    Messenger.Default.Send<object>(null, MessengerTokens.UnblinkFaceplateMessengerToken);
+                    Messenger.Default.Send<object>(null, AnimationCues.UnblinkFaceplateAnimation);
 
                     Log.Debug("Firmware error message box click [End]");
                 });
@@ -933,7 +933,7 @@ namespace BluetoothUtility.Core
             _powerService.EnableShutdown();
 
             _ejectHandler.EjectAllowed = true;
-            Messenger.Default.Send(true, MessengerTokens.WarnOnShutdownMessengerToken);
+            Messenger.Default.Send(true, MessengerTokens.ChangeMenuState);
 
             FirmwareCurrentProgress = 100;
 
@@ -947,7 +947,7 @@ namespace BluetoothUtility.Core
             }
             else
             {
-                Messenger.Default.Register<IDevice>(this, MessengerTokens.DeviceFoundMessengerToken,
+                Messenger.Default.Register<IDevice>(this, MessengerTokens.DeviceUpdated,
                     DeviceFoundAfterUpdate);
             }
         }
@@ -961,7 +961,7 @@ namespace BluetoothUtility.Core
                 () =>
                 {
                     AllowNavigationEvents(true);
-                    Messenger.Default.Send<object>(null, MessengerTokens.UnblinkFaceplateMessengerToken);
+                    Messenger.Default.Send<object>(null, AnimationCues.UnblinkFaceplateAnimation);
                 });
         }
 
@@ -984,7 +984,7 @@ namespace BluetoothUtility.Core
 
                 _boxService.CloseMessageBoxes();
 
-                Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceFoundMessengerToken, DeviceFoundInDfu);
+                Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceUpdated, DeviceFoundInDfu);
 
                 // no navigation while firmware driver active
                 AllowNavigationEvents(false);
@@ -1051,7 +1051,7 @@ namespace BluetoothUtility.Core
                             else
                             {
                                 Messenger.Default.Send<object>(null, MessengerTokens.FirmwareUpdateFailed);
-                                Messenger.Default.Send<object>(null, MessengerTokens.UnblinkFaceplateMessengerToken);
+                                Messenger.Default.Send<object>(null, AnimationCues.UnblinkFaceplateAnimation);
                             }
 
                             try
@@ -1072,7 +1072,7 @@ namespace BluetoothUtility.Core
 
                 // Unregistering also covers the case where this was called directly and was never
                 // registered.
-                Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceFoundMessengerToken,
+                Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceUpdated,
                     DeviceFoundAfterUpdate);
 
                 FirmwareProgressScreen = false;
@@ -1093,7 +1093,7 @@ namespace BluetoothUtility.Core
                         else
                         {
                             DisplayFirmwareUpToDateScreen(ParseDisplayFirmwareVersion(info.FirmwareVersion));
-                            Messenger.Default.Send<object>("", MessengerTokens.FirmwareUpdated);
+                            Messenger.Default.Send<object>("", MessengerTokens.CheckFirmwareAvailable);
                             Messenger.Default.Send<object>(null, AnimationCues.UnblinkFaceplateAnimation);
                         }
                     }
@@ -1101,7 +1101,7 @@ namespace BluetoothUtility.Core
                     {
                         Log.WarnFormat("No package found for details - [{0}] [{1}]", info.MacAddress, info.FirmwareVersion);
                         Messenger.Default.Send<object>(null, MessengerTokens.FirmwareUpdateFailed);
-                        Messenger.Default.Send<object>(null, MessengerTokens.UnblinkFaceplateMessengerToken);
+                        Messenger.Default.Send<object>(null, AnimationCues.UnblinkFaceplateAnimation);
                     }
                 }
                 else
@@ -1123,7 +1123,7 @@ namespace BluetoothUtility.Core
         {
             _switchTabAllowed = state;
             _ejectHandler.EjectAllowed = state;
-            Messenger.Default.Send(state, MessengerTokens.WarnOnShutdownMessengerToken);
+            Messenger.Default.Send(state, MessengerTokens.ChangeMenuState);
             if (state)
             {
                 _powerService.EnableShutdown();

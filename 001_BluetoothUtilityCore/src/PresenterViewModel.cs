@@ -61,17 +61,17 @@ namespace BluetoothUtility.Core
 
 			SetUrl();
 
-			Messenger.Default.Register<object>(this, MessengerTokens.RequestManualDeviceModeChangeDenied, state =>
+			Messenger.Default.Register<object>(this, MessengerTokens.ManualModeSwitchRequest, state =>
 			{
 				RequestManualDeviceModeChange(state, null);
 			});
 
-			Messenger.Default.Register<object>(this, MessengerTokens.EjectCommand, state =>
+			Messenger.Default.Register<object>(this, MessengerTokens.EjectDevice, state =>
 			{
 				_ejecting = true;
 			});
 
-			Messenger.Default.Register<object>(this, MessengerTokens.DeviceModesUpdated, state =>
+			Messenger.Default.Register<object>(this, MessengerTokens.ForceLostDevice, state =>
 			{
 				// Simulates losing the current device so the dashboard is torn down. The next
 				// discovery or update then re-evaluates the device's modes.
@@ -142,7 +142,7 @@ namespace BluetoothUtility.Core
 
 				var modeInterface = e.NewDevice.BestInterfaceForProtocol<IModeInfoDeviceInterface>();
 
-				if (modeInterface != null && (modeInterface.CurrentMode != OperatingModes.NotInFirmwareMode && modeInterface.CurrentMode != OperatingModes.DfuMode))
+				if (modeInterface != null && (modeInterface.CurrentMode != OperatingModes.Service && modeInterface.CurrentMode != OperatingModes.Dfu))
 				{
 					// A device in normal firmware mode skips the package, Cypress and DFU checks.
 					// It is only put into service mode, so it never becomes current through this
@@ -154,7 +154,7 @@ namespace BluetoothUtility.Core
 					// which shows the manual DFU prompt when no device is current.
 					if (version != null && version.StartsWith("6.1."))
 					{
-						Messenger.Default.Send<object>(null, MessengerTokens.RequestManualDeviceModeChangeDenied);
+						Messenger.Default.Send<object>(null, MessengerTokens.ManualModeSwitchRequest);
 						return;
 					}
 
@@ -385,7 +385,7 @@ namespace BluetoothUtility.Core
 			_ejecting = false;
 
 			((ViewModelBase) CurrentViewModel).Cleanup();
-			Messenger.Default.Send("", AnimationCues.CueEject);
+			Messenger.Default.Send("", AnimationCues.KillDashboard);
 			Messenger.Default.Send(e.LostDevice, MessengerTokens.DeviceLost);
 			_deviceLibrary.CurrentDevice = null;
 			SetUrl();
@@ -505,17 +505,17 @@ namespace BluetoothUtility.Core
 			Log.Debug("Cleanup called");
 			// Unregister by action compares delegates, and these lambdas are new instances, so the
 			// token-only match decides what gets removed.
-			Messenger.Default.Unregister<object>(this, MessengerTokens.RequestManualDeviceModeChangeDenied, state =>
+			Messenger.Default.Unregister<object>(this, MessengerTokens.ManualModeSwitchRequest, state =>
 			{
 				RequestManualDeviceModeChange(state, null);
 			});
 
-			Messenger.Default.Unregister<object>(this, MessengerTokens.EjectCommand, state =>
+			Messenger.Default.Unregister<object>(this, MessengerTokens.EjectDevice, state =>
 			{
 				_ejecting = true;
 			});
 
-			Messenger.Default.Unregister<object>(this, MessengerTokens.DeviceModesUpdated, state =>
+			Messenger.Default.Unregister<object>(this, MessengerTokens.ForceLostDevice, state =>
 			{
 				DeviceManagerOnDidLoseDevice(null, new DeviceLostEventArgs(_deviceLibrary.CurrentDevice));
 			});

@@ -38,7 +38,7 @@ namespace BluetoothUtility.Core
 			// Every TabModel sent without a token lands here, which is how a tab button asks for a
 			// switch.
 			Messenger.Default.Register<TabModel>(this, SwitchTab);
-			Messenger.Default.Register<object>(this, MessengerTokens.UpgradeCount, CheckFirmwareEllipse);
+			Messenger.Default.Register<object>(this, MessengerTokens.CheckFirmwareAvailable, CheckFirmwareEllipse);
 
 			Tabs = tabCollection.TabCollection;
 
@@ -99,7 +99,7 @@ namespace BluetoothUtility.Core
 			{
 				Log.Info("Tab switch allowed");
 				CurrentTabControl = model.ViewToLoad;
-				Messenger.Default.Send(model.AnimationName, AnimationCues.ForwardAnimationCue);
+				Messenger.Default.Send(model.AnimationName, AnimationCues.TabSwitched);
 			}
 		}
 
@@ -147,7 +147,7 @@ namespace BluetoothUtility.Core
 		{
 			Log.Debug("Cleanup called");
 			Messenger.Default.Unregister<TabModel>(this, SwitchTab);
-			Messenger.Default.Unregister<object>(this, MessengerTokens.UpgradeCount, CheckFirmwareEllipse);
+			Messenger.Default.Unregister<object>(this, MessengerTokens.CheckFirmwareAvailable, CheckFirmwareEllipse);
 			foreach (var viewModel in Tabs)
 			{
 				((ViewModelBase) viewModel.ViewToLoad).Cleanup();

@@ -63,6 +63,16 @@ namespace BluetoothUtility.ResourceLibrary
         /// <summary>
         /// Firmware progress leave.
         /// </summary>
-        FirmwareProgressLeave
+        FirmwareProgressLeave,
+
+        /// <summary>
+        /// Blink the faceplate.
+        /// </summary>
+        BlinkFaceplateAnimation,
+
+        /// <summary>
+        /// Stop blinking the faceplate.
+        /// </summary>
+        UnblinkFaceplateAnimation
     }
 }

@@ -53,6 +53,16 @@ namespace BluetoothUtility.ResourceLibrary
         /// <summary>
         /// The clear paired list.
         /// </summary>
-        ClearPairedList
+        ClearPairedList,
+
+        /// <summary>
+        /// The firmware update failed.
+        /// </summary>
+        FirmwareUpdateFailed,
+
+        /// <summary>
+        /// The update device state without refreshing the view.
+        /// </summary>
+        UpdateDeviceStateDontRefresh
     }
 }

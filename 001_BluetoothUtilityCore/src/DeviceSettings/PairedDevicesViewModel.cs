@@ -61,7 +61,7 @@ namespace BluetoothUtility.Core.DeviceSettings
             ClearButtonEnabled = true;
             // Completion of a clear is detected from the next UpdateDevice message, not from the
             // clear call itself.
-            Messenger.Default.Register<IDevice>(this, MessengerTokens.UpdateDevice, DeviceUpdatedAfterClear);            
+            Messenger.Default.Register<IDevice>(this, MessengerTokens.DeviceUpdated, DeviceUpdatedAfterClear);            
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace BluetoothUtility.Core.DeviceSettings
 
 				// Others are told before the clear call starts so they can react while the device
 				// drops away.
-				Messenger.Default.Send<object>(null, MessengerTokens.ClearPairedDevices);
+				Messenger.Default.Send<object>(null, MessengerTokens.ClearPairedList);
                 pairedList.ClearPairedDeviceList();
             }
 
@@ -188,7 +188,7 @@ namespace BluetoothUtility.Core.DeviceSettings
 		public override void Cleanup()
 		{
 			Log.Debug("Cleanup called");
-			Messenger.Default.Unregister<IDevice>(this, MessengerTokens.UpdateDevice, DeviceUpdatedAfterClear);
+			Messenger.Default.Unregister<IDevice>(this, MessengerTokens.DeviceUpdated, DeviceUpdatedAfterClear);
 			base.Cleanup();
 		}
 	}

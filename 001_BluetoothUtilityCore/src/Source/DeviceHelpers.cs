@@ -7,7 +7,7 @@ namespace BluetoothUtility.Core.Source
 	/// <summary>
 	/// A class containing methods to help with device interrogation.
 	/// </summary>
-	internal class DeviceHelpers
+	internal static class DeviceHelpers
 	{
 		/// <summary>
 		/// Product IDs compared against the USB product ID to classify the device.
@@ -24,7 +24,7 @@ namespace BluetoothUtility.Core.Source
 		/// </summary>
 		/// <param name="device">The device to test.</param>
 		/// <returns>True if the device is T7.</returns>
-		public static bool IsDeviceT7(IDevice device)
+		public static bool IsDeviceT7(this IDevice device)
 		{
 			// A null device or a missing USB interface both count as not a T7.
 			var usbInterface = (device != null) ? device.BestInterfaceForProtocol<IUsbDeviceInterface>() : null;
@@ -39,7 +39,7 @@ namespace BluetoothUtility.Core.Source
 		/// </summary>
 		/// <param name="device">The device to test.</param>
 		/// <returns>True if the device is RPC.</returns>
-		public static bool IsDeviceRpc(IDevice device)
+		public static bool IsDeviceRpc(this IDevice device)
 		{
 			var usbInterface = (device != null) ? device.BestInterfaceForProtocol<IUsbDeviceInterface>() : null;
 

@@ -81,7 +81,7 @@ namespace BluetoothUtility.Core.Source
 			Log.Info("Eject is possible, now calling");
 			// The notice is sent before the eject call, so listeners hear it while the device is
 			// still present.
-			Messenger.Default.Send<object>("", MessengerTokens.EjectButtonTapped);
+			Messenger.Default.Send<object>("", MessengerTokens.EjectDevice);
 			ejectInterface.Eject(true);
 			return true;
 		}
