@@ -1,0 +1,31 @@
+using SpeakerInformationManager.Core;
+using Xunit;
+
+namespace BluetoothUtility.Tests.SpeakerInformation
+{
+    [Collection(SpeakerInfoRig.Collection)]
+    public class CatalogueTests
+    {
+        [Fact]
+        public void InstanceInitFetchesTheCatalogueAndFindsPackagesByMacFirmwareAndVidPid()
+        {
+            using (var rig = new SpeakerInfoRig())
+            {
+                var manager = rig.Init();
+                SpeakerInfoRig.WaitFor(() => rig.XmlCompletes > 0 && manager.Packages.Count == 2, "the catalogue");
+
+                var white = manager.PackageForMAC("00:11:22:80:00:01", "1.2.0");
+                Assert.Equal("T7", white.MetadataForKey(SpeakerInfoPackage.ProductCode));
+                Assert.Equal("WHITE", white.MetadataForKey(SpeakerInfoPackage.Color));
+                Assert.Equal("T7 Wireless", white.SpeakerType);
+                Assert.Equal("BLACK", manager.PackageForMAC("00:11:22:00:00:01", "1.1.0").MetadataForKey(SpeakerInfoPackage.Color));
+                // outside every MAC range: only a firmware some package lists finds one
+                Assert.Equal("T7", manager.PackageForMAC("00:11:22:C0:00:01", "1.1.0").MetadataForKey(SpeakerInfoPackage.ProductCode));
+                Assert.Null(manager.PackageForMAC("00:11:22:C0:00:02", "9.9.9"));
+
+                Assert.Equal("T7", manager.PackageForVidPid("1234", "5002").MetadataForKey(SpeakerInfoPackage.ProductCode));
+                Assert.Null(manager.PackageForVidPid("1234", "6000"));
+            }
+        }
+    }
+}
