@@ -248,7 +248,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         /// </summary>
         private void DiscoveredNewDevice(ISerialInteraction serialInteractor)
         {
-            var newInterface = _interfaceFactory.Create<SerialDeviceInterface>(serialInteractor);
+            var newInterface = (SerialDeviceInterface)_interfaceFactory.Create<SerialDeviceInterface>(serialInteractor);
             newInterface.Init();
             ((IHospitalityDeviceInterface)newInterface).HospitalityCommandExecuted += OnHospitalityCommandExecuted;
             ((IEjectDeviceInterface)newInterface).DeviceEjected += OnDeviceEjected;
@@ -264,7 +264,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
         private void OnHospitalityCommandExecuted(object sender, HospitalityCommandEventArgs e)
         {
-            if (e.Command == HospitalityCommand.Reset && e.Result)
+            if (e.Command == HospitalityCommand.ResetMaxVolume && e.Result)
             {
                 // Starts the 10-second hold-off that OnPortFound checks before accepting a new
                 // port.

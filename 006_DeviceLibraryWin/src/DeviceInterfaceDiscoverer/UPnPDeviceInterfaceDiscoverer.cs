@@ -121,7 +121,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
             var upnpInteractor = GetUPnPCommandObject(device);
 
-            var newInfoInterface = _interfaceFactory.Create<UPnPDeviceInterface>(upnpInteractor);
+            var newInfoInterface = (UPnPDeviceInterface)_interfaceFactory.Create<UPnPDeviceInterface>(upnpInteractor);
 
 			var deviceIdentifier = newInfoInterface.DeviceIdentifier;
 

@@ -102,6 +102,6 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         /// <summary>
         /// A device with this interface is always reported as being in firmware update.
         /// </summary>
-        public OperatingModes CurrentMode => OperatingModes.FirmwareUpdate;
+        public OperatingModes CurrentMode => OperatingModes.Dfu;
     }
 }

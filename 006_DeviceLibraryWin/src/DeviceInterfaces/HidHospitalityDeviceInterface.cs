@@ -32,12 +32,12 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         /// </summary>
         private static readonly Dictionary<HospitalityCommand, string> Commands = new Dictionary<HospitalityCommand, string>
                 {
-                    {HospitalityCommand.SetHospitalityMode, "bt1_hosp_mode"},
-                    {HospitalityCommand.RevertHospitalityMode, "bt1_exit_hosp_mode"},
-                    {HospitalityCommand.GetMaximumVolume, "bt1_get_pskey[1d2301]"},
-                    {HospitalityCommand.SetMaximumVolume, "bt1_set_hosp_vol"},
-                    {HospitalityCommand.OverrideMaximumVolume, "bt1_set_pskey[1d2202]"},
-                    {HospitalityCommand.RestoreMaximumVolume, "bt1_reset_hosp_vol"},
+                    {HospitalityCommand.EnterHospitality, "bt1_hosp_mode"},
+                    {HospitalityCommand.ExitHospitality, "bt1_exit_hosp_mode"},
+                    {HospitalityCommand.GetMaxVolume, "bt1_get_pskey[1d2301]"},
+                    {HospitalityCommand.SetMaxVolume, "bt1_set_hosp_vol"},
+                    {HospitalityCommand.SetCustomMaxVolume, "bt1_set_pskey[1d2202]"},
+                    {HospitalityCommand.ResetMaxVolume, "bt1_reset_hosp_vol"},
                 };
 
         private readonly IHidInteraction _hid;
@@ -142,7 +142,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             // instead of returning a default.
             for (var i = 0; i < 2; i++)
             {
-                var outputStream = _hid.GetDataForCommand(_deviceRef, Commands[HospitalityCommand.GetMaximumVolume], _inputReportLength, _outputReportLength);
+                var outputStream = _hid.GetDataForCommand(_deviceRef, Commands[HospitalityCommand.GetMaxVolume], _inputReportLength, _outputReportLength);
                 int volume;
                 // Only the first two hex characters of the reply are read, giving 0..255. A raw
                 // value of 16 gives (16/32)*100 = 50. Values above 32 give more than 100.
@@ -161,7 +161,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
         void IHospitalityDeviceInterface.SetMaxVolume()
         {
-            CallHospitalityCommand(HospitalityCommand.SetMaximumVolume);
+            CallHospitalityCommand(HospitalityCommand.SetMaxVolume);
         }
 
         /// <summary>
@@ -190,14 +190,14 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             // sent.
             _hid.SendCommand(_deviceRef, LimboMode, _inputReportLength);
             _hid.SendCommand(_deviceRef, ServMode, _inputReportLength);
-            _hid.SendCommand(_deviceRef, Commands[HospitalityCommand.SetHospitalityMode], _inputReportLength);
+            _hid.SendCommand(_deviceRef, Commands[HospitalityCommand.EnterHospitality], _inputReportLength);
             Thread.Sleep(150);
-            CallHospitalityCommand(HospitalityCommand.OverrideMaximumVolume, parameter);
+            CallHospitalityCommand(HospitalityCommand.SetCustomMaxVolume, parameter);
         }
 
         void IHospitalityDeviceInterface.ResetMaxVolume()
         {
-            CallHospitalityCommand(HospitalityCommand.RestoreMaximumVolume);
+            CallHospitalityCommand(HospitalityCommand.ResetMaxVolume);
         }
 
         void IHospitalityDeviceInterface.EnableBluetooth()
@@ -217,7 +217,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
         bool IHospitalityDeviceInterface.DoesSupport(HospitalityFeature feature)
         {
-            return feature == HospitalityFeature.MaximumVolume || feature == HospitalityFeature.VolumeStates;
+            return feature == HospitalityFeature.Volume || feature == HospitalityFeature.CustomVolume;
         }
         #endregion
 
@@ -236,7 +236,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             {
                 _hid.SendCommand(_deviceRef, LimboMode, _inputReportLength);
             }
-            CallHospitalityCommand(HospitalityCommand.RevertHospitalityMode);
+            CallHospitalityCommand(HospitalityCommand.ExitHospitality);
         }
 #endregion
         #endregion

@@ -210,11 +210,11 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
         void IEepromDeviceInteface.EnterFTM()
         {
-            Wrapper.SendRawCommand(DeviceRef, ReportId, (byte)PxCommand.EnterFtmMode, InputReportLength, 0x01);
+            Wrapper.SendRawCommand(DeviceRef, ReportId, (byte)PxCommand.EnterFtm, InputReportLength, 0x01);
         }
         void IEepromDeviceInteface.ExitFTM()
         {
-            Wrapper.SendRawCommand(DeviceRef, ReportId, (byte)PxCommand.ExitFtmMode, InputReportLength, 0x01);
+            Wrapper.SendRawCommand(DeviceRef, ReportId, (byte)PxCommand.ExitFtm, InputReportLength, 0x01);
         }
 
         bool IEepromDeviceInteface.IsValidEepromVersion()

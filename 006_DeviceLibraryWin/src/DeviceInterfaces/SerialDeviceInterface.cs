@@ -116,11 +116,11 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         {
             switch (feature)
             {
-                case HospitalityFeature.LockVolume:
+                case HospitalityFeature.Volume:
                     return true;
-                case HospitalityFeature.DisableBluetooth:
+                case HospitalityFeature.Bluetooth:
                     return true;
-                case HospitalityFeature.ForceBalanced:
+                case HospitalityFeature.CustomVolume:
                     return true;
                 default:
                     return false;

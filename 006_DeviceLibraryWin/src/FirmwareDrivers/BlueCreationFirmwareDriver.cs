@@ -53,7 +53,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
             {
                 Logger.ErrorFormat("Directory {0} does not exist", path);
-                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.BadPackage);
+                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
                 return;
             }
 
@@ -62,7 +62,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             if (!File.Exists(firmwareFile))
             {
                 Logger.ErrorFormat("File {0} does not exist", firmwareFile);
-                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.BadPackage);
+                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
                 return;
             }
 
@@ -79,8 +79,8 @@ namespace DeviceLibrary.Win.FirmwareDrivers
                     // Any non-zero exit code is a failure, reported as a device loss if the script
                     // output said so.
                     RaiseFirmwareUpdateFailed(_lostDevice
-                        ? FirmwareUpdateFailureEventArgs.ErrorCodes.LostDeviceDuringProcess
-                        : FirmwareUpdateFailureEventArgs.ErrorCodes.UpdateFailed);
+                        ? FirmwareUpdateFailureEventArgs.ErrorCodes.DeviceLost
+                        : FirmwareUpdateFailureEventArgs.ErrorCodes.FirmwareError);
                 }
             });
         }

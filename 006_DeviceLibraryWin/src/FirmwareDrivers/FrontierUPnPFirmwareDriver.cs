@@ -59,7 +59,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
                         case FrontierUPnPInteraction.IsuReturnStates.Idle:
                         case FrontierUPnPInteraction.IsuReturnStates.UpdateNotAvailable:
                         case FrontierUPnPInteraction.IsuReturnStates.CheckFailed:
-                            RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.BadPackage);
+                            RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
                             break;
                         case FrontierUPnPInteraction.IsuReturnStates.UpdateAvailable:
                             BeginFirmwareProcess(frontierInteraction);
@@ -73,7 +73,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
                 else
                 {
                     Logger.ErrorFormat("Exception occurred during getting isu state - {0}", exception);
-                    RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.BadPackage);
+                    RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
                 }
             });
         }
@@ -224,7 +224,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             {
                 // Failing before any progress is seen is reported as a bad package rather than a
                 // failed update.
-                RaiseFirmwareUpdateFailed(_progressDetected ? FirmwareUpdateFailureEventArgs.ErrorCodes.UpdateFailed : FirmwareUpdateFailureEventArgs.ErrorCodes.BadPackage);
+                RaiseFirmwareUpdateFailed(_progressDetected ? FirmwareUpdateFailureEventArgs.ErrorCodes.FirmwareError : FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
             }
         }
 

@@ -60,7 +60,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
             {
                 Logger.ErrorFormat("Directory {0} does not exist", path);
-                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.BadPackage);
+                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
                 return;
             }
 
@@ -69,7 +69,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             if (!File.Exists(firmwareFile))
             {
                 Logger.ErrorFormat("File {0} does not exist", firmwareFile);
-                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.BadPackage);
+                RaiseFirmwareUpdateFailed(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
                 return;
             }
 
@@ -89,8 +89,8 @@ namespace DeviceLibrary.Win.FirmwareDrivers
                 else
                 {
                     RaiseFirmwareUpdateFailed(_lostDevice 
-                        ? FirmwareUpdateFailureEventArgs.ErrorCodes.LostDeviceDuringProcess
-                        : FirmwareUpdateFailureEventArgs.ErrorCodes.UpdateFailed);
+                        ? FirmwareUpdateFailureEventArgs.ErrorCodes.DeviceLost
+                        : FirmwareUpdateFailureEventArgs.ErrorCodes.FirmwareError);
                 }
             });
         }

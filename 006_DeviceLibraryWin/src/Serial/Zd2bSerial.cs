@@ -30,9 +30,9 @@ namespace DeviceLibrary.Win.Serial
         {
             {HospitalityCommand.EnterHospitality,   new byte[] {   3,  21, 129, 153}},
             {HospitalityCommand.ExitHospitality,    new byte[] {   3,  21,  10,  34}},
-            {HospitalityCommand.EnableMaxVolume,    new byte[] {   3,  21,   3,  27}},
-            {HospitalityCommand.SetMaxVolume,       new byte[] {   4,  21,   4    }},
-            {HospitalityCommand.DisableMaxVolume,   new byte[] {   3,  21,   5,  29}},
+            {HospitalityCommand.SetMaxVolume,       new byte[] {   3,  21,   3,  27}},
+            {HospitalityCommand.SetCustomMaxVolume, new byte[] {   4,  21,   4    }},
+            {HospitalityCommand.ResetMaxVolume,     new byte[] {   3,  21,   5,  29}},
             {HospitalityCommand.EnableBluetooth,    new byte[] {   3,  21,   2,  26}},
             {HospitalityCommand.DisableBluetooth,   new byte[] {   3,  21,   1,  25}}
         };
@@ -205,12 +205,12 @@ namespace DeviceLibrary.Win.Serial
 
         void ISerialInteraction.SetMaxVolume()
         {
-            WriteCommand(HospitalityCommand.EnableMaxVolume);
+            WriteCommand(HospitalityCommand.SetMaxVolume);
         }
 
         void ISerialInteraction.ResetMaxVolume()
         {
-            WriteCommand(HospitalityCommand.DisableMaxVolume);
+            WriteCommand(HospitalityCommand.ResetMaxVolume);
         }
 
         void ISerialInteraction.EnableBluetooth()
@@ -228,7 +228,7 @@ namespace DeviceLibrary.Win.Serial
             // Maps 0..100 to 0..255: 50 gives 127. Values outside 0..100 wrap when cast to byte.
             var level = (byte)((percent / 100.0) * 255.0);
             var command = new[]
-            {_commands[HospitalityCommand.SetMaxVolume][0], _commands[HospitalityCommand.SetMaxVolume][1],_commands[HospitalityCommand.SetMaxVolume][2],level, (byte) 0};
+            {_commands[HospitalityCommand.SetCustomMaxVolume][0], _commands[HospitalityCommand.SetCustomMaxVolume][1],_commands[HospitalityCommand.SetCustomMaxVolume][2],level, (byte) 0};
             byte checkSum = 0;
             // The checksum adds the trailing zero byte too, which leaves the sum unchanged. Sum of
             // 4+21+4+127 = 156; byte overflow wraps modulo 256.
@@ -237,7 +237,7 @@ namespace DeviceLibrary.Win.Serial
                 checkSum += c;
             }
             command[4] = checkSum;
-            _previousCommand = HospitalityCommand.SetMaxVolume;
+            _previousCommand = HospitalityCommand.SetCustomMaxVolume;
             // Unlike WriteCommand, a write failure here raises no SerialCommandExecuted event.
             Write(command);
         }
