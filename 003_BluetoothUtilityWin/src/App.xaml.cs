@@ -300,10 +300,9 @@ namespace BluetoothUtility.Win
             {
                 var result = _binder.Get<IMessageBoxService>().Display(MainResource.MSG_16_T, MainResource.MSG_16_B, MainResource.BTN_08, MainResource.BTN_07);
 
-                if (result == MessageBoxResult.Positive)
+                // AutoLaunchCommand toggles autorun, so it is called only while autorun is off.
+                if (result == MessageBoxResult.Confirm && !registry.AutoRunEnabled)
                 {
-                    registry.SetAutoRunTo(true);
-
                     ((MenuHandler)menuHandler).AutoLaunchCommand();
                 }
 

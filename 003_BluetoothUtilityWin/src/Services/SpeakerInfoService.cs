@@ -36,11 +36,11 @@ namespace BluetoothUtility.Win.Services
                 switch (package.SpeakerType)
                 {
                     case "P5":
-                        deviceType = DeviceType.P5Wireless;
+                        deviceType = DeviceType.P5;
                         break;
 
                     case "T7":
-                        deviceType = DeviceType.T7Wireless;
+                        deviceType = DeviceType.T7;
                         break;
                 }
             }

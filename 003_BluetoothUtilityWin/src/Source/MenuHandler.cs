@@ -1,4 +1,3 @@
-using BluetoothUtility.Core.DeviceInterfaceHandlers;
 using BluetoothUtility.Core.Interfaces;
 using BluetoothUtility.ResourceLibrary;
 using BluetoothUtility.ResourceLibrary.Resources;
@@ -82,7 +81,7 @@ namespace BluetoothUtility.Win.Source
                 }
             };
 
-            Messenger.Default.Register<bool>(this, MessengerTokens.ApplicationState, ReceivedMenuStateMessage);
+            Messenger.Default.Register<bool>(this, MessengerTokens.ChangeMenuState, ReceivedMenuStateMessage);
         }
 
         IntPtr IMenuHandler.WindowHandle
@@ -105,19 +104,19 @@ namespace BluetoothUtility.Win.Source
             }
 
             // Add a separator
-            NativeMethods.InsertMenu(_systemMenuHandle, SeparatorMenuPosition, (int)(MF.MF_BYPOSITION | MF.MF_SEPARATOR), 0, string.Empty);
+            NativeMethods.InsertMenu(_systemMenuHandle, SeparatorMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfSeparator), 0, string.Empty);
 
             _currentNetworkState = _networkService.IsNetworkAvailable;
 
-            var networkFlag = _currentNetworkState ? MF.MF_ENABLED : MF.MF_GRAYED;
+            var networkFlag = _currentNetworkState ? NativeMethods.MfEnabled : NativeMethods.MfGrayed;
 
             // Add the Manual Update menu item
-            NativeMethods.InsertMenu(_systemMenuHandle, ManualUpdateMenuPosition, (int)(MF.MF_BYPOSITION | MF.MF_STRING | networkFlag), ManualUpdateSysMenuId, MainResource.MAC_01);
+            NativeMethods.InsertMenu(_systemMenuHandle, ManualUpdateMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | networkFlag), ManualUpdateSysMenuId, MainResource.MAC_01);
 
-            var autoRunFlag = _registryController.AutoRunEnabled ? MF.MF_CHECKED : MF.MF_UNCHECKED;
+            var autoRunFlag = _registryController.AutoRunEnabled ? NativeMethods.MfChecked : NativeMethods.MfUnchecked;
 
             // Add the Auto launch menu item
-            NativeMethods.InsertMenu(_systemMenuHandle, AutoLaunchMenuPosition, (int)(MF.MF_BYPOSITION | MF.MF_STRING | autoRunFlag), AutoLaunchSysMenuId, MainResource.MAC_03);
+            NativeMethods.InsertMenu(_systemMenuHandle, AutoLaunchMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | autoRunFlag), AutoLaunchSysMenuId, MainResource.MAC_03);
 
             var hwndSource = HwndSource.FromHwnd(_windowHandle);
 
@@ -150,16 +149,16 @@ namespace BluetoothUtility.Win.Source
 
             // Manual update is enabled only when both menu options are on and the network is up;
             // either alone greys it.
-            var enabledOrDisabled = _enableMenuOptions && _currentNetworkState ? MF.MF_ENABLED : MF.MF_GRAYED;
+            var enabledOrDisabled = _enableMenuOptions && _currentNetworkState ? NativeMethods.MfEnabled : NativeMethods.MfGrayed;
 
-            NativeMethods.ModifyMenu(systemMenu, ManualUpdateMenuPosition, (int)(MF.MF_BYPOSITION | MF.MF_STRING | enabledOrDisabled), ManualUpdateSysMenuId, MainResource.MAC_01);
+            NativeMethods.ModifyMenu(systemMenu, ManualUpdateMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | enabledOrDisabled), ManualUpdateSysMenuId, MainResource.MAC_01);
         }
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             // Returns zero with handled left false, so other messages and other system commands
             // pass on to default handling.
-            if (msg != Constants.WM_SYSCOMMAND)
+            if (msg != NativeMethods.WmSysCommand)
             {
                 return IntPtr.Zero;
             }
@@ -233,7 +232,7 @@ namespace BluetoothUtility.Win.Source
             _ejectItemString = string.Format(MainResource.MAC_04, package.MetadataForKey("ProductCode"));
 
             NativeMethods.InsertMenu(_systemMenuHandle, EjectMenuPosition,
-                (int)(MF.MF_BYPOSITION | MF.MF_STRING | MF.MF_ENABLED), EjectSysMenuId, _ejectItemString);
+                (int)(NativeMethods.MfByPosition | NativeMethods.MfString | NativeMethods.MfEnabled), EjectSysMenuId, _ejectItemString);
         }
 
         private void DeviceManagerOnDidLoseDevice(object sender, DeviceLostEventArgs e)
@@ -255,7 +254,7 @@ namespace BluetoothUtility.Win.Source
                 _ejectItemString = string.Empty;
 
                 // Removes by position, so it assumes nothing else was inserted above index 8.
-                NativeMethods.RemoveMenu(_systemMenuHandle, EjectMenuPosition, (int)MF.MF_BYPOSITION);
+                NativeMethods.RemoveMenu(_systemMenuHandle, EjectMenuPosition, (int)NativeMethods.MfByPosition);
             }
         }
 
@@ -267,13 +266,13 @@ namespace BluetoothUtility.Win.Source
 
             if (_ejectMenuItemExists && state)
             {
-                NativeMethods.ModifyMenu(_systemMenuHandle, EjectMenuPosition, (int)(MF.MF_BYPOSITION | MF.MF_STRING | MF.MF_ENABLED),
+                NativeMethods.ModifyMenu(_systemMenuHandle, EjectMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | NativeMethods.MfEnabled),
                     EjectSysMenuId, _ejectItemString);
             }
 
             else if (_ejectMenuItemExists && !state)
             {
-                NativeMethods.ModifyMenu(_systemMenuHandle, EjectMenuPosition, (int)(MF.MF_BYPOSITION | MF.MF_STRING | MF.MF_GRAYED),
+                NativeMethods.ModifyMenu(_systemMenuHandle, EjectMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | NativeMethods.MfGrayed),
                     EjectSysMenuId, _ejectItemString);
             }
         }
@@ -304,9 +303,9 @@ namespace BluetoothUtility.Win.Source
 
             var autorun = _registryController.AutoRunEnabled;
 
-            var autorunFlag = autorun ? MF.MF_CHECKED : MF.MF_UNCHECKED;
+            var autorunFlag = autorun ? NativeMethods.MfChecked : NativeMethods.MfUnchecked;
 
-            NativeMethods.ModifyMenu(_systemMenuHandle, AutoLaunchMenuPosition, (int)(MF.MF_BYPOSITION | MF.MF_STRING | autorunFlag), AutoLaunchSysMenuId, MainResource.MAC_03);
+            NativeMethods.ModifyMenu(_systemMenuHandle, AutoLaunchMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | autorunFlag), AutoLaunchSysMenuId, MainResource.MAC_03);
 
             if (autorun)
             {

@@ -2,7 +2,6 @@ using System;
 using Logger.Core;
 using System.Windows;
 using BluetoothUtility.Core;
-using BluetoothUtility.Core.DeviceInterfaceHandlers;
 using DeviceLibrary.Core;
 using SpeakerInformationManager.Core.Interfaces;
 using GalaSoft.MvvmLight.Threading;

@@ -26,4 +26,31 @@ namespace BluetoothUtility.Win.Source
         MessageBoxViewModel GetMessageBox(Action confirmAction, Action declineAction);
         IMessageBox GetMessageBoxWindow();
     }
+
+    /// <summary>
+    /// Builds each message box view model with the actions its buttons run, and a new window
+    /// for each box shown.
+    /// </summary>
+    internal class MessageBoxProvider : IMessageBoxProvider
+    {
+        public MessageBoxViewModel GetMessageBox()
+        {
+            return GetMessageBox(null, null);
+        }
+
+        public MessageBoxViewModel GetMessageBox(Action confirmAction)
+        {
+            return GetMessageBox(confirmAction, null);
+        }
+
+        public MessageBoxViewModel GetMessageBox(Action confirmAction, Action declineAction)
+        {
+            return new MessageBoxViewModel(this, confirmAction, declineAction);
+        }
+
+        public IMessageBox GetMessageBoxWindow()
+        {
+            return new MessageBox();
+        }
+    }
 }
