@@ -22,7 +22,7 @@ namespace BluetoothUtility.Tests.Program
         private sealed class FakeDiscoverer : IDeviceInterfaceDiscoverer
         {
             public event EventHandler<InterfaceFoundEventArgs> DidDiscoverDeviceInterface;
-            public event EventHandler<InterfaceLostEventArgs> DidLoseDeviceInterface;
+            public event EventHandler<InterfaceLostEventArgs> DidLoseDeviceInterface { add { } remove { } }
 
             public void StartInterfaceDiscovery() { }
 
