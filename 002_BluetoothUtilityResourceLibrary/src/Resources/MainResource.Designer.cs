@@ -249,6 +249,42 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to MAC address.
+        /// </summary>
+        public static string DEV_002_01 {
+            get {
+                return ResourceManager.GetString("DEV_002_01", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Serial number.
+        /// </summary>
+        public static string DEV_002_02 {
+            get {
+                return ResourceManager.GetString("DEV_002_02", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Clear.
+        /// </summary>
+        public static string DEV_002_03 {
+            get {
+                return ResourceManager.GetString("DEV_002_03", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Help.
+        /// </summary>
+        public static string DEV_002_04 {
+            get {
+                return ResourceManager.GetString("DEV_002_04", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Firmware.
         /// </summary>
         public static string FMW_001_01 {
@@ -390,6 +426,15 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         public static string FMW_003_10 {
             get {
                 return ResourceManager.GetString("FMW_003_10", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Update.
+        /// </summary>
+        public static string FMW_004_01 {
+            get {
+                return ResourceManager.GetString("FMW_004_01", resourceCulture);
             }
         }
         
