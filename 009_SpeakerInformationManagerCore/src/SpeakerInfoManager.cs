@@ -183,10 +183,8 @@ namespace SpeakerInformationManager.Core
                     List<String> removedSpeakers = _profiledSpeakers.Where((pairs) =>
                     {
                         KeyValuePair<String, DateTime> kva = pairs;
-                        // Entries whose stored date is more than seven days after now are removed;
-                        // the date is subtracted from now rather than the other way round, so
-                        // entries dated in the past never match here.
-                        return kva.Value - DateTime.Now > new TimeSpan(7, 0, 0, 0);
+                        // Speakers profiled more than seven days ago are removed.
+                        return DateTime.Now - kva.Value > new TimeSpan(7, 0, 0, 0);
                     }).Select((pairs)=>
                     {
                         KeyValuePair<String, DateTime> kva = pairs;
@@ -213,8 +211,10 @@ namespace SpeakerInformationManager.Core
                     isInitialized = false;
                     _logger.Info("SpeakerInfoManager::Deserialize:: Deserialization Complete");
                 }
-            } else
+            } else if (pFunction == null)
             {
+                // An initialization function's CacheFirmwareXml checks the server itself; checking
+                // here too would download and parse the catalogue twice at once.
                 CheckNewFirmwareXml();
             }
             if (isInitialized)

@@ -436,10 +436,10 @@ namespace SpeakerInformationManager.Core
             else
             {
                 _logger.InfoFormat(@"SpeakerInfoPackage::GetSpeakerImage:: Image --{0}-- does not exist", imageName);
-                var   tmpZipFile = Path.Combine(_downloadFolder, "img.zip");
+                var   tmpZipFile = ImageZipFile;
                 var   tmpZipFile2 = Path.Combine(Directory.GetParent(Directory.GetParent(_imagesFolder)), string.Format(CultureInfo.InvariantCulture,
  "{0}.zip", Metadata[ProductCode]));
-                // A local zip is tried before downloading: first downloads/img.zip, then
+                // A local zip is tried before downloading: first the zip FetchImage left in downloads, then
                 // "<ProductCode>.zip" two levels above the images folder. A download is started
                 // only when neither exists.
                 if (File.Exists(tmpZipFile))
@@ -494,12 +494,20 @@ namespace SpeakerInformationManager.Core
         {
             var downloadParams = new SpeakerDownloadDataModel
             {
-                DownloadFile = Path.Combine(_downloadFolder, string.Format(CultureInfo.InvariantCulture, "img{0}_{1}.zip", Metadata[ProductCode], Metadata[ImageVersion])),
+                DownloadFile = ImageZipFile,
                 DownloadUrl = MetadataForKey(ImageUrl),
                 Firmware = false
 
             };
             DownloadFileAsyncTask(downloadParams);
+        }
+
+        /// <summary>
+        /// Where FetchImage downloads the image zip, e.g. downloads/imgT7_3.zip.
+        /// </summary>
+        private string ImageZipFile
+        {
+            get { return Path.Combine(_downloadFolder, string.Format(CultureInfo.InvariantCulture, "img{0}_{1}.zip", Metadata[ProductCode], Metadata[ImageVersion])); }
         }
 
         /// <summary>
@@ -1096,9 +1104,8 @@ namespace SpeakerInformationManager.Core
                         }
                         bool fileNeedsCopying = false;
                         var checkFile = Path.Combine(_imagesFolder, zipFileEntry.Name);
-                        // This compares the length of the path string, not the file's size. Files
-                        // found equal by this test are skipped.
-                        if (File.Exists(checkFile) && checkFile.Length == zipFileEntry.Size)
+                        // A file already there with the entry's size is skipped.
+                        if (File.Exists(checkFile) && File.GetSize(checkFile) == zipFileEntry.Size)
                         {
                             fileNeedsCopying = true;
                         }
@@ -1195,8 +1202,7 @@ namespace SpeakerInformationManager.Core
 
         /// <summary>
         /// Picks the highest release newer than the host firmware whose min_fw_version the host
-        /// meets. The first dictionary is always taken as a starting candidate, even if it is not
-        /// newer. The result is null when the host is not older than this package's own "firmware"
+        /// meets. The result is null when the host is not older than this package's own "firmware"
         /// metadata value.
         /// </summary>
         public Dictionary<string, string> BestMatchFirmware(string hostFirmware)
@@ -1204,9 +1210,8 @@ namespace SpeakerInformationManager.Core
             Dictionary<string, string> firmware = null;
             foreach (var firmwareDict in FirmwareMetaDataDictionaries)
             {
-                // With firmware still null, any entry passes this check. So the first entry that
-                // passes the min-version check becomes the candidate, whatever its version.
-                if (firmware == null || CompareFirmwareVersion(hostFirmware, firmwareDict[FwVersion]) == 1)
+                // Only releases newer than the host are candidates.
+                if (CompareFirmwareVersion(hostFirmware, firmwareDict[FwVersion]) == 1)
                 {
                     string minVersion;
                     firmwareDict.TryGetValue(FwMinVersion, out minVersion);
@@ -1255,11 +1260,8 @@ namespace SpeakerInformationManager.Core
                 return -1;
             else if (a == null && b == null)
                 return 0;
-            // Sixteen-digit versions without dots are cut into fields 1+3+3+3+3+3 wide. Each field
-            // is compared on its own, and any field of a that is higher makes the result -1, even
-            // when an earlier field is lower. For example, a="1001002003004005" and
-            // b="2001002003004001" give -1, because a's last field (005) is higher than b's (001),
-            // although a's first field is lower.
+            // Sixteen-digit versions without dots are cut into fields 1+3+3+3+3+3 wide and
+            // compared in that order: the first field that differs decides.
             if (!a.Contains(".") && a.Length == 16 && !b.Contains(".") && b.Length == 16)
             {
                 int newFirmwareVersion = Convert.ToInt32(a.Substring(0, 1));
@@ -1276,25 +1278,11 @@ namespace SpeakerInformationManager.Core
                 int currentFirmwareBRSubVersion = Convert.ToInt32(b.Substring(10, 3));
                 int currentFirmwareMUVersion = Convert.ToInt32(b.Substring(13, 3));
 
-                // The greater-than test runs first, so when fields disagree in both directions the
-                // result is always -1 and never 1.
-                if (newFirmwareVersion > currentFirmwareVersion ||
-                    newFirmwareHW > currentFirmwareHW ||
-                    newFirmwareHWMinor > currentFirmwareHWMinor ||
-                    newFirmwareBRVersion > currentFirmwareBRVersion ||
-                    newFirmwareBRSubVersion > currentFirmwareBRSubVersion ||
-                    newFirmwareMUVersion > currentFirmwareMUVersion)
+                int[] newFields = { newFirmwareVersion, newFirmwareHW, newFirmwareHWMinor, newFirmwareBRVersion, newFirmwareBRSubVersion, newFirmwareMUVersion };
+                int[] currentFields = { currentFirmwareVersion, currentFirmwareHW, currentFirmwareHWMinor, currentFirmwareBRVersion, currentFirmwareBRSubVersion, currentFirmwareMUVersion };
+                for (int i = 0; i < newFields.Length && returnValue == 0; i++)
                 {
-                    returnValue = -1;
-                }
-                else if (newFirmwareVersion < currentFirmwareVersion ||
-                         newFirmwareHW < currentFirmwareHW ||
-                         newFirmwareHWMinor < currentFirmwareHWMinor ||
-                         newFirmwareBRVersion < currentFirmwareBRVersion ||
-                         newFirmwareBRSubVersion < currentFirmwareBRSubVersion ||
-                         newFirmwareMUVersion < currentFirmwareMUVersion)
-                {
-                    returnValue = 1;
+                    returnValue = Math.Sign(currentFields[i].CompareTo(newFields[i]));
                 }
             }
             else if (a.Contains(".") && a.Length == 11 && a.Contains("("))

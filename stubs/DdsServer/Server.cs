@@ -34,6 +34,7 @@ namespace DdsServer
 
         private readonly TcpListener _listener;
         private readonly List<string> _profiles = new List<string>();
+        private readonly List<string> _requests = new List<string>();
 
         private Server(TcpListener listener, string dataFolder)
         {
@@ -54,6 +55,14 @@ namespace DdsServer
         public string[] Profiles
         {
             get { lock (_profiles) { return _profiles.ToArray(); } }
+        }
+
+        /// <summary>
+        /// The requests answered so far, each as "METHOD /path?query".
+        /// </summary>
+        public string[] Requests
+        {
+            get { lock (_requests) { return _requests.ToArray(); } }
         }
 
         public static Server Start(int port, string dataFolder)
@@ -120,6 +129,10 @@ namespace DdsServer
                     string type;
                     var answer = Answer(url, out type);
                     Console.WriteLine("{0} {1} -> {2}", request[0], url.PathAndQuery, answer == null ? 404 : 200);
+                    lock (_requests)
+                    {
+                        _requests.Add(request[0] + " " + url.PathAndQuery);
+                    }
                     Write(stream, answer == null ? 404 : 200, type, answer ?? Encoding.UTF8.GetBytes("not found"));
                 }
                 catch (Exception e)

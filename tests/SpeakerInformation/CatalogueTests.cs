@@ -7,12 +7,12 @@ namespace BluetoothUtility.Tests.SpeakerInformation
     public class CatalogueTests
     {
         [Fact]
-        public void InstanceInitFetchesTheCatalogueAndFindsPackagesByMacFirmwareAndVidPid()
+        public void InstanceInitFetchesTheCatalogueOnceAndFindsPackagesByMacFirmwareAndVidPid()
         {
             using (var rig = new SpeakerInfoRig())
             {
-                var manager = rig.Init();
-                SpeakerInfoRig.WaitFor(() => rig.XmlCompletes > 0 && manager.Packages.Count == 2, "the catalogue");
+                var manager = rig.InitAndWaitForCatalogue();
+                Assert.Single(rig.StandIn.Server.Requests, request => request.Contains("model="));
 
                 var white = manager.PackageForMAC("00:11:22:80:00:01", "1.2.0");
                 Assert.Equal("T7", white.MetadataForKey(SpeakerInfoPackage.ProductCode));

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using BluetoothUtility.Tests.Support;
 using SpeakerInformationManager.Core;
+using SpeakerInformationManager.Core.Interfaces;
 using SpeakerInformationManager.Core.Models;
 using SpeakerInformationManager.Win;
 using Xunit;
@@ -14,6 +16,7 @@ namespace BluetoothUtility.Tests.SpeakerInformation
     /// <summary>
     /// The speaker-information parts (009, 010) joined as 003 App.BuildSpeakerInfoManager joins them, with
     /// DDSBase pointing at a stand-in started for the test and a temporary application-data folder.
+    /// Settings is the configuration the parts read (live: changes apply to the next request).
     /// The manager's state is static, so every test using it is in this one collection.
     /// </summary>
     internal sealed class SpeakerInfoRig : IDisposable
@@ -23,6 +26,7 @@ namespace BluetoothUtility.Tests.SpeakerInformation
 
         public readonly DdsStandIn StandIn = DdsStandIn.Start();
         public readonly string AppData = Path.Combine(Path.GetTempPath(), "sim-" + Guid.NewGuid().ToString("N"));
+        public readonly NameValueCollection Settings = new NameValueCollection();
         public readonly ConcurrentQueue<int> XmlErrors = new ConcurrentQueue<int>();
         public int XmlCompletes;
         public SpeakerInfoManager Manager;
@@ -30,9 +34,9 @@ namespace BluetoothUtility.Tests.SpeakerInformation
         public SpeakerInfoRig()
         {
             Directory.CreateDirectory(Path.Combine(AppData, "tmp"));
-            var settings = new NameValueCollection { { "DDSBase", StandIn.BaseUrl } };
+            Settings["DDSBase"] = StandIn.BaseUrl;
             SpeakerInfo.Setup(new VersionInformationModel { AppName = "Bluetooth Utility", AppVersion = "3", Revision = "2" },
-                AppData, Path.Combine(AppData, "tmp"), settings, true);
+                AppData, Path.Combine(AppData, "tmp"), Settings, true);
             SpeakerInfoManager.SpeakerInfoXmlComplete += OnXmlComplete;
             SpeakerInfoManager.SpeakerInfoXmlError += OnXmlError;
         }
@@ -61,13 +65,34 @@ namespace BluetoothUtility.Tests.SpeakerInformation
         }
 
         /// <summary>
-        /// Init, then wait until the catalogue is parsed and the speaker MAC's package has its images.
+        /// Init, then wait until the catalogue is parsed (the stand-in's data: T7 in BLACK and WHITE).
         /// </summary>
-        public SpeakerInfoManager InitAndWaitForImages(string mac)
+        public SpeakerInfoManager InitAndWaitForCatalogue()
         {
             Init();
-            WaitFor(() => XmlCompletes > 0 && Manager.IsInformationAvailable(mac), "the package for " + mac);
+            WaitFor(() => XmlCompletes > 0 && Manager.Packages.Count == 2, "the catalogue");
             return Manager;
+        }
+
+        /// <summary>
+        /// Init, then wait until the catalogue is parsed and the images of the speaker MAC's package are
+        /// unpacked (a colour is available before that when another colour of its product fetches them).
+        /// </summary>
+        public ISpeakerInfoPackage InitAndWaitForImages(string mac)
+        {
+            InitAndWaitForCatalogue();
+            var package = Manager.PackageForMAC(mac, "");
+            WaitFor(() => Images(package).All(image => File.Exists(image) && new FileInfo(image).Length > 0), "the images of " + mac);
+            return package;
+        }
+
+        /// <summary>
+        /// The image files a T7 package's GetSpeakerImage looks for.
+        /// </summary>
+        public static string[] Images(ISpeakerInfoPackage package)
+        {
+            return new[] { SpeakerInfoPackage.DeviceImage, SpeakerInfoPackage.DeviceImagePNPBG, SpeakerInfoPackage.DeviceImagePNPLED, SpeakerInfoPackage.DeviceImageWhatSpeaker, SpeakerInfoPackage.DeviceImageSidebar }
+                .Select(prefix => Path.Combine(package.ImagesFolder, prefix + "T7_" + package.MetadataForKey(SpeakerInfoPackage.Color) + ".png")).ToArray();
         }
 
         public static void WaitFor(Func<bool> condition, string what)

@@ -5,7 +5,8 @@
 //       standIn.BaseUrl      // "http://127.0.0.1:PORT": the value of the DDSBase setting
 //       standIn.DataFolder   // a copy of stubs/DdsServer/data, free to change (products/, firmware/,
 //                            // images/, installers/<app_string_id>/, version.txt; see Server.cs)
-//       standIn.Server       // the running server: Port, Profiles (profiling uploads received), Stop()
+//       standIn.Server       // the running server: Port, Requests ("METHOD /path?query" answered),
+//                            // Profiles (profiling uploads received), Stop()
 //   }                        // Dispose stops the server and deletes the data folder
 using System;
 using System.IO;

@@ -151,15 +151,11 @@ namespace SpeakerInformationManager.Core.Concretes
             // User info without a colon makes Split return a single element, and indexing [1] then
             // throws.
             password = string.IsNullOrEmpty(usernamePassword) ? "" : usernamePassword.Split(':')[1];
-            // Build the new full URI
+            // Build the new full URI; a per-key override is the whole URL (input is already that URL).
             string overrideUrl = urlOverride;
-            if (!authority.Contains("http://"))
+            if (string.IsNullOrEmpty(urlOverride))
             {
                 overrideUrl = string.Format(CultureInfo.InvariantCulture, "{0}://{1}{2}", scheme, authority, input.PathAndQuery);
-            }
-            else
-            {
-                overrideUrl = string.Format(CultureInfo.InvariantCulture, "{0}{1}", overrideUrl, input.PathAndQuery);
             }
             // Credentials are stripped from the logged URL.
             string loggedUrl = string.IsNullOrEmpty(usernamePassword) ? overrideUrl : overrideUrl.Replace(usernamePassword + "@", "");

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using SpeakerInformationManager.Core.Interfaces;
@@ -27,12 +28,26 @@ namespace SpeakerInformationManager.Core.Concretes
         }
 
         /// <summary>
-        /// Blocks on the async send. A failure surfaces wrapped in an AggregateException, not as a
-        /// WebException.
+        /// Blocks on the async send. When no response came back, HttpClient fails with an
+        /// HttpRequestException (around a WebException on .NET Framework, a SocketException on
+        /// mono); it is thrown as a WebException, which the callers catch. Other failures stay an
+        /// AggregateException.
         /// </summary>
         public IWebResponseMessage Send(IWebRequestMessage request)
         {
-            return _Send(request).Result;
+            try
+            {
+                return _Send(request).Result;
+            }
+            catch (AggregateException e)
+            {
+                var failure = e.InnerException as HttpRequestException;
+                if (failure == null)
+                {
+                    throw;
+                }
+                throw failure.InnerException as WebException ?? new WebException(failure.Message, failure);
+            }
         }
 
         private async Task<IWebResponseMessage> _Send(IWebRequestMessage request)
