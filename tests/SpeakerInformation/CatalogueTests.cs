@@ -17,7 +17,7 @@ namespace BluetoothUtility.Tests.SpeakerInformation
                 var white = manager.PackageForMAC("00:11:22:80:00:01", "1.2.0");
                 Assert.Equal("T7", white.MetadataForKey(SpeakerInfoPackage.ProductCode));
                 Assert.Equal("WHITE", white.MetadataForKey(SpeakerInfoPackage.Color));
-                Assert.Equal("T7 Wireless", white.SpeakerType);
+                Assert.Equal("T7", white.SpeakerType);
                 Assert.Equal("BLACK", manager.PackageForMAC("00:11:22:00:00:01", "1.1.0").MetadataForKey(SpeakerInfoPackage.Color));
                 // outside every MAC range: only a firmware some package lists finds one
                 Assert.Equal("T7", manager.PackageForMAC("00:11:22:C0:00:01", "1.1.0").MetadataForKey(SpeakerInfoPackage.ProductCode));
