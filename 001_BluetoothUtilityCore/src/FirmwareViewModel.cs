@@ -55,6 +55,9 @@ namespace BluetoothUtility.Core
         private string _leftText;
         private string _rightText;
         private string _termsConditionsText;
+        private RelayCommand _displayWhatsNewCommand;
+        private RelayCommand _updateCommand;
+        private string _updatingDeviceText;
 
         private double _firmwareCurrentProgress;
         private string _firmwareStatusText;
@@ -248,9 +251,36 @@ namespace BluetoothUtility.Core
             }
         }
 
-        public RelayCommand DisplayWhatsNewCommand { get; private set; }
-        public RelayCommand UpdateCommand { get; private set; }
-        public string UpdatingDeviceText { get; private set; }
+        public RelayCommand DisplayWhatsNewCommand
+        {
+            get { return _displayWhatsNewCommand; }
+            private set
+            {
+                _displayWhatsNewCommand = value;
+                RaisePropertyChanged("DisplayWhatsNewCommand");
+            }
+        }
+
+        public RelayCommand UpdateCommand
+        {
+            get { return _updateCommand; }
+            private set
+            {
+                _updateCommand = value;
+                RaisePropertyChanged("UpdateCommand");
+            }
+        }
+
+        public string UpdatingDeviceText
+        {
+            get { return _updatingDeviceText; }
+            private set
+            {
+                _updatingDeviceText = value;
+                RaisePropertyChanged("UpdatingDeviceText");
+            }
+        }
+
         private string _firmwareWarning;
 
         public string FirmwareStatusText
@@ -449,6 +479,7 @@ namespace BluetoothUtility.Core
                         _tokenSource = new CancellationTokenSource();
 
                         bool displayedPowerButtonMessage = false;
+                        bool bootloaderHit = false;
 
                         // This polls every CypressVersionCheckDelay ms until the Cypress version
                         // reads valid or the chip is seen in its bootloader. In both cases the
@@ -462,6 +493,7 @@ namespace BluetoothUtility.Core
                                 if (cypressInterface.IsCypressInBootloader())
                                 {
                                     Log.Info("Cypress or capsense chip stuck in bootloader mode");
+                                    bootloaderHit = true;
                                     _tokenSource.Cancel();
                                 }
                                 else if (!displayedPowerButtonMessage)
@@ -476,15 +508,18 @@ namespace BluetoothUtility.Core
                                     displayedPowerButtonMessage = true;
                                 }
 
-                                // If the token is already cancelled when the delay starts, the
-                                // method returns here. This covers a bootloader hit on the same
-                                // pass and a user cancel alike, so neither continues the update.
+                                // A bootloader hit goes on to the update; a user cancel or a lost
+                                // device returns here.
                                 try
                                 {
                                     await Task.Delay(CypressVersionCheckDelay, _tokenSource.Token);
                                 }
                                 catch (TaskCanceledException)
                                 {
+                                    if (bootloaderHit)
+                                    {
+                                        continue;
+                                    }
                                     return;
                                 }
                             }
@@ -635,7 +670,7 @@ namespace BluetoothUtility.Core
             // The placeholder current version is the lowest value in each family's format, so
             // DownloadBestFirmware picks a release for a device whose version is unknown. Px ids
             // use the 16-digit form.
-            if (usbInterface.ProductId == PxPid || usbInterface.ProductId == PxDfuPid)
+            if (IsDevicePx(usbInterface))
             {
                 package.DownloadBestFirmware("0000000000000000");
             }
@@ -1031,6 +1066,7 @@ namespace BluetoothUtility.Core
 
                     // Wait for cypress firmware version to go live
                     _tokenSource = new CancellationTokenSource();
+                    bool bootloaderHit = false;
 
                     // Unlike the Update loop, each poll with an invalid version and no bootloader
                     // re-sends the failed and unblink messages.
@@ -1046,6 +1082,7 @@ namespace BluetoothUtility.Core
                             if (cypressInterface.IsCypressInBootloader())
                             {
                                 Log.Info("Cypress or capsense chip stuck in bootloader mode");
+                                bootloaderHit = true;
                                 _tokenSource.Cancel();
                             }
                             else
@@ -1060,6 +1097,10 @@ namespace BluetoothUtility.Core
                             }
                             catch (TaskCanceledException)
                             {
+                                if (bootloaderHit)
+                                {
+                                    continue;
+                                }
                                 return;
                             }
                         }

@@ -117,10 +117,9 @@ namespace BluetoothUtility.Core
 				if (currInfo != null)
 				{
 					var newInfo = e.NewDevice.BestInterfaceForProtocol<IInfoDeviceInterface>();
-					// Ordinal comparison is not used, so MAC equality follows the current
-					// culture's rules. Only a device with the same MAC as the current one is
-					// handled; any other new device is ignored while one is current.
-					if (newInfo != null && string.Compare(currInfo.MacAddress, newInfo.MacAddress, StringComparison.CurrentCulture) == 0)
+					// Only a device with the same MAC as the current one is handled; any other new
+					// device is ignored while one is current.
+					if (newInfo != null && string.Compare(currInfo.MacAddress, newInfo.MacAddress, StringComparison.OrdinalIgnoreCase) == 0)
 					{
 						var service = e.NewDevice.BestInterfaceForProtocol<IServiceModeDeviceInterface>();
 						if (service != null)
@@ -136,8 +135,8 @@ namespace BluetoothUtility.Core
 			}
 			else
 			{
-				// Stays true when there is no mode interface or the device is in NotInFirmwareMode
-				// or DfuMode. Only then does the package check run.
+				// Stays true when there is no mode interface or the device is in Service
+				// or Dfu mode. Only then does the package check run.
 				var newPackageFound = true;
 
 				var modeInterface = e.NewDevice.BestInterfaceForProtocol<IModeInfoDeviceInterface>();
@@ -150,7 +149,7 @@ namespace BluetoothUtility.Core
 					newPackageFound = false;
 					var version = e.NewDevice.BestInterfaceForProtocol<IInfoDeviceInterface>()?.FirmwareVersion;
 					// Devices on firmware 6.1.x are refused. Sending
-					// RequestManualDeviceModeChangeDenied reaches RequestManualDeviceModeChange,
+					// ManualModeSwitchRequest reaches RequestManualDeviceModeChange,
 					// which shows the manual DFU prompt when no device is current.
 					if (version != null && version.StartsWith("6.1."))
 					{
@@ -259,6 +258,8 @@ namespace BluetoothUtility.Core
 						_boxService.CloseMessageBoxes();
 
 						_deviceLibrary.CurrentDevice = e.NewDevice;
+						var info = e.NewDevice.BestInterfaceForProtocol<IInfoDeviceInterface>();
+						_simService.SpeakerInfoManager.ProfileSpeaker(info?.MacAddress, info?.FirmwareVersion);
 						CurrentViewModel = _locator.GetViewModel<DashboardViewModel>();
 						Messenger.Default.Send(e.NewDevice, MessengerTokens.DeviceFound);
 					}
@@ -385,6 +386,7 @@ namespace BluetoothUtility.Core
 			_ejecting = false;
 
 			((ViewModelBase) CurrentViewModel).Cleanup();
+			CurrentViewModel = null;
 			Messenger.Default.Send("", AnimationCues.KillDashboard);
 			Messenger.Default.Send(e.LostDevice, MessengerTokens.DeviceLost);
 			_deviceLibrary.CurrentDevice = null;
