@@ -16,8 +16,8 @@ namespace BluetoothUtility.Tests.ViewModels
                 var speaker = rig.Connect();
                 var sideBar = rig.SideBar;
 
-                Assert.Equal("T7 Wireless", sideBar.DeviceType);
-                Assert.Equal(string.Format(MainResource.MAC_04, "T7 Wireless"), sideBar.EjectString);
+                Assert.Equal("T7", sideBar.DeviceType);
+                Assert.Equal(string.Format(MainResource.MAC_04, "T7"), sideBar.EjectString);
                 Assert.True(sideBar.SupportsEject);
                 Assert.Equal("50%", sideBar.BatteryCharge);
                 Assert.True(sideBar.DisplayBattery);
@@ -75,7 +75,7 @@ namespace BluetoothUtility.Tests.ViewModels
                 speaker.PairedDeviceList = new[] { "FF:FF:FF:FF:FF:FF" };
                 rig.Discoverer.Found(ViewModelRig.UsbPath, speaker);
 
-                Assert.Equal(new[] { RecordingBoxService.Text(MainResource.MSG_02_T, string.Format(MainResource.MSG_02_B, "T7 Wireless"), MainResource.BTN_03) },
+                Assert.Equal(new[] { RecordingBoxService.Text(MainResource.MSG_02_T, string.Format(MainResource.MSG_02_B, "T7"), MainResource.BTN_03) },
                     rig.Boxes.Shown);
                 Assert.Equal(string.Format(MainResource.DEV_001_07, 0), paired.PairedDeviceAmount);
                 Assert.True(paired.ClearButtonEnabled);
