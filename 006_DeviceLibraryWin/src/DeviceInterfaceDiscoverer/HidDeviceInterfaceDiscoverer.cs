@@ -825,7 +825,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             {
                 // cbSize must be the size SetupAPI expects for the detail header: 8 under 64-bit
                 // packing and 5 under 32-bit. It is not the marshalled size of the managed struct.
-                var interfaceDetail = new NativeMethods.DeviceInterfaceDetailData { Size = Environment.Is64BitOperatingSystem ? 8 : 5 };
+                var interfaceDetail = new NativeMethods.DeviceInterfaceDetailData { Size = Environment.Is64BitProcess ? 8 : 5 };
                 if (_nativeMethods.SetupDiGetDeviceInterfaceDetail(hInfoSet, ref oInterface, ref interfaceDetail, requiredLength, ref requiredLength, IntPtr.Zero))
                 {
                     return interfaceDetail.DevicePath;

@@ -97,9 +97,9 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         void IDeviceInterfaceDiscoverer.ForceRescan()
         {
             Logger.Info("Forcing a rescan");
-            if (!_scanning)
+            if (_scanning)
             {
-                // Runs only while discovery is stopped, reusing the last find handle.
+                // Runs only while discovery is running, reusing the last find handle.
                 _deviceFinder.StartAsyncFind(_upnpDevicesCode);
             }
         }
@@ -145,6 +145,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 						// The key holds the uuid and the MAC address. The MissingDeviceTimer check
 						// later reads the "uuid" entry.
 						var identifier = new DeviceIdentifier(new Dictionary<string, string>{{ "uuid", deviceIdentifier }, {"mac", ((IInfoDeviceInterface)newInfoInterface).MacAddress}});
+						newInfoInterface.DeviceIdentifierModel = identifier;
 					    _uPnPDeviceInterfaces.Add(identifier, foundInterfaces);
 						CallDidDiscoverDeviceInterface(foundInterfaces, identifier);
 					}

@@ -138,7 +138,7 @@ namespace DeviceLibrary.Win.Hid
             Array.Resize(ref buffer, 2);
             buffer[0] = reportId;
             buffer[1] = report;
-            if (_nativeMethods.HidD_SetFeature(handle, buffer, 3))
+            if (_nativeMethods.HidD_SetFeature(handle, buffer, buffer.Length))
             {
                 Logger.InfoFormat("Feature report success Report Id: {0} :: Report Data: {1}", reportId, report);
             }

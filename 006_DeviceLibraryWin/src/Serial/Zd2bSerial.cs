@@ -88,9 +88,9 @@ namespace DeviceLibrary.Win.Serial
                     }
                     else if (line.Contains("ZD2B version "))
                     {
-                        // Skips the 14-character "ZD2B version " prefix and assumes the marker
+                        // Skips the 13-character "ZD2B version " prefix and assumes the marker
                         // starts the line.
-                        firmware = line.Substring(14);
+                        firmware = line.Substring(13);
                         Logger.Info("Speaker is on firmware: " + firmware);
                     }
                     else if (line.Contains("i8MaxVolumeLevel"))
