@@ -20,7 +20,7 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
     public class HidDiscoveryTests
     {
         private const short T7Pid = 0x0B;
-        private const short T7DfuPid = 0x0C;
+        internal const short T7DfuPid = 0x0C;
 
         private static readonly Dictionary<string, string[]> T7Answers = new Dictionary<string, string[]>
         {
@@ -32,7 +32,7 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
             { "bt1_get_paired_device_list", new[] { "PHONE-A:CONTINUE", "LAPTOP-B:END" } }
         };
 
-        private static IDeviceInterface Discover(FakeSpeakerNativeMethods speaker, out IDeviceIdentifier identifier)
+        internal static IDeviceInterface Discover(FakeSpeakerNativeMethods speaker, out IDeviceIdentifier identifier)
         {
             var kernel = new StandardKernel(new NinjectBinder());
             var discoverer = kernel.Get<HidDeviceInterfaceDiscoverer>(
