@@ -87,8 +87,7 @@ namespace BluetoothUtility.Tests.Program
             using (var rig = new SpeakerInfoRig())
             {
                 var service = new StandardKernel(new NinjectBindings()).Get<ISpeakerInfoService>();
-                rig.Manager = (SpeakerInfoManager)service.SpeakerInfoManager;
-                rig.Manager.InstanceInit(true, "Bluetooth Utility", "category_string_id=bt_firmware&model=t7,p5,p7,px,px5,px7,pi3,pi4");
+                rig.Init((SpeakerInfoManager)service.SpeakerInfoManager);
                 SpeakerInfoRig.WaitFor(() => rig.XmlCompletes > 0 && service.GetPackage("00:11:22:80:00:01", "1.2.0") != null, "the catalogue");
 
                 Assert.Equal("WHITE", service.GetPackage("00:11:22:80:00:01", "1.2.0").MetadataForKey(SpeakerInfoPackage.Color));

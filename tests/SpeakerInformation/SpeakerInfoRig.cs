@@ -50,9 +50,9 @@ namespace BluetoothUtility.Tests.SpeakerInformation
         /// InstanceInit as the program calls it; on a first run the callback offers the cached zips and
         /// firmware.xml.
         /// </summary>
-        public SpeakerInfoManager Init()
+        public SpeakerInfoManager Init(SpeakerInfoManager resolved = null)
         {
-            Manager = new SpeakerInfoManager();
+            Manager = resolved ?? new SpeakerInfoManager();
             Manager.InstanceInit(true, "Bluetooth Utility", "category_string_id=bt_firmware&model=" + string.Join(",", Models).ToLowerInvariant(), manager =>
             {
                 foreach (var model in Models)
