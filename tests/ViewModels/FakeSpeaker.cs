@@ -27,14 +27,24 @@ namespace BluetoothUtility.Tests.ViewModels
         {
         }
 
+        /// <summary>
+        /// Reports one at a time, as a discoverer's own thread does, whichever thread the test
+        /// reports from.
+        /// </summary>
         public void Found(string path, params IDeviceInterface[] interfaces)
         {
-            DidDiscoverDeviceInterface?.Invoke(this, new InterfaceFoundEventArgs(interfaces, Identifier(path)));
+            lock (this)
+            {
+                DidDiscoverDeviceInterface?.Invoke(this, new InterfaceFoundEventArgs(interfaces, Identifier(path)));
+            }
         }
 
         public void Lost(string path, params IDeviceInterface[] interfaces)
         {
-            DidLoseDeviceInterface?.Invoke(this, new InterfaceLostEventArgs(interfaces, Identifier(path)));
+            lock (this)
+            {
+                DidLoseDeviceInterface?.Invoke(this, new InterfaceLostEventArgs(interfaces, Identifier(path)));
+            }
         }
 
         private static IDeviceIdentifier Identifier(string path)

@@ -47,7 +47,8 @@ namespace BluetoothUtility.Tests.ViewModels
 
                 firmware.UpdateCommand.Execute(null);
                 var firmwareTab = rig.Tabs.Tabs.Last();
-                SpeakerInfoRig.WaitFor(() => !firmwareTab.ShowEllipse, "the update to finish");
+                SpeakerInfoRig.WaitFor(() => rig.Unblinks > 0, "the update to finish");
+                Assert.False(firmwareTab.ShowEllipse);
 
                 // the zip is unpacked into the package's firmware folder, which the driver is given
                 Assert.NotEmpty(Directory.GetFiles(dfu.AppliedFile));
@@ -75,7 +76,8 @@ namespace BluetoothUtility.Tests.ViewModels
                 rig.Boxes.Answers.Enqueue(MessageBoxResult.Confirm);
 
                 firmware.UpdateCommand.Execute(null);
-                SpeakerInfoRig.WaitFor(() => changed.Contains("UpdateCommand"), "the update screen again");
+                SpeakerInfoRig.WaitFor(() => rig.Unblinks > 0, "the update screen again");
+                Assert.Contains("UpdateCommand", changed);
 
                 Assert.Equal(2, rig.Boxes.Shown.Length);
                 Assert.All(rig.Boxes.Shown, box => Assert.EndsWith("[" + MainResource.BTN_05 + "]", box));
@@ -111,7 +113,8 @@ namespace BluetoothUtility.Tests.ViewModels
 
                 rig.Firmware.UpdateCommand.Execute(null);
 
-                SpeakerInfoRig.WaitFor(() => rig.Firmware.FirmwareUpToDate, "the update to finish");
+                SpeakerInfoRig.WaitFor(() => rig.Unblinks > 0, "the update to finish");
+                Assert.True(rig.Firmware.FirmwareUpToDate);
                 Assert.False(rig.Firmware.FirmwareProgressScreen);
             }
         }

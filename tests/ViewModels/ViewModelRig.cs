@@ -3,16 +3,17 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BluetoothUtility.Core;
 using BluetoothUtility.Core.DeviceSettings;
 using BluetoothUtility.Core.Interfaces;
 using BluetoothUtility.Core.Models;
 using BluetoothUtility.Core.Source;
+using BluetoothUtility.ResourceLibrary;
 using BluetoothUtility.ResourceLibrary.Resources;
 using BluetoothUtility.Tests.SpeakerInformation;
 using DdsBase.Portable;
 using DeviceLibrary.Core;
-using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
 using SpeakerInformationManager.Core.Interfaces;
 using Xunit;
@@ -45,11 +46,12 @@ namespace BluetoothUtility.Tests.ViewModels
         public readonly List<string> Browsed = new List<string>();
         public readonly IEjectHandler EjectHandler;
         public readonly PresenterViewModel Presenter;
+        private int _unblinks;
 
         /// <param name="extraProduct">another catalogue product file (name, xml), e.g. a Px</param>
         public ViewModelRig(string extraProduct = null, string extraXml = null)
         {
-            Messenger.Reset();
+            FreshMessenger();
             // WPF registers the pack: scheme the view models' box images use; here nothing does
             if (!UriParser.IsKnownScheme("pack"))
             {
@@ -64,7 +66,8 @@ namespace BluetoothUtility.Tests.ViewModels
                 File.WriteAllText(Path.Combine(products, extraProduct + ".xml"), extraXml);
             }
             Sim.Init();
-            SpeakerInfoRig.WaitFor(() => Sim.XmlCompletes > 0, "the catalogue");
+            // the packages' images are fetched first, so that no image download runs beside a firmware one
+            SpeakerInfoRig.WaitFor(() => Sim.XmlCompletes > 0 && Sim.Manager.Packages.All(package => package.IsAvailable), "the catalogue");
 
             DeviceManager = ((IDeviceManagerFactory) new DeviceManagerFactory()).GetDeviceManager();
             DeviceManager.AddDeviceInterfaceDiscoverer(Discoverer);
@@ -72,7 +75,13 @@ namespace BluetoothUtility.Tests.ViewModels
             SupportButtonModel = new UrlButtonModel(this);
             RegisterButtonModel = new UrlButtonModel(this);
             Presenter = new PresenterViewModel(this, this, this, Boxes, this);
+            Messenger.Default.Register<object>(this, AnimationCues.UnblinkFaceplateAnimation, state => Interlocked.Increment(ref _unblinks));
         }
+
+        /// <summary>
+        /// How often the firmware view ended an update (the last thing each of its update paths does).
+        /// </summary>
+        public int Unblinks => _unblinks;
 
         public IDeviceManager DeviceManager { get; private set; }
         public IDevice CurrentDevice { get; set; }
@@ -193,12 +202,27 @@ namespace BluetoothUtility.Tests.ViewModels
 
         public int? FakeBatteryThreshold => null;
 
+        /// <summary>
+        /// A fresh Messenger instead of the view models' Cleanup: a thread still leaving its last Send
+        /// keeps to the old instance.
+        /// </summary>
         public void Dispose()
         {
-            (Presenter.CurrentViewModel as ViewModelBase)?.Cleanup();
-            Presenter.Cleanup();
-            Messenger.Reset();
+            FreshMessenger();
             Sim.Dispose();
+        }
+
+        /// <summary>
+        /// MVVM Light posts its list cleanup to the SynchronizationContext it was made on (the UI
+        /// thread in the program); made on xunit's, the cleanup runs on another thread and races the
+        /// test's own registrations. Made without one, it cleans up inline.
+        /// </summary>
+        private static void FreshMessenger()
+        {
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            Messenger.OverrideDefault(new Messenger());
+            SynchronizationContext.SetSynchronizationContext(context);
         }
 
         private sealed class Lists : ITabService, IDeviceSettingsService
