@@ -92,8 +92,8 @@ namespace BluetoothUtility.Tests.Program
 
                 Assert.Equal("WHITE", service.GetPackage("00:11:22:80:00:01", "1.2.0").MetadataForKey(SpeakerInfoPackage.Color));
                 Assert.Null(service.GetPackage("", "1.2.0"));
-                Assert.Equal("T7", service.GetPackage(1234, 5002).MetadataForKey(SpeakerInfoPackage.ProductCode));
-                Assert.Null(service.GetPackage(1234, 6000));
+                Assert.Equal("T7", service.GetPackage(6581, 12).MetadataForKey(SpeakerInfoPackage.ProductCode));
+                Assert.Null(service.GetPackage(6581, 6000));
             }
         }
     }

@@ -23,8 +23,8 @@ namespace BluetoothUtility.Tests.SpeakerInformation
                 Assert.Equal("T7", manager.PackageForMAC("00:11:22:C0:00:01", "1.1.0").MetadataForKey(SpeakerInfoPackage.ProductCode));
                 Assert.Null(manager.PackageForMAC("00:11:22:C0:00:02", "9.9.9"));
 
-                Assert.Equal("T7", manager.PackageForVidPid("1234", "5002").MetadataForKey(SpeakerInfoPackage.ProductCode));
-                Assert.Null(manager.PackageForVidPid("1234", "6000"));
+                Assert.Equal("T7", manager.PackageForVidPid("6581", "12").MetadataForKey(SpeakerInfoPackage.ProductCode));
+                Assert.Null(manager.PackageForVidPid("6581", "6000"));
             }
         }
     }

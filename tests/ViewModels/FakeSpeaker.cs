@@ -80,7 +80,7 @@ namespace BluetoothUtility.Tests.ViewModels
         public string SerialNumber { get; set; }
         public string FirmwareVersion { get; set; }
         public string DeviceName { get; set; }
-        public short VendorId => 1234;
+        public short VendorId => 6581;
         public short ProductId { get; set; }
         public string LocationId => Path;
         public string ProductString => "speaker";
@@ -196,7 +196,7 @@ namespace BluetoothUtility.Tests.ViewModels
         }
 
         public override string DeviceIdentifier => "dfu";
-        public short VendorId => 1234;
+        public short VendorId => 6581;
         public short ProductId { get; private set; }
         public string LocationId => "dfu";
         public string ProductString => "dfu";

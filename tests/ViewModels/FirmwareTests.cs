@@ -18,7 +18,7 @@ namespace BluetoothUtility.Tests.ViewModels
         /// </summary>
         private const string Px = "<PX><package_version>1</package_version><image_version>1</image_version>" +
             "<marketing_name>PX Wireless</marketing_name><series>P</series><firmware>1001002003004005</firmware>" +
-            "<vendor>1234</vendor><product>33</product><product_dfu>35</product_dfu><usb_charging>1</usb_charging>" +
+            "<vendor>6581</vendor><product>33</product><product_dfu>35</product_dfu><usb_charging>1</usb_charging>" +
             "<mac_ranges><mac_range color=\"BLACK\">0x000000-0xFFFFFF</mac_range></mac_ranges>" +
             "<firmware_dl firmware=\"1001002003004005\" file=\"T7_1.1.0.bin\" release_notes=\"T7.txt\" /></PX>";
 

@@ -59,8 +59,6 @@ namespace BluetoothUtility.Tests.ViewModels
             }
             DdsProvider.Initialize(null, "Bluetooth Utility", new Version(3, 2), new Version(10, 0));
             var products = Path.Combine(Sim.StandIn.DataFolder, "products");
-            var t7 = Path.Combine(products, "T7.xml");
-            File.WriteAllText(t7, File.ReadAllText(t7).Replace(">5001<", ">11<").Replace(">5002<", ">12<"));
             if (extraProduct != null)
             {
                 File.WriteAllText(Path.Combine(products, extraProduct + ".xml"), extraXml);
