@@ -222,8 +222,8 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             }
             else
             {
-                // Failing before any progress is seen is reported as a bad package rather than a
-                // failed update.
+                // Failing before any progress is seen is reported as CouldNotFindFile rather than
+                // FirmwareError.
                 RaiseFirmwareUpdateFailed(_progressDetected ? FirmwareUpdateFailureEventArgs.ErrorCodes.FirmwareError : FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile);
             }
         }
