@@ -1043,5 +1043,14 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
                 return ResourceManager.GetString("PC_01", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Speaker not found?.
+        /// </summary>
+        public static string PC_02 {
+            get {
+                return ResourceManager.GetString("PC_02", resourceCulture);
+            }
+        }
     }
 }
