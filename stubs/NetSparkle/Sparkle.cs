@@ -18,16 +18,15 @@ namespace NetSparkle
         private static readonly XNamespace SparkleNamespace = "http://www.andymatuschak.org/xml-namespaces/sparkle";
 
         private readonly Func<HttpWebRequest> _appcastRequest;
+        private readonly Version _runningVersion;
 
         /// <param name="appcastRequest">Builds a fresh request for the appcast on every check.</param>
         /// <param name="runningVersion">The version of the program that is running.</param>
         public Sparkle(Func<HttpWebRequest> appcastRequest, Version runningVersion)
         {
             _appcastRequest = appcastRequest;
-            RunningVersion = runningVersion;
+            _runningVersion = runningVersion;
         }
-
-        public Version RunningVersion { get; private set; }
 
         /// <summary>
         /// Fetches the appcast and returns its newest release when that is newer than the running version, else
@@ -49,7 +48,7 @@ namespace NetSparkle
                 .OrderByDescending(item => item.Version)
                 .FirstOrDefault();
 
-            return newest != null && newest.Version > Normalise(RunningVersion) ? newest : null;
+            return newest != null && newest.Version > Normalise(_runningVersion) ? newest : null;
         }
 
         /// <summary>
