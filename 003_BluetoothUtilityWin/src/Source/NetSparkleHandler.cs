@@ -21,9 +21,10 @@ namespace BluetoothUtility.Win.Source
     internal class NetSparkleHandler : IManualUpdateService
     {
         /// <summary>
-        /// The installer's switch for installing an update over the running version.
+        /// The installer's switch for installing an update over the running version. Burn keeps its own
+        /// switches (such as /update) and hands this one on to the bootstrapper, which reads it as install.
         /// </summary>
-        internal const string UpdateSwitch = "/update";
+        internal const string UpdateSwitch = "/auto";
 
         private static readonly ILog Log = LogManager.GetLogger<NetSparkleHandler>();
 
