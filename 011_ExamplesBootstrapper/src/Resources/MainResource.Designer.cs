@@ -7,7 +7,7 @@ namespace Examples.Bootstrapper.Resources {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "16.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class MainResource {
+    public class MainResource {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
@@ -19,7 +19,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Returns the cached ResourceManager instance used by this class.
         /// </summary>
-        internal static global::System.Resources.ResourceManager ResourceManager {
+        public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
                     resourceMan = new global::System.Resources.ResourceManager("Examples.Bootstrapper.Resources.MainResource", typeof(MainResource).Assembly);
@@ -32,7 +32,7 @@ namespace Examples.Bootstrapper.Resources {
         ///   Overrides the current thread's CurrentUICulture property for all
         ///   resource lookups using this strongly typed resource class.
         /// </summary>
-        internal static global::System.Globalization.CultureInfo Culture {
+        public static global::System.Globalization.CultureInfo Culture {
             get {
                 return resourceCulture;
             }
@@ -44,7 +44,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to The Bluetooth Utility is not installed. Click Install to install it..
         /// </summary>
-        internal static string INS_001_01 {
+        public static string INS_001_01 {
             get {
                 return ResourceManager.GetString("INS_001_01", resourceCulture);
             }
@@ -53,7 +53,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to Installing the Bluetooth Utility....
         /// </summary>
-        internal static string INS_002_01 {
+        public static string INS_002_01 {
             get {
                 return ResourceManager.GetString("INS_002_01", resourceCulture);
             }
@@ -62,7 +62,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to Preparing....
         /// </summary>
-        internal static string INS_002_02 {
+        public static string INS_002_02 {
             get {
                 return ResourceManager.GetString("INS_002_02", resourceCulture);
             }
@@ -71,7 +71,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to Installing....
         /// </summary>
-        internal static string INS_003_01 {
+        public static string INS_003_01 {
             get {
                 return ResourceManager.GetString("INS_003_01", resourceCulture);
             }
@@ -80,7 +80,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to The Bluetooth Utility has been installed..
         /// </summary>
-        internal static string INS_004_01 {
+        public static string INS_004_01 {
             get {
                 return ResourceManager.GetString("INS_004_01", resourceCulture);
             }
@@ -89,7 +89,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to The Bluetooth Utility is installed. Click Uninstall to remove it..
         /// </summary>
-        internal static string INS_005_01 {
+        public static string INS_005_01 {
             get {
                 return ResourceManager.GetString("INS_005_01", resourceCulture);
             }
@@ -98,7 +98,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to Uninstalling the Bluetooth Utility....
         /// </summary>
-        internal static string INS_006_01 {
+        public static string INS_006_01 {
             get {
                 return ResourceManager.GetString("INS_006_01", resourceCulture);
             }
@@ -107,7 +107,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to Removing....
         /// </summary>
-        internal static string INS_007_01 {
+        public static string INS_007_01 {
             get {
                 return ResourceManager.GetString("INS_007_01", resourceCulture);
             }
@@ -116,7 +116,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to The Bluetooth Utility has been removed..
         /// </summary>
-        internal static string INS_008_01 {
+        public static string INS_008_01 {
             get {
                 return ResourceManager.GetString("INS_008_01", resourceCulture);
             }
@@ -125,7 +125,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to The Bluetooth Utility is running. Close it, then run this installer again..
         /// </summary>
-        internal static string INS_009_01 {
+        public static string INS_009_01 {
             get {
                 return ResourceManager.GetString("INS_009_01", resourceCulture);
             }
@@ -134,7 +134,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to Setup failed with error {0}..
         /// </summary>
-        internal static string INS_010_01 {
+        public static string INS_010_01 {
             get {
                 return ResourceManager.GetString("INS_010_01", resourceCulture);
             }
@@ -143,7 +143,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to The Bluetooth Utility is running. The update goes on once it is closed..
         /// </summary>
-        internal static string INS_011_01 {
+        public static string INS_011_01 {
             get {
                 return ResourceManager.GetString("INS_011_01", resourceCulture);
             }
@@ -152,7 +152,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to This installer needs Windows 7 or later..
         /// </summary>
-        internal static string INS_012_01 {
+        public static string INS_012_01 {
             get {
                 return ResourceManager.GetString("INS_012_01", resourceCulture);
             }
@@ -161,7 +161,7 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to Updating the Bluetooth Utility....
         /// </summary>
-        internal static string INS_013_01 {
+        public static string INS_013_01 {
             get {
                 return ResourceManager.GetString("INS_013_01", resourceCulture);
             }
@@ -170,9 +170,36 @@ namespace Examples.Bootstrapper.Resources {
         /// <summary>
         ///   Looks up a localized string similar to Updating....
         /// </summary>
-        internal static string INS_013_02 {
+        public static string INS_013_02 {
             get {
                 return ResourceManager.GetString("INS_013_02", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Install.
+        /// </summary>
+        public static string INS_014_01 {
+            get {
+                return ResourceManager.GetString("INS_014_01", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Uninstall.
+        /// </summary>
+        public static string INS_014_02 {
+            get {
+                return ResourceManager.GetString("INS_014_02", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Close.
+        /// </summary>
+        public static string INS_014_03 {
+            get {
+                return ResourceManager.GetString("INS_014_03", resourceCulture);
             }
         }
     }
