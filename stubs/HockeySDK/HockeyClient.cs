@@ -1,6 +1,6 @@
 // Replacement for HockeyApp's HockeySDK (crash-report service; no registry serves it): a plain stand-in
-// with the members the program calls. It keeps the app id it is configured with and, storing no crash
-// reports, has none to send.
+// with the members the program calls. It takes the app id it is configured with and does nothing with it;
+// storing no crash reports, it has none to send.
 using System.Threading.Tasks;
 
 namespace HockeyApp
@@ -22,13 +22,10 @@ namespace HockeyApp
         }
 
         /// <summary>
-        /// The app id given to <see cref="Configure"/>; null until then.
+        /// Takes the app id; with no service to report to, nothing uses it.
         /// </summary>
-        public string AppIdentifier { get; private set; }
-
         public void Configure(string appIdentifier)
         {
-            AppIdentifier = appIdentifier;
         }
 
         /// <summary>
