@@ -29,6 +29,22 @@ namespace BluetoothUtility.Tests.ViewModels
         }
 
         [Fact]
+        public void EjectStaysWithTheCurrentSpeakerWhenAnotherSpeakerIsUpdated()
+        {
+            using (var rig = new ViewModelRig())
+            {
+                var speaker = rig.Connect();
+                var other = new FakeSpeaker("usb2", 11, "1.2.0") { MacAddress = "00:11:22:dd:ee:ff" };
+                rig.Discoverer.Found("usb2", other);
+                rig.Discoverer.Found("usb2", other);
+
+                rig.SideBar.EjectCommand.Execute(null);
+                Assert.True(speaker.Ejected);
+                Assert.False(other.Ejected);
+            }
+        }
+
+        [Fact]
         public void TabsSwitchUnlessASettingsPanelVetoesAndTheFirmwareTabCountsTheUpdates()
         {
             using (var rig = new ViewModelRig())

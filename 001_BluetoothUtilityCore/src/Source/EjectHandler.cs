@@ -39,11 +39,11 @@ namespace BluetoothUtility.Core.Source
 				}
 			};
 
-			// Updates replace the tracked instance only while one is tracked, so an update alone
-			// never starts tracking.
+			// Updates replace the tracked instance only when they are of the tracked device, so an
+			// update alone never starts tracking and another device's update never replaces it.
 			deviceManager.DidUpdateDevice += (sender, args) =>
 			{
-				if (_device != null)
+				if ((_device != null) && _device.Equals(args.UpdatedDevice))
 				{
 					_device = args.UpdatedDevice;
 				}
