@@ -105,8 +105,7 @@ namespace BluetoothUtility.Core
 
 		/// <summary>
 		/// async void: an exception after the first await cannot be caught by the event raiser.
-		/// Re-entry is possible, because a second discovery during the polling loop replaces
-		/// _tokenSource.
+		/// A second discovery while the polling loop runs leaves it to that loop.
 		/// </summary>
 		private async void DeviceManagerOnDidDiscoverDevice(object sender, DeviceFoundEventArgs e)
 		{
@@ -177,6 +176,11 @@ namespace BluetoothUtility.Core
 						bool updatePlease = false;
 						bool cypressValid = false;
 
+						// A running poll keeps its token; a second loop would replace it and run beside it.
+						if (_tokenSource != null && !_tokenSource.IsCancellationRequested)
+						{
+							return;
+						}
 						_tokenSource = new CancellationTokenSource();
 						do
 						{

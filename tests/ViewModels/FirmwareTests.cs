@@ -16,7 +16,7 @@ namespace BluetoothUtility.Tests.ViewModels
         /// <summary>
         /// A Px catalogue entry with 16-digit versions: USB product 33, its FTM product 35.
         /// </summary>
-        private const string Px = "<PX><package_version>1</package_version><image_version>1</image_version>" +
+        internal const string Px = "<PX><package_version>1</package_version><image_version>1</image_version>" +
             "<marketing_name>PX Wireless</marketing_name><series>P</series><firmware>1001002003004005</firmware>" +
             "<vendor>6581</vendor><product>33</product><product_dfu>35</product_dfu><usb_charging>1</usb_charging>" +
             "<mac_ranges><mac_range color=\"BLACK\">0x000000-0xFFFFFF</mac_range></mac_ranges>" +

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Linq;
 using BluetoothUtility.Core;
 using BluetoothUtility.ResourceLibrary.Resources;
+using BluetoothUtility.Tests.SpeakerInformation;
 using DeviceLibrary.Core.DeviceInterfaces;
 using Xunit;
 
@@ -31,6 +32,23 @@ namespace BluetoothUtility.Tests.ViewModels
                 Assert.IsType<DashboardViewModel>(rig.Presenter.CurrentViewModel);
                 Assert.True(rig.Sim.Manager.ProfiledSpeakers.ContainsKey(speaker.MacAddress));
                 Assert.Empty(rig.Boxes.Shown);
+            }
+        }
+
+        [Fact]
+        public void APxUpdatedWhileItsChipIsPolledIsPromptedOnceAndMadeCurrentWhenTheChipIsLive()
+        {
+            using (var rig = new ViewModelRig("PX", FirmwareTests.Px))
+            {
+                var speaker = new FakeSpeaker(ViewModelRig.UsbPath, 33, "1001002003004005");
+                var cypress = new FakeCypress { CypressFirmwareVersion = "" };
+                rig.Discoverer.Found(ViewModelRig.UsbPath, speaker, cypress);
+                rig.Discoverer.Found(ViewModelRig.UsbPath, speaker, cypress);
+                Assert.Equal(new[] { RecordingBoxService.Text(MainResource.MSG_20_T, MainResource.MSG_20_B, MainResource.BTN_03) }, rig.Boxes.Shown);
+
+                cypress.CypressFirmwareVersion = "1";
+                SpeakerInfoRig.WaitFor(() => rig.Presenter.CurrentViewModel != null, "the dashboard");
+                Assert.Same(rig.DeviceManager.Devices.Single(), rig.CurrentDevice);
             }
         }
 
