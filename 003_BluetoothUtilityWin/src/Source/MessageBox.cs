@@ -28,6 +28,7 @@ namespace BluetoothUtility.Win.Source
 
             Closed += (sender, args) =>
             {
+                Application.Current.MainWindow.IsEnabled = true;
                 WrapClosed?.Invoke(this, args);
             };
         }
@@ -50,8 +51,8 @@ namespace BluetoothUtility.Win.Source
 
         void IMessageBox.Show()
         {
-            // Non-modal Show disables the main window by hand; IMessageBox.Close re-enables it,
-            // while ShowDialog relies on its own modality.
+            // Non-modal Show disables the main window by hand; closing the box in any way re-enables
+            // it, while ShowDialog relies on its own modality.
             Application.Current.MainWindow.IsEnabled = false;
 
             Show();
