@@ -115,6 +115,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             Marshal.StructureToPtr(oDataInterface, ptr, true);
 
             _notificationHandle = _nativeMethods.RegisterDeviceNotification(_windowSource.Handle, ptr, NativeMethods.DeviceNotifyWindowHandle);
+            Marshal.FreeHGlobal(ptr);
         }
 
         void IDeviceInterfaceDiscoverer.StopInterfaceDiscovery()
@@ -175,8 +176,9 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
                     ManagementObjectSearcher Searcher = new ManagementObjectSearcher(Scope, Query);
 
-                    ManagementObjectCollection Queryresults = Searcher.Get();
                     List<string> deviceList = new List<string>();
+                    using (Searcher)
+                    using (ManagementObjectCollection Queryresults = Searcher.Get())
                     foreach (ManagementObject WmiDevice in Queryresults)
                     {
                         
@@ -237,8 +239,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                 _hidInteractionFactory.GetPxHidInteraction(_normalPids, _dfuPids, _sharePids, _ftmPids) : 
                 _hidInteractionFactory.GetHidInteraction(_normalPids, _dfuPids, _sharePids);
 
-            // The handle is checked before the ejected-path test. The ejected branch returns
-            // without closing it.
+            // The handle is checked before the ejected-path test. The ejected branch closes it
+            // before returning.
             var deviceHandle = hidInteractor.CreateDeviceHandle(path);
             if (deviceHandle == IntPtr.Zero)
             {
@@ -252,6 +254,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             {
                 _ejectedDevices.Remove(path);
                 Logger.Info("Ejected device found, not adding");
+                _nativeMethods.CloseHandle(deviceHandle);
                 return;
             }
 
@@ -261,6 +264,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             if (deviceIds == null || caps == null)
             {
                 Logger.Error("Could not acquire the report or vendor/product ids");
+                _nativeMethods.CloseHandle(deviceHandle);
                 return;
             }
             lock (_lock)
@@ -406,6 +410,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             {
                 IDeviceInterface temp = deviceInterface;
                 temp.Cleanup();
+                _nativeMethods.CloseHandle(hidModel.DeviceReference);
                 Logger.Warn("Old firmware device interface found");
             }
         }
@@ -438,6 +443,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             {
                 IDeviceInterface temp = deviceInterface;
                 temp.Cleanup();
+                _nativeMethods.CloseHandle(hidModel.DeviceReference);
                 Logger.Warn("Old info device interface found");
             }
         }
@@ -470,6 +476,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             {
                 IDeviceInterface temp = deviceInterface;
                 temp.Cleanup();
+                _nativeMethods.CloseHandle(hidModel.DeviceReference);
                 Logger.Warn("Old info device interface found");
             }
         }
@@ -504,6 +511,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             {
                 IDeviceInterface temp = deviceInterface;
                 temp.Cleanup();
+                _nativeMethods.CloseHandle(hidModel.DeviceReference);
                 Logger.Warn("Old info device interface found");
             }
         }
@@ -516,7 +524,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
             var deviceId = deviceInterface.GetDeviceIdentifier();
             // Only identifiers with this prefix are registered. Any other identifier is neither
-            // registered nor announced.
+            // registered nor announced; its interface is cleaned up and its handle closed.
             if (deviceId.StartsWith("EC:66:D1"))
             {
                 if (!_hidDeviceInterfaces.Any(pair => pair.Key.IsEqual(deviceId)))
@@ -580,8 +588,15 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                 {
                     IDeviceInterface temp = deviceInterface;
                     temp.Cleanup();
+                    _nativeMethods.CloseHandle(hidModel.DeviceReference);
                     Logger.Warn("Old info device interface found");
                 }
+            }
+            else
+            {
+                IDeviceInterface temp = deviceInterface;
+                temp.Cleanup();
+                _nativeMethods.CloseHandle(hidModel.DeviceReference);
             }
         }
 
@@ -618,8 +633,15 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                 {
                     IDeviceInterface temp = deviceInterface;
                     temp.Cleanup();
+                    _nativeMethods.CloseHandle(hidModel.DeviceReference);
                     Logger.Warn("Old info device interface found");
                 }
+            }
+            else
+            {
+                IDeviceInterface temp = deviceInterface;
+                temp.Cleanup();
+                _nativeMethods.CloseHandle(hidModel.DeviceReference);
             }
         }
 
@@ -789,9 +811,14 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                 // values, which were upper-cased when first enumerated.
                 var str = new string(broadcastInterface.dbcc_name, 0, stringSize);
                 str = str.Replace("\0", "").ToUpperInvariant();
-                // The loop works on a snapshot of the map so that changes from other threads do
-                // not break the enumeration.
-                foreach (var pair in _hidDeviceInterfaces.ToList())
+                // The loop works on a snapshot of the map, taken under _modifyLock, so that changes
+                // from other threads do not break the enumeration.
+                List<KeyValuePair<IDeviceIdentifier, List<IDeviceInterface>>> snapshot;
+                lock (_modifyLock)
+                {
+                    snapshot = _hidDeviceInterfaces.ToList();
+                }
+                foreach (var pair in snapshot)
                 {
                     if (removeComplete)
                     {
