@@ -38,6 +38,10 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         private readonly IHidInteraction _hid;
         private readonly HidDeviceModel _hidModel;
         private readonly Dictionary<string, string> _deviceDetails;
+        /// <summary>
+        /// Guards _deviceDetails, which the battery timer writes while callers read it.
+        /// </summary>
+        private readonly object _deviceDetailsLock = new object();
         private readonly uint _inputReportLength;
         private readonly uint _outputReportLength;
         private readonly IntPtr _deviceRef;
@@ -170,8 +174,11 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             {
                 return;
             }
-            _deviceDetails.Remove(BatteryLevel);
-            _deviceDetails.Add(BatteryLevel, newBatteryLevel);
+            lock (_deviceDetailsLock)
+            {
+                _deviceDetails.Remove(BatteryLevel);
+                _deviceDetails.Add(BatteryLevel, newBatteryLevel);
+            }
             _lastKnownBattery = newBatteryLevel;
             RaisePropertyChanged(nameof(IInfoDeviceInterface.BatteryLevel));
         }
@@ -212,7 +219,10 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         private string TryGetDictionaryValue(string key)
         {
             string value;
-            return _deviceDetails.TryGetValue(key, out value) ? value : "";
+            lock (_deviceDetailsLock)
+            {
+                return _deviceDetails.TryGetValue(key, out value) ? value : "";
+            }
         }
 
         void IHospitalityModeDeviceInterface.EnterHospitalityMode()

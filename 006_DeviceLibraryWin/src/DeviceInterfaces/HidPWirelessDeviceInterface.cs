@@ -64,6 +64,10 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         }
 
         protected readonly Dictionary<PxCommand, string> DeviceDetails;
+        /// <summary>
+        /// Guards DeviceDetails, which the battery timer writes while callers read it.
+        /// </summary>
+        private readonly object _deviceDetailsLock = new object();
         private Timer _batteryTimer;
         protected string LastKnownBattery;
         protected readonly uint InputReportLength;
@@ -212,7 +216,10 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         protected string TryGetDictionaryValue(PxCommand key)
         {
             string value;
-            return DeviceDetails.TryGetValue(key, out value) ? value : "";
+            lock (_deviceDetailsLock)
+            {
+                return DeviceDetails.TryGetValue(key, out value) ? value : "";
+            }
         }
 
         /// <summary>
@@ -342,8 +349,11 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             }
             // The old entry is removed and then added again; if it were not removed first, Add
             // would throw.
-            DeviceDetails.Remove(PxCommand.GetBattCurrCharge);
-            DeviceDetails.Add(PxCommand.GetBattCurrCharge, batteryLevel);
+            lock (_deviceDetailsLock)
+            {
+                DeviceDetails.Remove(PxCommand.GetBattCurrCharge);
+                DeviceDetails.Add(PxCommand.GetBattCurrCharge, batteryLevel);
+            }
             LastKnownBattery = batteryLevel;
             RaisePropertyChanged(nameof(IInfoDeviceInterface.BatteryLevel));
         }

@@ -47,6 +47,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
         protected readonly Dictionary<RpcEnums.EMRPCGeneralCommand, string> DeviceGeneralNameSpace; // Key/Value pairs (<CommandId, CommandResponse>) containing device data for general group
         protected readonly Dictionary<RpcEnums.EMRPCHardwareCommand, string> DeviceHardwareNameSpace; // Key/Value pairs (<CommandId, CommandResponse>) containing device data for hardware group
+        private readonly object _hardwareNameSpaceLock = new object(); // Guards DeviceHardwareNameSpace, which the battery timer writes while callers read it
         protected readonly Dictionary<RpcEnums.EMRPCBTCommand, string> DeviceBTNameSpace; // Key/Value pairs (<CommandId, CommandResponse>) containing device data for bluetooth group
         
         #endregion
@@ -90,9 +91,12 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         protected string TryGetHardwareDictionaryValue(RpcEnums.EMRPCHardwareCommand command)
         {
             string result;
-            if (!DeviceHardwareNameSpace.TryGetValue(command, out result))
+            lock (_hardwareNameSpaceLock)
             {
-                return "";
+                if (!DeviceHardwareNameSpace.TryGetValue(command, out result))
+                {
+                    return "";
+                }
             }
 
             return result;
@@ -460,8 +464,11 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             }
 
             // Removed and re-added so that Add does not throw on a key that already exists.
-            DeviceHardwareNameSpace.Remove(RpcEnums.EMRPCHardwareCommand.EMRPCHardwareCommandGetBatteryPercentage);
-            DeviceHardwareNameSpace.Add(RpcEnums.EMRPCHardwareCommand.EMRPCHardwareCommandGetBatteryPercentage, batteryLevel);
+            lock (_hardwareNameSpaceLock)
+            {
+                DeviceHardwareNameSpace.Remove(RpcEnums.EMRPCHardwareCommand.EMRPCHardwareCommandGetBatteryPercentage);
+                DeviceHardwareNameSpace.Add(RpcEnums.EMRPCHardwareCommand.EMRPCHardwareCommandGetBatteryPercentage, batteryLevel);
+            }
             LastKnownBattery = batteryLevel;
             RaisePropertyChanged("BatteryLevel");
         }
