@@ -39,9 +39,12 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
             for (var i = 0; i < iterations; ++i)
             {
-                // An empty read skips the re-read, so the remaining iterations all see the same
-                // empty array and the method returns empty.
-                if (result.Length == 0) continue;
+                // An empty read is read again, so a later iteration can still see the reply.
+                if (result.Length == 0)
+                {
+                    result = Wrapper.ReadRawCommand(DeviceRef, OutputReportLength);
+                    continue;
+                }
 
                 // Byte 1 echoes the command, so a report left over from an earlier command is
                 // discarded and the next one is read.
