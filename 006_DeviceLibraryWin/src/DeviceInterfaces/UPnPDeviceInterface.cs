@@ -54,10 +54,13 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         {
             get
             {
-                // Uses the UUID when there is one and falls back to the MAC address. The result is
-                // cached only when it is non-empty.
+                // Uses the UUID when there is a non-empty one and falls back to the MAC address. The
+                // result is cached only when it is non-empty.
                 if (string.IsNullOrEmpty(_deviceIdentifier))
-                    _deviceIdentifier = _upnpInteraction.GetUuid() ?? _upnpInteraction.GetMacAddress();
+                {
+                    var uuid = _upnpInteraction.GetUuid();
+                    _deviceIdentifier = string.IsNullOrEmpty(uuid) ? _upnpInteraction.GetMacAddress() : uuid;
+                }
                 return _deviceIdentifier;
             }
         }
@@ -176,11 +179,13 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         void ISetupDeviceInterface.JoinNetwork(NetworkModel network, Action<bool> completionHandler)
         {
             // Listeners are warned before joining, because the device may drop off the network.
-            // The warning is raised even when no handler is given, although the join itself only
-            // runs when a handler is supplied.
+            // The join runs whether or not a handler is given; only the result needs one.
             RaiseExpectLossOfInterfaces(DeviceIdentifierModel);
-            if (completionHandler != null)
-                Task.Run(() => completionHandler(_upnpInteraction.ConnectToWirelessNetwork(network)));
+            Task.Run(() =>
+            {
+                var joined = _upnpInteraction.ConnectToWirelessNetwork(network);
+                completionHandler?.Invoke(joined);
+            });
         }
 
         #endregion
