@@ -238,8 +238,12 @@ namespace DeviceLibrary.Win.Serial
             }
             command[4] = checkSum;
             _previousCommand = HospitalityCommand.SetCustomMaxVolume;
-            // Unlike WriteCommand, a write failure here raises no SerialCommandExecuted event.
-            Write(command);
+            // As in WriteCommand, only a write failure is reported here.
+            var success = Write(command);
+            if (!success)
+            {
+                SerialCommandExecuted?.Invoke(this, new SerialCommandEventArgs {Command = _previousCommand, Result = false});
+            }
         }
 
         private void WriteCommand(HospitalityCommand command)
