@@ -393,7 +393,10 @@ namespace DeviceLibrary.Win.Hid
             var searcher = new ManagementObjectSearcher("select * from Win32_USBControllerDevice ");
             var foundDevicePath = false;
             var path1 = "";
-            foreach (var mObject in searcher.Get())
+            using (searcher)
+            using (var results = searcher.Get())
+            foreach (var mObject in results)
+            using (mObject)
             {
                 var shareText = mObject.GetText(TextFormat.Mof);
                 if (_normalPids.Any(pid => shareText.Contains($"{pid:X4}")) || _dfuPids.Any(pid => shareText.Contains($"{pid:X4}")))

@@ -32,9 +32,10 @@ namespace DeviceLibrary.Win.Hid
             // is synchronous despite the thread.
             var thread = new Thread(() =>
             {
-                var usbDevices = new ManagementObjectSearcher("select * from Win32_USBControllerDevice ");
-
-                foreach (var usbDevice in usbDevices.Get())
+                using (var usbDevices = new ManagementObjectSearcher("select * from Win32_USBControllerDevice "))
+                using (var usbDeviceCollection = usbDevices.Get())
+                foreach (var usbDevice in usbDeviceCollection)
+                using (usbDevice)
                 {
                     var shareText = usbDevice.GetText(TextFormat.Mof);
 
