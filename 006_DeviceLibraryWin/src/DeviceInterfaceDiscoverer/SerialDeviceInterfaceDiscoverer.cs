@@ -149,10 +149,10 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                         // Checks every PnP entity with a speaker hardware ID, not only the new
                         // port. A driver error on any matching speaker blocks adding this port.
                         var query = new SelectQuery("SELECT ConfigManagerErrorCode,HardwareID FROM Win32_PnPEntity"); 
-                        var searcher = new ManagementObjectSearcher(scope,query);
-                        var resultCollection = searcher.Get();
-
+                        using (var searcher = new ManagementObjectSearcher(scope,query))
+                        using (var resultCollection = searcher.Get())
                         foreach (var o in resultCollection)
+                        using (o)
                         {
                             var hardwareIds = (string[])o["HardwareID"];
                             if (hardwareIds == null || hardwareIds.Length == 0) continue;
@@ -290,6 +290,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         {
             if (_speakerInteractions.ContainsKey(comPort))
             {
+                _speakerInteractions[comPort].Close();
                 _speakerInteractions.Remove(comPort);
             }
 
@@ -330,11 +331,9 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                     }
                     deviceInterface.Cleanup();
                 }
+                _serialDeviceInterfaces.Remove(foundInterfaces);
                 if (DidLoseDeviceInterface != null)
                 {
-                        // The entry is dropped only when someone listens to
-                        // DidLoseDeviceInterface. With no subscribers it stays in the dictionary.
-                        _serialDeviceInterfaces.Remove(foundInterfaces);
                         DidLoseDeviceInterface(this,new InterfaceLostEventArgs(serialInterfaces, foundInterfaces));
                 }
             }
