@@ -203,8 +203,8 @@ namespace DeviceLibrary.Win.FirmwareDrivers
                         // at 99 instead of 100.
                         var increments = 100 / _totalSteps;
                         // If a percentage arrives before any STEP= line, the current step is 0 and
-                        // the result comes out negative.
-                        var stepZero = _currentStep - 1;
+                        // it is counted as the first step.
+                        var stepZero = Math.Max(_currentStep - 1, 0);
 
                         var baseProgress = stepZero * increments;
 
