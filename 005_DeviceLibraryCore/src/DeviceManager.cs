@@ -211,7 +211,7 @@ namespace DeviceLibrary.Core
             }
 
             var device = _devices[oldKey];
-            var interfacesToRemove = new List<DeviceInterface>();
+            var interfacesToRemove = new List<IDeviceInterface>();
             foreach (var deviceInterface in e.LostInterfaces)
             {
                 var deviceWithLossExpectation = deviceInterface as DeviceInterface;
@@ -219,7 +219,7 @@ namespace DeviceLibrary.Core
                 {
                     deviceWithLossExpectation.ExpectLossOfInterfaces -= OnExpectLossOfInterfaces;
                 }
-                interfacesToRemove.Add(deviceWithLossExpectation);
+                interfacesToRemove.Add(deviceInterface);
             }
 
             interfacesToRemove.ForEach(c => device.RemoveInterface((IDeviceInterface) c));

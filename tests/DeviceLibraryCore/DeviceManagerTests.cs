@@ -67,6 +67,19 @@ namespace BluetoothUtility.Tests.DeviceLibraryCore
             }
         }
 
+        /// <summary>
+        /// An interface that does not derive from DeviceInterface.
+        /// </summary>
+        private sealed class PlainEjectInterface : IEjectDeviceInterface
+        {
+            public event EventHandler<DeviceEjectEventArgs> DeviceEjected { add { } remove { } }
+            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+
+            public void Eject(bool returnExpected = true) { }
+
+            public void Cleanup() { }
+        }
+
         private static IDeviceIdentifier Identifier(params string[] pairs)
         {
             var data = new Dictionary<string, string>();
@@ -114,6 +127,18 @@ namespace BluetoothUtility.Tests.DeviceLibraryCore
             _discoverer.Lose(comingBack, identifier);
 
             Assert.Equal(new[] { "found", "updated", "updated", "lost" }, _events);
+            Assert.Empty(_manager.Devices);
+        }
+
+        [Fact]
+        public void LosingAnInterfaceNotDerivedFromDeviceInterfaceLosesTheDevice()
+        {
+            var identifier = Identifier("path", "usb#1");
+            var plain = new PlainEjectInterface();
+            _discoverer.Find(plain, identifier);
+            _discoverer.Lose(plain, identifier);
+
+            Assert.Equal(new[] { "found", "lost" }, _events);
             Assert.Empty(_manager.Devices);
         }
 
