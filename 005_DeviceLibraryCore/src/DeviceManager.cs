@@ -252,9 +252,9 @@ namespace DeviceLibrary.Core
                 key = item.Key;
                 break;
             }
-            if (key != null)
+            if (key != null && !_resettingDevices.Contains(key))
             {
-                // Repeated notices add the key again, while rediscovery removes only one entry.
+                // Repeated notices keep one entry, so one rediscovery clears it.
                 _resettingDevices.Add(key);
             }
         }

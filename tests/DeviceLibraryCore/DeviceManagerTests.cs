@@ -112,13 +112,18 @@ namespace BluetoothUtility.Tests.DeviceLibraryCore
             Assert.Single(_manager.Devices);
         }
 
-        [Fact]
-        public void AnExpectedLossUpdatesTheDeviceAndAPlainLossLosesIt()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void AnExpectedLossUpdatesTheDeviceAndAPlainLossLosesIt(int notices)
         {
             var identifier = Identifier("path", "usb#1");
             var resetting = new FakeInfoInterface(identifier, DeviceInterface.LowPriority);
             _discoverer.Find(resetting, identifier);
-            resetting.ExpectLoss();
+            for (var i = 0; i < notices; i++)
+            {
+                resetting.ExpectLoss();
+            }
             _discoverer.Lose(resetting, identifier);
             Assert.Equal(new[] { "found", "updated" }, _events);
 
