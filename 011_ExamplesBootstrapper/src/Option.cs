@@ -7,14 +7,13 @@ namespace Examples.Bootstrapper
         public Option(string[] args)
         {
             Hashtable hashtable = new Hashtable();
-            // A duplicate argument after normalising, like "/q" and "-q", makes Hashtable.Add
-            // throw.
+            // A duplicate argument after normalising, like "/q" and "-q", keeps the last original.
             foreach (string s in args)
             {
                 // strip away all variants of command line formatters and just get the argument
                 string arg = s.ToLower().Replace("/", "").Replace("-", "").Replace(@"\", "");
                 // put the original argument with the key of the sanitized string for comparison
-                hashtable.Add(arg, s);
+                hashtable[arg] = s;
             }
 
             // A silent switch also means install.

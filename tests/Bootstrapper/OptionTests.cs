@@ -46,6 +46,15 @@ namespace BluetoothUtility.Tests.Bootstrapper
         }
 
         [Fact]
+        public void ASwitchRepeatedWithAnotherPrefixCountsOnce()
+        {
+            var option = new Option(new[] { "/q", "-Q", "/install", "install" });
+
+            Assert.True(option.Install);
+            Assert.True(option.Silent);
+        }
+
+        [Fact]
         public void NoKnownSwitchLeavesEveryChoiceToTheUser()
         {
             var option = new Option(new[] { "/log", "setup.log" });
