@@ -731,6 +731,11 @@ namespace Examples.Bootstrapper
             {
                 Bootstrapper.Engine.Apply(IntPtr.Zero);
             }
+            else
+            {
+                // A failed plan never reaches apply, so it ends the run as a failed apply does.
+                OnApplyComplete(sender, new ApplyCompleteEventArgs(e.Status, ApplyRestart.None));
+            }
         }
 
         private void OnApplicationHasClosed(object sender)
