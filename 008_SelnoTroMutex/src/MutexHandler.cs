@@ -76,6 +76,10 @@ namespace SelnoTro.Mutex
             {
                 _heldMutexes[handle] = mutex;
             }
+            else
+            {
+                mutex.Dispose();
+            }
 
             return result;
         }
