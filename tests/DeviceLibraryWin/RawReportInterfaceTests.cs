@@ -56,6 +56,40 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
             ((IDeviceInterface) px).Cleanup();
         }
 
+        [Fact]
+        public void MacEndingInZeroHasItsLastOctetReplaced()
+        {
+            var hid = new ScriptedHidInteraction(request => new[] { request[0] == 0x09
+                ? Report(0x04, 0xEC, 0x66, 0xD1, 0x00, 0x34, 0x00)
+                : Report(request[0] == 0x0A ? (byte) 0x05 : (byte) 0x03, 0x0F, 0xF0) });
+            var px = Factory.Create<HidPxDeviceInterface>(hid, Model);
+            var wireless = Factory.Create<HidPWirelessDeviceInterface>(hid, Model);
+            px.Init();
+            wireless.Init();
+
+            Assert.Equal("EC:66:D1:00:34:83", ((IInfoDeviceInterface) px).MacAddress);
+            Assert.Equal("EC:66:D1:00:34:83", ((IInfoDeviceInterface) wireless).MacAddress);
+            ((IDeviceInterface) px).Cleanup();
+            ((IDeviceInterface) wireless).Cleanup();
+        }
+
+        [Fact]
+        public void UnansweredBatteryAndVersionReadAsEmpty()
+        {
+            var hid = new ScriptedHidInteraction(request => request[0] == 0x09
+                ? new[] { Report(0x04, 0xEC, 0x66, 0xD1, 0x12, 0x34, 0x56) }
+                : new byte[0][]);
+            var px = Factory.Create<HidPxDeviceInterface>(hid, Model);
+            var wireless = Factory.Create<HidPWirelessDeviceInterface>(hid, Model);
+            px.Init();
+            wireless.Init();
+
+            Assert.Equal("", ((IInfoDeviceInterface) px).FirmwareVersion);
+            Assert.Equal("0", ((IInfoDeviceInterface) wireless).BatteryLevel);
+            ((IDeviceInterface) px).Cleanup();
+            ((IDeviceInterface) wireless).Cleanup();
+        }
+
         private static byte[] MessagePackString(string value) =>
             new[] { (byte) (0xA0 | value.Length) }.Concat(Encoding.UTF8.GetBytes(value)).ToArray();
 

@@ -224,8 +224,8 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
         /// <summary>
         /// Bytes 2 to 7 are formatted as six colon-separated hex octets, for example
-        /// "00:1A:2B:3C:4D:5E". A zero byte at index 5 is replaced before formatting. An empty
-        /// reply gives an empty string.
+        /// "00:1A:2B:3C:4D:5E". A zero last octet (index 7) is replaced with 0x83 before
+        /// formatting. An empty reply gives an empty string.
         /// </summary>
         protected virtual string GetMac()
         {
@@ -234,9 +234,9 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             var fullmac = "";
             if (value.Length != 0)
             {
-                if (value[5] == 0x00)
+                if (value[7] == 0x00)
                 {
-                    value[5] = 0x83;
+                    value[7] = 0x83;
                 }
 
                 for (var i = 2; i <= 7; i++)
@@ -283,7 +283,8 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         {
             var battpercent = PerformHidCommand(PxCommand.GetBattCurrCharge);
             // Bytes 2 and 3 form a big-endian raw battery value, for example 0x0E 0xD8 gives 3800.
-            var invalidPercent = battpercent[2] << 8 | battpercent[3];
+            // An empty reply reads as 0.
+            var invalidPercent = battpercent.Length == 0 ? 0 : battpercent[2] << 8 | battpercent[3];
             // If the value is below the threshold and there is no earlier reading, the code falls
             // through to the scale below, which clamps the result to "0".
             if (invalidPercent < InvalidBatteryThreshold)

@@ -75,11 +75,11 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             {
                 // The response array is modified in place before formatting, so a MAC ending in 00
                 // is reported as ending in 83.
-                if (response[5] == 0x00)
+                if (response[7] == 0x00)
                 { 
                     // This is hack, but this should never never return a mac address ending in 0x00, turns out both bt and wifi in the HCGA case
                     // are provisioned with the same macaddr, so to provide the uniqueness that is neeeded, we set last byte to 0x83
-                    response[5] = 0x83;
+                    response[7] = 0x83;
                 }
 
                 // Bytes 2 to 7 are the six MAC octets, and no separator is added after the last
@@ -174,8 +174,8 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         #region IInfoDeviceInterface
 
         /// <summary>
-        /// Unlike the Cypress getters this does not check the field count, so an empty or short
-        /// version string throws when fields are indexed.
+        /// Like the Cypress getters this returns an empty string unless the version string has
+        /// four fields.
         /// </summary>
         string IInfoDeviceInterface.FirmwareVersion
         {
@@ -184,6 +184,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
                 var version = GetVersion();
 
                 var versions = version.Split(' ');
+                if (versions.Length != 4) return string.Empty;
                 // Field 0 is stripped of its first three characters, and fields 1 to 3 of their
                 // first character; all have dots removed. Capsense and EEPROM are padded to 3
                 // digits, so an EEPROM version of 7 adds "007".
