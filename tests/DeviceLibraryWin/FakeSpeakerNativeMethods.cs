@@ -11,7 +11,8 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
     /// <summary>
     /// A T7 speaker on the HID bus as the Win32 calls see it: one HID interface that opens, gives
     /// its caps and attributes, answers the bt1_* text reports written to it (one queued answer
-    /// per read) and takes feature reports.
+    /// per read) and takes feature reports. Further speakers in MorePaths are only enumerated.
+    /// The message window registers and opens, and leaves every message to the default procedure.
     /// </summary>
     internal class FakeSpeakerNativeMethods : INativeMethods
     {
@@ -19,9 +20,11 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
         private readonly Dictionary<string, string[]> _answers;
         private readonly short _productId;
         private Queue<string> _pending = new Queue<string>();
+        private int _index;
 
         public readonly List<string> Sent = new List<string>();
         public readonly List<int> FeatureReportLengths = new List<int>();
+        public readonly List<string> MorePaths = new List<string>();
 
         public FakeSpeakerNativeMethods(short productId, Dictionary<string, string[]> answers)
         {
@@ -35,7 +38,7 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
         public IntPtr SetupDiGetClassDevs(ref Guid gClass, IntPtr strEnumerator, IntPtr hParent, int nFlags) => new IntPtr(7);
 
         public bool SetupDiEnumDeviceInterfaces(IntPtr lpDeviceInfoSet, IntPtr nDeviceInfoData, ref Guid gClass, int nIndex,
-            ref NativeMethods.SP_DEVICE_INTERFACE_DATA oInterfaceData) => nIndex == 0;
+            ref NativeMethods.SP_DEVICE_INTERFACE_DATA oInterfaceData) => (_index = nIndex) <= MorePaths.Count;
 
         public bool SetupDiGetDeviceInterfaceDetail(IntPtr lpDeviceInfoSet, ref NativeMethods.SP_DEVICE_INTERFACE_DATA oInterfaceData,
             IntPtr lpDeviceInterfaceDetailData, uint nDeviceInterfaceDetailDataSize, ref uint nRequiredSize, IntPtr lpDeviceInfoData)
@@ -55,7 +58,7 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
                 return false;
             }
 
-            oDetailData.DevicePath = Path;
+            oDetailData.DevicePath = _index == 0 ? Path : MorePaths[_index - 1];
             return true;
         }
 
@@ -135,12 +138,12 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
 
         public bool UnregisterDeviceNotification(IntPtr hHandle) => true;
 
-        public ushort RegisterClassW(ref NativeMethods.WNDCLASS lpWndClass) => throw new NotSupportedException();
+        public ushort RegisterClassW(ref NativeMethods.WNDCLASS lpWndClass) => 1;
 
         public IntPtr CreateWindowExW(uint dwExStyle, string lpClassName, string lpWindowName, uint dwStyle, int x, int y, int nWidth,
-            int nHeight, IntPtr hWndParent, IntPtr hMenu, IntPtr hInstance, IntPtr lpParam) => throw new NotSupportedException();
+            int nHeight, IntPtr hWndParent, IntPtr hMenu, IntPtr hInstance, IntPtr lpParam) => new IntPtr(3);
 
-        public IntPtr DefWindowProcW(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam) => throw new NotSupportedException();
+        public IntPtr DefWindowProcW(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam) => IntPtr.Zero;
 
         public bool DestroyWindow(IntPtr hWnd) => throw new NotSupportedException();
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -5,6 +6,7 @@ using DeviceLibrary.Core;
 using DeviceLibrary.Core.CustomEventArgs;
 using DeviceLibrary.Core.DeviceInterfaces;
 using DeviceLibrary.Win.DeviceInterfaceDiscoverer;
+using DeviceLibrary.Win.Hid;
 using DeviceLibrary.Win.Tools;
 using Ninject;
 using Ninject.Parameters;
@@ -32,17 +34,19 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
             { "bt1_get_paired_device_list", new[] { "PHONE-A:CONTINUE", "LAPTOP-B:END" } }
         };
 
-        internal static IDeviceInterface Discover(FakeSpeakerNativeMethods speaker, out IDeviceIdentifier identifier)
-        {
-            var kernel = new StandardKernel(new NinjectBinder());
-            var discoverer = kernel.Get<HidDeviceInterfaceDiscoverer>(
+        private static HidDeviceInterfaceDiscoverer Discoverer(FakeSpeakerNativeMethods speaker) =>
+            new StandardKernel(new NinjectBinder()).Get<HidDeviceInterfaceDiscoverer>(
                 new ConstructorArgument("hwndWrapper", new FakeHwnd()),
                 new ConstructorArgument("nativeMethods", speaker),
                 new ConstructorArgument("hidInteractionFactory", new LocatedHidInteractionFactory(speaker)));
+
+        internal static IDeviceInterface Discover(FakeSpeakerNativeMethods speaker, out IDeviceIdentifier identifier)
+        {
+            var discoverer = Discoverer(speaker);
             InterfaceFoundEventArgs found = null;
             ((IDeviceInterfaceDiscoverer) discoverer).DidDiscoverDeviceInterface += (sender, args) => found = args;
 
-            var path = (string) Invoke(discoverer, "IsFoundDeviceCompatibleType");
+            var path = ((IEnumerable<string>) Invoke(discoverer, "IsFoundDeviceCompatibleType")).Single();
             Assert.Equal(speaker.Path.ToUpperInvariant(), path);
             Invoke(discoverer, "ConfirmDeviceFound", path);
 
@@ -93,6 +97,45 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
             Assert.Equal(OperatingModes.Dfu, ((IModeInfoDeviceInterface) dfu).CurrentMode);
             ((IFirmwareModeDeviceInterface) dfu).ExitFirmwareMode();
             Assert.Equal(new[] { 2 }, speaker.FeatureReportLengths);
+        }
+
+        [Fact]
+        public void EverySpeakerPresentIsEnumerated()
+        {
+            var speaker = new FakeSpeakerNativeMethods(T7Pid, T7Answers);
+            var second = speaker.Path.Replace("7&2a4b0c", "7&3c5d1e");
+            speaker.MorePaths.Add(second);
+
+            Assert.Equal(new[] { speaker.Path.ToUpperInvariant(), second.ToUpperInvariant() },
+                (IEnumerable<string>) Invoke(Discoverer(speaker), "IsFoundDeviceCompatibleType"));
+        }
+
+        [Fact]
+        public void ReplyLongerThan255BytesIsReadWhole()
+        {
+            var reply = new string('7', 280);
+            var speaker = new FakeSpeakerNativeMethods(T7Pid, new Dictionary<string, string[]> { { "bt1_get_serial_nos", new[] { reply } } });
+            IHidInteraction hid = new HidInteraction(speaker, new byte[0], new byte[0], new byte[0]);
+
+            Assert.Equal(reply, hid.GetDataForCommand(hid.CreateDeviceHandle(speaker.Path), "bt1_get_serial_nos", 65, 300));
+        }
+
+        [Fact]
+        public void WindowHookMayRemoveItselfWhileHandlingAMessage()
+        {
+            IHwnd window = new WindowWrapper(new FakeSpeakerNativeMethods(T7Pid, T7Answers));
+            var calls = 0;
+            Action<IntPtr, uint, IntPtr, IntPtr> hook = null;
+            hook = (hwnd, msg, wparam, lparam) =>
+            {
+                calls++;
+                window.RemoveHook(hook);
+            };
+            window.AddHook(hook);
+
+            Invoke(window, "CustomWndProc", IntPtr.Zero, 0x0219u, IntPtr.Zero, IntPtr.Zero);
+            Invoke(window, "CustomWndProc", IntPtr.Zero, 0x0219u, IntPtr.Zero, IntPtr.Zero);
+            Assert.Equal(1, calls);
         }
     }
 }

@@ -164,11 +164,10 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
         private void HidDeviceArrived()
         {
-                // Only one path comes back from the enumeration, and a later match overwrites an
-                // earlier one. The WMI pass below then only decides whether that single path gets
-                // confirmed.
-                var supportedDevicePath = IsFoundDeviceCompatibleType();
-                if (!String.IsNullOrEmpty(supportedDevicePath))
+                // Every supported path comes back from the enumeration. The WMI pass below then
+                // only decides whether those paths get confirmed.
+                var supportedDevicePaths = IsFoundDeviceCompatibleType();
+                if (supportedDevicePaths.Count > 0)
                 {
                     ManagementScope Scope = new ManagementScope(@"\\" + Environment.MachineName + @"\root\CIMV2");
 
@@ -199,10 +198,10 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                                 // with the device. Such entries are logged and never confirmed.
                                 if (ConfigManagerErrorCode == 0)
                                 {
-                                    // deviceList holds at most this one path. So however many
+                                    // deviceList keeps the confirmed paths. So however many
                                     // matching healthy PnP entries exist, ConfirmDeviceFound runs
-                                    // once per arrival.
-                                    if (!deviceList.Contains(supportedDevicePath))
+                                    // once per path and arrival.
+                                    foreach (var supportedDevicePath in supportedDevicePaths.Where(path => !deviceList.Contains(path)))
                                     {
                                         Logger.Info("HID Device found in correct state");
                                         deviceList.Add(supportedDevicePath);
@@ -645,9 +644,9 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             }
         }
 
-        private string IsFoundDeviceCompatibleType()
+        private List<string> IsFoundDeviceCompatibleType()
         {
-            var supportedDevicePath = "";
+            var supportedDevicePaths = new List<string>();
 
             var classGuid = new Guid(HidGuid);
             var info = _nativeMethods.SetupDiGetClassDevs(ref classGuid, IntPtr.Zero, IntPtr.Zero, NativeMethods.DigcfDeviceinterface | NativeMethods.DigcfPresent);
@@ -690,8 +689,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                                         // on usage page 0xFFA0 is accepted.
                                         if (caps.Item3 == PxUsagePage)
                                         {
-                                                supportedDevicePath = strDevicePath;
-                                                Logger.InfoFormat("Found a supported hid device - {0}", supportedDevicePath);
+                                                supportedDevicePaths.Add(strDevicePath);
+                                                Logger.InfoFormat("Found a supported hid device - {0}", strDevicePath);
                                         }
                                         else
                                         {
@@ -715,8 +714,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                                         var caps = hidInteractor.GetCapabilities(deviceHandle);
                                         if (caps.Item3 == RpcUsagePage)
                                         {
-                                            supportedDevicePath = strDevicePath;
-                                            Logger.InfoFormat("Found a supported hid device - {0}", supportedDevicePath);
+                                            supportedDevicePaths.Add(strDevicePath);
+                                            Logger.InfoFormat("Found a supported hid device - {0}", strDevicePath);
                                         }
                                         else
                                         {
@@ -740,8 +739,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                                         // P5 and P7 are checked against the same usage page as Px.
                                         if (caps.Item3 == PxUsagePage)
                                         {
-                                            supportedDevicePath = strDevicePath;
-                                            Logger.InfoFormat("Found a supported hid device - {0}", supportedDevicePath);
+                                            supportedDevicePaths.Add(strDevicePath);
+                                            Logger.InfoFormat("Found a supported hid device - {0}", strDevicePath);
                                         }
                                         else
                                         {
@@ -752,8 +751,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                                 }
                                 else
                                 {
-                                    supportedDevicePath = strDevicePath;
-                                    Logger.InfoFormat("Found a supported hid device - {0}", supportedDevicePath);
+                                    supportedDevicePaths.Add(strDevicePath);
+                                    Logger.InfoFormat("Found a supported hid device - {0}", strDevicePath);
                                 }
                             }
                         }
@@ -766,7 +765,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                 // The info set is destroyed even if enumeration throws.
                 _nativeMethods.SetupDiDestroyDeviceInfoList(info);
             }
-            return supportedDevicePath;
+            return supportedDevicePaths;
         }
 
         private bool IsLostDeviceKnown(IntPtr lParam, out IDeviceIdentifier deviceId)

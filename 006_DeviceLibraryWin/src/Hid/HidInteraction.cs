@@ -314,9 +314,9 @@ namespace DeviceLibrary.Win.Hid
             }
 
             var parsedReadBuffer = "";
-            // The fixed 255-byte buffer limits reads; outputReportLength above 255 exceeds the
-            // buffer.
-            var receiveBuffer = new byte[255];
+            // The buffer is at least 255 bytes and grows to outputReportLength when that is
+            // longer.
+            var receiveBuffer = new byte[Math.Max(255u, outputReportLength)];
             uint numberOfBytesRead;
             var timer = new Timer(2000);
             timer.Elapsed += (sender, args) => { _nativeMethods.CancelIoEx(handle, IntPtr.Zero); };

@@ -73,8 +73,9 @@ namespace DeviceLibrary.Win.Tools
         private IntPtr CustomWndProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
         {
             // Hooks run in the order they were added; all of them see every message, and the
-            // result always comes from DefWindowProcW.
-            foreach (var callback in _windowCallbacks)
+            // result always comes from DefWindowProcW. A copy is walked, so a hook may add or
+            // remove hooks while it runs.
+            foreach (var callback in _windowCallbacks.ToArray())
             {
                 callback.Invoke(hWnd, msg, wParam, lParam);
             }
