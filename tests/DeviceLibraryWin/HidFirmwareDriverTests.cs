@@ -24,11 +24,16 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
             public readonly ConcurrentQueue<int> Progress = new ConcurrentQueue<int>();
             public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
             public FirmwareUpdateFailureEventArgs.ErrorCodes? Failure;
+            public int Eeprom;
 
             public Run(IFirmwareDriver driver, string package)
             {
                 driver.FirmwareProgessChanged += (sender, args) => Progress.Enqueue(args.CurrentProgress);
-                driver.FirmwareUpdateSucceeded += (sender, args) => Done.Set();
+                driver.FirmwareUpdateSucceeded += (sender, args) =>
+                {
+                    Eeprom = args.EepromVersion;
+                    Done.Set();
+                };
                 driver.FirmwareUpdateFailure += (sender, args) =>
                 {
                     Failure = args.ErrorCode;
@@ -57,7 +62,8 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
 
             var missing = new Run(dfu.GetFirmwareDriver(), Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
             var good = new Run(dfu.GetFirmwareDriver(),
-                Package("echo 'TOTAL STEPS=2'", "echo STEP=1", "echo 50%", "echo STEP=2", "echo 50%", "echo 100%", "exit 0"));
+                Package("echo 'TOTAL STEPS=2'", "echo STEP=1", "echo 50%", "echo STEP=2", "echo 50%", "echo 100%",
+                    "echo 'Read (device 1) EEPROM version: 7'", "exit 0"));
             var lost = new Run(dfu.GetFirmwareDriver(),
                 Package("echo 'TOTAL STEPS=1'", "echo STEP=1", "echo 40%", "echo 'Failed to connect to device'", "exit 1"));
 
@@ -66,6 +72,7 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
             Assert.True(good.Done.Wait(60000) && lost.Done.Wait(60000));
             Assert.Null(good.Failure);
             Assert.Equal(new[] { 25, 75, 100 }, good.Progress);
+            Assert.Equal(7, good.Eeprom);
             Assert.Equal(FirmwareUpdateFailureEventArgs.ErrorCodes.DeviceLost, lost.Failure);
             Assert.Equal(new[] { 40 }, lost.Progress);
         }

@@ -241,12 +241,10 @@ namespace DeviceLibrary.Win.FirmwareDrivers
             }
             else if (data.Contains("EEPROM version:"))
             {
-                // Takes the text after the last colon, up to the last ')' if there is one;
-                // non-numeric text is stored as version 0.
+                // Takes the text after the last colon, up to the last ')' if there is one after
+                // it; non-numeric text is stored as version 0.
                 var versionStart = data.LastIndexOf(':') + 1;
-                // If a ')' comes before the last colon, the length goes negative and Substring
-                // throws on the output thread.
-                var versionEnd = data.LastIndexOf(')') == -1 ? data.Length : data.LastIndexOf(')');
+                var versionEnd = data.LastIndexOf(')') < versionStart ? data.Length : data.LastIndexOf(')');
 
                 var versionLength = versionEnd - versionStart;
                 var versionText = data.Substring(versionStart, versionLength).Trim();
