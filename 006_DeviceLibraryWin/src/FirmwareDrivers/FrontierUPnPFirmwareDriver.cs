@@ -24,7 +24,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
 
         private readonly IUPnPInteraction _upnpInteraction;
         private readonly string _deviceIdentifier;
-        private bool _deviceFound;
+        private volatile bool _deviceFound;
         private bool _progressDetected;
 
         public FrontierUPnPFirmwareDriver(string deviceIdentifier, IUPnPInteraction upnpInteraction)
@@ -79,8 +79,8 @@ namespace DeviceLibrary.Win.FirmwareDrivers
         }
 
         /// <summary>
-        /// Blocks its thread until the device reappears on discovery or polling fails; this is the
-        /// only place a result is raised.
+        /// Blocks its thread until the device reappears on discovery, polling fails or about five
+        /// minutes pass after the last progress step; this is the only place a result is raised.
         /// </summary>
         private void BeginFirmwareProcess(FrontierUPnPInteraction driver)
         {
@@ -88,18 +88,21 @@ namespace DeviceLibrary.Win.FirmwareDrivers
 
             var oldProgress = 0;
             var errorProduced = false;
+            var rediscoveryWaits = 0;
 
             _deviceFound = false;
             _progressDetected = false;
 
             UPnPDeviceInterfaceDiscoverer.GlobalDidDiscoverDevice += InterfaceDiscovered;
 
-            // After progress reaches 100 the outer loop spins with no sleep until discovery sets
-            // _deviceFound.
+            // After progress reaches 100 the outer loop waits in 500 ms steps until discovery sets
+            // _deviceFound, and gives up after 600 steps.
             while (!_deviceFound && !errorProduced)
             {
                 if (oldProgress == 100)
                 {
+                    errorProduced = ++rediscoveryWaits >= 600;
+                    Thread.Sleep(500);
                     continue;
                 }
 
