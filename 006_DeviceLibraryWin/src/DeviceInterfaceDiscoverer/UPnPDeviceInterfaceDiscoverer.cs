@@ -154,7 +154,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 		}
 
         /// <summary>
-        /// Called by the UPnP finder and by the missing-device timer tasks.
+        /// Called by the UPnP finder and by the missing-device timer tasks. The lookup and removal
+        /// run under _syncLock, like the adds.
         /// </summary>
         void IUPnPDeviceFinderCallback.DeviceRemoved(int findData, string uuid)
         {
@@ -165,24 +166,27 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
             Logger.InfoFormat("Compatible UPnP device lost - [{0}]", uuid);
             IDeviceIdentifier deviceIdentifier;
-            if (IsKnownDevice(uuid, out deviceIdentifier))
+            lock (_syncLock)
             {
-	            var lostInterfaces = _uPnPDeviceInterfaces[deviceIdentifier];
-                if (lostInterfaces != null)
+                if (IsKnownDevice(uuid, out deviceIdentifier))
                 {
-                    var tempInterfaces = new List<IDeviceInterface>();
-                    foreach (var deviceInterface in lostInterfaces)
+                    var lostInterfaces = _uPnPDeviceInterfaces[deviceIdentifier];
+                    if (lostInterfaces != null)
                     {
-                        deviceInterface.Cleanup();
-                        tempInterfaces.Add(deviceInterface);
-                        _uPnPDeviceInterfaces.Remove(deviceIdentifier);
+                        var tempInterfaces = new List<IDeviceInterface>();
+                        foreach (var deviceInterface in lostInterfaces)
+                        {
+                            deviceInterface.Cleanup();
+                            tempInterfaces.Add(deviceInterface);
+                            _uPnPDeviceInterfaces.Remove(deviceIdentifier);
+                        }
+                        CallDidLoseDeviceInterface(tempInterfaces, deviceIdentifier);
                     }
-                    CallDidLoseDeviceInterface(tempInterfaces, deviceIdentifier);
                 }
-            }
-            else
-            {
-                Logger.Info("Lost device was not known");
+                else
+                {
+                    Logger.Info("Lost device was not known");
+                }
             }
         }
 
@@ -207,8 +211,14 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             Logger.Info("Checking for missing UPnP devices");
             _missingDeviceTimer.Stop();
             var tasks = new List<Task>();
+            // The keys are copied under _syncLock, so an add task cannot change them mid-walk.
+            List<IDeviceIdentifier> upnpDevices;
+            lock (_syncLock)
+            {
+                upnpDevices = _uPnPDeviceInterfaces.Keys.ToList();
+            }
 
-            foreach(var upnpDevice in _uPnPDeviceInterfaces.Keys)
+            foreach(var upnpDevice in upnpDevices)
             {
                 string uuid;
                 if (upnpDevice.DeviceIdentifierData.TryGetValue("uuid",out uuid))
