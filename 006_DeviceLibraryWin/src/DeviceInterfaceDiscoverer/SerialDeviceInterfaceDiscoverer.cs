@@ -28,11 +28,11 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         private static readonly List<string> HardwareIds = new List<string> { "VID_19B5&PID_0010"};
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         /// <summary>
-        /// This dictionary is also the lock object for port bookkeeping. It maps the COM port name
-        /// to the matched HardwareIds entry. ForceRescan can replace the instance while holding the
-        /// lock, so later callers may lock a different object.
+        /// Maps the COM port name to the matched HardwareIds entry. StartInterfaceDiscovery and
+        /// ForceRescan replace the instance, so port bookkeeping locks _syncLock instead.
         /// </summary>
         private Dictionary<string,string> _speakerPorts;
+        private readonly object _syncLock = new object();
         private readonly Dictionary<string, ISerialInteraction> _speakerInteractions; 
         private readonly Dictionary<IDeviceIdentifier, List<IDeviceInterface>> _serialDeviceInterfaces;
         private ManagementEventWatcher _arrival;
@@ -64,7 +64,10 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         void IDeviceInterfaceDiscoverer.StartInterfaceDiscovery()
         {
             Logger.Info("Starting interface discovery");
-            _speakerPorts = GetSpeakerPorts();
+            lock (_syncLock)
+            {
+                _speakerPorts = GetSpeakerPorts();
+            }
             try
             {
                 // In Win32_DeviceChangeEvent, EventType 2 is device arrival and 3 is device
@@ -105,16 +108,17 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         }
 
         /// <summary>
-        /// Opens an interaction on every speaker port currently present, including ports that
-        /// already have one.
+        /// Opens an interaction on every speaker port currently present that does not already
+        /// have one.
         /// </summary>
         void IDeviceInterfaceDiscoverer.ForceRescan()
         {
-            lock (_speakerPorts)
+            lock (_syncLock)
             {
                 var currentPorts = GetSpeakerPorts();
                 foreach (var currentPort in currentPorts)
                 {
+                    if (_speakerInteractions.ContainsKey(currentPort.Key)) continue;
                     StartSpeakerInteraction(currentPort.Key,currentPort.Value);
                 }
 
@@ -134,7 +138,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         private void OnPortFound(object sender, EventArrivedEventArgs e)
         {
             var foundPort = true;
-            lock (_speakerPorts)
+            lock (_syncLock)
             {
                 var currentPorts = GetSpeakerPorts();
                 if (!_speakerPorts.Keys.SequenceEqual(currentPorts.Keys))
@@ -143,7 +147,10 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                     // shows up as new on the next arrival event.
                     if (_nextValidDeviceDateTime < DateTime.Now)
                     {
-                        var newPort = currentPorts.Keys.Except(_speakerPorts.Keys).First();
+                        // The keys can differ by order or by a vanished port alone, leaving no
+                        // new port to add.
+                        var newPort = currentPorts.Keys.Except(_speakerPorts.Keys).FirstOrDefault();
+                        if (newPort == null) return;
 
                         var scope = new ManagementScope(@"\\" + Environment.MachineName + @"\root\CIMV2");
                         // Checks every PnP entity with a speaker hardware ID, not only the new
@@ -200,15 +207,19 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         /// </summary>
         private void OnPortLost(object sender, EventArrivedEventArgs e)
         {
-            lock (_speakerPorts)
+            lock (_syncLock)
             {
                 var currentPorts = GetSpeakerPorts();
 
                 if (!_speakerPorts.Keys.SequenceEqual(currentPorts.Keys))
                 {
-                    var lostPort = _speakerPorts.Keys.Except(currentPorts.Keys).First();
-                    _speakerPorts.Remove(lostPort);
-                    LostDevice(lostPort);
+                    // The keys can differ by order or by a new port alone, leaving no lost port.
+                    var lostPort = _speakerPorts.Keys.Except(currentPorts.Keys).FirstOrDefault();
+                    if (lostPort != null)
+                    {
+                        _speakerPorts.Remove(lostPort);
+                        LostDevice(lostPort);
+                    }
                 }
                 else
                 {
@@ -232,8 +243,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             // The interaction is kept only if Open succeeds.
             if (interactor.Open(DiscoveredNewDevice))
             {
-                // Dictionary.Add throws if this port already has an interaction, as it can when
-                // ForceRescan runs twice.
+                // Dictionary.Add throws if this port already has an interaction; ForceRescan
+                // skips such ports.
                 _speakerInteractions.Add(comPort, interactor);
             }
             else
