@@ -19,7 +19,8 @@ namespace DeviceLibrary.Win.Hid
 
         /// <summary>
         /// Finds the USB instance id of the parent device through WMI, falling back to
-        /// GetFallbackPath when no USB entry matches.
+        /// GetFallbackPath when no USB entry matches. Only the HID entry for this path marks the
+        /// match; the location is the USB entry last seen with it, as in the base class.
         /// </summary>
         public override string GetLocationId(string path)
         {
@@ -63,9 +64,6 @@ namespace DeviceLibrary.Win.Hid
                             var pos = antecedent.LastIndexOf("\\", System.StringComparison.Ordinal);
 
                             usbPath = antecedent.Substring(pos + 1).Trim(new[] { '"' });
-                            // A matching USB entry sets foundHidPath on its own, even if the HID
-                            // entry for this path was never seen.
-                            foundHidPath = true;
                         }
                     }
 
