@@ -1,4 +1,7 @@
+using System.Threading;
+using BluetoothUtility.Tests.Support;
 using SpeakerInformationManager.Core;
+using SpeakerInformationManager.Core.Concretes;
 using Xunit;
 
 namespace BluetoothUtility.Tests.SpeakerInformation
@@ -25,6 +28,33 @@ namespace BluetoothUtility.Tests.SpeakerInformation
 
                 Assert.Equal("T7", manager.PackageForVidPid("6581", "12").MetadataForKey(SpeakerInfoPackage.ProductCode));
                 Assert.Null(manager.PackageForVidPid("6581", "6000"));
+            }
+        }
+
+        // The sending thread's context runs nothing while Send waits, as a blocked UI thread's.
+        [Fact]
+        public void SendReturnsOnAThreadWhoseContextIsBlocked()
+        {
+            using (var standIn = DdsStandIn.Start())
+            {
+                var thread = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                    using (var client = new WebClientFactory().Create())
+                    using (var request = new WebRequestMessageFactory().Create(standIn.BaseUrl + "/sparkle/getFirmwareXML.php?model=t7"))
+                    using (client.Send(request))
+                    {
+                    }
+                }) { IsBackground = true };
+                thread.Start();
+                Assert.True(thread.Join(20000), "Send did not return");
+            }
+        }
+
+        private sealed class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
             }
         }
     }

@@ -52,7 +52,8 @@ namespace SpeakerInformationManager.Core.Concretes
 
         private async Task<IWebResponseMessage> _Send(IWebRequestMessage request)
         {
-            var response = await HttpClient.SendAsync(request.ResponseMessage);
+            // Send blocks on this task, so the continuation must not need the caller's context.
+            var response = await HttpClient.SendAsync(request.ResponseMessage).ConfigureAwait(false);
             return new WebResponseMessage(response);
         }
 

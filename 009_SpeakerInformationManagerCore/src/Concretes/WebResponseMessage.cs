@@ -72,17 +72,17 @@ namespace SpeakerInformationManager.Core.Concretes
         #region Private helpers
         internal async Task<byte[]> _GetAsBytes()
         {
-            return await this.ResponseMessage.Content.ReadAsByteArrayAsync();
+            return await this.ResponseMessage.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
         }
 
         internal async Task<Stream> _GetAsStream()
         {
-            return await this.ResponseMessage.Content.ReadAsStreamAsync();
+            return await this.ResponseMessage.Content.ReadAsStreamAsync().ConfigureAwait(false);
         }
 
         internal async Task<string> _GetAsString()
         {
-            return await this.ResponseMessage.Content.ReadAsStringAsync();
+            return await this.ResponseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
         }
         #endregion
     }
