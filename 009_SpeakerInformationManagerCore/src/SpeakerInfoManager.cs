@@ -804,10 +804,12 @@ namespace SpeakerInformationManager.Core
                     else
                     {
                         //Cached value is older or does not exists, must fetch zip.
+                        bool cachedFound = false;
                         foreach (SpeakerInfoPackage refPackage in _packages.Cast<SpeakerInfoPackage>())
                         {
                             if (refPackage.SameProduct(package.MetadataForKey("ProductCode"), package.MetadataForKey("color")))
                             {
+                                cachedFound = true;
                                 if (refPackage.MetadataForKey("image_version") !=
                                     speakerNode.Elements("image_version").FirstOrDefault().Value)
                                 {
@@ -817,7 +819,19 @@ namespace SpeakerInformationManager.Core
                                 outOfDate = true;
                                 break;
                             }
-                            outOfDate = true;
+                        }
+                        // With no cached package of this product and colour the zip is fetched,
+                        // unless another colour of the product already fetched it in this pass.
+                        if (!cachedFound)
+                        {
+                            if (productCodes.Contains(speakerNode.Name.LocalName))
+                            {
+                                outOfDate = true;
+                            }
+                            else
+                            {
+                                package.FetchImage();
+                            }
                         }
                     }
 

@@ -534,8 +534,8 @@ namespace SpeakerInformationManager.Core
 
         /// <summary>
         /// The four image types are required, and checking them can start a fetch through
-        /// GetSpeakerImage. Even with all images present, the result is true only once IsAvailable
-        /// has already been set.
+        /// GetSpeakerImage. With all of them present the result is true, whether or not IsAvailable
+        /// has been set yet.
         /// </summary>
         public bool CheckAvailability()
         {
@@ -560,11 +560,8 @@ namespace SpeakerInformationManager.Core
                 }
                 else
                 {
-                    if (IsAvailable)
-                    {
-                        available = true;
-                    }
-                    else
+                    available = true;
+                    if (!IsAvailable)
                     {
                         _logger.InfoFormat("SpeakerInfoPackage::CheckAvailability:: IsAvailable == FALSE for {0}", currentSpeaker);
                     }

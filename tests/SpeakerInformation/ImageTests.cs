@@ -36,6 +36,21 @@ namespace BluetoothUtility.Tests.SpeakerInformation
 
                 Assert.Equal(sidebar, package.GetSpeakerImage(SpeakerInfoPackage.DeviceImageSidebar));
                 Assert.True(File.Exists(sidebar));
+                Assert.True(package.IsAvailable);
+            }
+        }
+
+        // The product's folders are left from an earlier run whose saved packages are gone.
+        [Fact]
+        public void ImagesAreFetchedForAProductWhoseFoldersAreThereWithNoSavedPackage()
+        {
+            using (var rig = new SpeakerInfoRig())
+            {
+                foreach (var folder in new[] { "fw", "images", "downloads" })
+                {
+                    Directory.CreateDirectory(Path.Combine(rig.CacheFolder, "T7", folder));
+                }
+                rig.InitAndWaitForImages("00:11:22:00:00:01");
             }
         }
 
