@@ -67,5 +67,19 @@ namespace BluetoothUtility.Tests.SpeakerInformation
                 Assert.Equal(new[] { "000002" }, rig.Init().ProfiledSpeakers.Keys);
             }
         }
+
+        [Fact]
+        public void AnUnreadableProfilingFileIsDroppedAndNothingSent()
+        {
+            using (var rig = new SpeakerInfoRig())
+            {
+                var profiles = Path.Combine(rig.AppData, "tmp", "speakerProfile.xml");
+                File.WriteAllText(profiles, "<Profiles><Speaker>");
+                typeof(SpeakerInfoManager).GetMethod("SendUpProfiling", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new SpeakerInfoManager(), new object[] { null });
+
+                Assert.False(File.Exists(profiles));
+                Assert.Empty(rig.StandIn.Server.Profiles);
+            }
+        }
     }
 }

@@ -210,9 +210,10 @@ namespace SpeakerInformationManager.Core.Profiling
             }
             catch
             {
-                // After an unreadable file is deleted, xmlDoc stays null and the URL builder below
-                // then throws.
+                // An unreadable file is deleted and nothing is sent.
                 File.Delete(_profilingXml);
+                InvokeProfileSentUp(false);
+                return;
             }
 
             try
