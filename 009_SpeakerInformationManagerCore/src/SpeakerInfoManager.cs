@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Runtime.Serialization;
+using System.Xml;
 using System.Xml.Linq;
 using Logger.Core;
 using SpeakerInformationManager.Core.Concretes;
@@ -538,6 +539,11 @@ namespace SpeakerInformationManager.Core
                 _logger.Fatal("CompareXmlVersions:: Unable to load Xml");
                 return false;
             }
+            catch (XmlException)
+            {
+                // A corrupt cached manifest cannot be compared, so the download counts as new.
+                return true;
+            }
             try
             {
                 downloadedXml = XDocument.Load(pPath);
@@ -578,10 +584,10 @@ namespace SpeakerInformationManager.Core
             }
             var currVersions = currentVersion.Split('.');
             var newVersions = newVersion.Split('.');
-            // Only the current version's part count drives the loop; a downloaded version with
-            // fewer parts throws IndexOutOfRange, and parts that are not numeric make
-            // Convert.ToInt32 throw. Neither exception is caught here.
-            for (var i = 0; i < currVersions.Length; i++)
+            // The loop runs over the parts both versions have; a downloaded version with fewer
+            // parts that agree so far counts as new. Parts that are not numeric make
+            // Convert.ToInt32 throw, which is not caught here.
+            for (var i = 0; i < currVersions.Length && i < newVersions.Length; i++)
             {
                 // The last part is compared as text, and any difference counts as new, even a
                 // lower value. For example, "1.2.9" against "1.2.10" gives true after the first

@@ -81,5 +81,20 @@ namespace BluetoothUtility.Tests.SpeakerInformation
                 Assert.Empty(rig.StandIn.Server.Profiles);
             }
         }
+
+        // A cached catalogue that cannot be compared with the download: a version with more parts, a corrupt file.
+        [Theory]
+        [InlineData("<firmware><version>1.0.0.1</version></firmware>")]
+        [InlineData("<firmware><version>1.0")]
+        public void TheDownloadedCatalogueReplacesOneThatCannotBeCompared(string cached)
+        {
+            using (var rig = new SpeakerInfoRig())
+            {
+                Directory.CreateDirectory(rig.CacheFolder);
+                File.WriteAllText(Path.Combine(rig.CacheFolder, "firmware.xml"), cached);
+
+                rig.InitAndWaitForCatalogue();
+            }
+        }
     }
 }
