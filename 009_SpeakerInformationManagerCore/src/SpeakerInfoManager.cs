@@ -246,11 +246,12 @@ namespace SpeakerInformationManager.Core
                 _sendUpProfilingTimer.Cancel();
                 _sendUpProfilingTimer.Dispose();
             }
-            // After Reset the collections are null, so lookups and saves on this instance throw
-            // until InstanceInit runs again.
-            _mappings = null;
-            _packages = null;
-            _profiledSpeakers = null;
+            // After Reset the collections are empty until InstanceInit loads them again.
+            _mappings = new Dictionary<string, ISpeakerInfoPackage>();
+            _mappingsWFirmware.Clear();
+            _packages = new List<ISpeakerInfoPackage>();
+            _profiledSpeakers = new Dictionary<string, DateTime>();
+            _folderToZipDictionary.Clear();
             try
             {
                 File.Delete(_speakerInformationSerializeFile);
@@ -319,8 +320,7 @@ namespace SpeakerInformationManager.Core
         }
 
         /// <summary>
-        /// Cache hits skip the lock, while adding to _mappings happens under it. After Reset,
-        /// _mappings is null, so calls made then throw.
+        /// Cache hits skip the lock, while adding to _mappings happens under it.
         /// </summary>
         private ISpeakerInfoPackage PackageForMAC(string mac)
         {

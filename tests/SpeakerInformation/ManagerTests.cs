@@ -96,5 +96,21 @@ namespace BluetoothUtility.Tests.SpeakerInformation
                 rig.InitAndWaitForCatalogue();
             }
         }
+
+        [Fact]
+        public void AResetManagerLoadsTheCatalogueAgainOnInit()
+        {
+            using (var rig = new SpeakerInfoRig())
+            {
+                rig.InitAndWaitForImages("00:11:22:00:00:01");
+                var manager = rig.Manager;
+                var lost = manager.PackageForMAC("00:11:22:00:00:01", "1.1.0");
+                manager.Reset();
+
+                rig.Init(manager);
+                Assert.Equal(2, manager.Packages.Count);
+                Assert.NotSame(lost, manager.PackageForMAC("00:11:22:00:00:01", "1.1.0"));
+            }
+        }
     }
 }
