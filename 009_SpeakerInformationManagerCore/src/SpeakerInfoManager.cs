@@ -719,7 +719,12 @@ namespace SpeakerInformationManager.Core
                     CallSpeakerInfoXmlError(this, 501, doc);
                     return false;
                 }
-                CreateSpeakerPackages(xmlElements);
+                // The background check and CacheFirmwareXml may parse at once; one at a time
+                // builds the package list.
+                lock (_packagesLock)
+                {
+                    CreateSpeakerPackages(xmlElements);
+                }
                 CallSpeakerInfoXmlComplete(this);
                 success = true;
             }
@@ -862,8 +867,8 @@ namespace SpeakerInformationManager.Core
                         }
                     }
 
-                    // Adds and removals take _packagesLock so they cannot race the MAC lookups,
-                    // but the enumerations in this method run without it.
+                    // Adds and removals take _packagesLock so they cannot race the MAC lookups;
+                    // ParseFirmwareXml holds it for the whole of this method.
                     lock (_packagesLock)
                     {
                         _packages.Add(package);
