@@ -888,14 +888,14 @@ namespace SpeakerInformationManager.Core
 
         public void ProfileSpeaker(string pMAC, string pFirmwareVersion)
         {
-            var profiler = new Profiler(_speakerProfileTemp, _profiledSpeakers, new WebClientFactory(), _requestFactory);
+            var profiler = new Profiler(_speakerProfileTemp, _profiledSpeakers, _clientFactory, _requestFactory);
             profiler.BeginProfilingSpeaker(pMAC, pFirmwareVersion);
         }
 
         private void SendUpProfiling(object state)
         {
             _logger.Debug("Sending up profiling data");
-            var profiler = new Profiler(_speakerProfileTemp, _profiledSpeakers, new WebClientFactory(), _requestFactory);
+            var profiler = new Profiler(_speakerProfileTemp, _profiledSpeakers, _clientFactory, _requestFactory);
             profiler.SendUpProfiling(_packages);
         }
 
