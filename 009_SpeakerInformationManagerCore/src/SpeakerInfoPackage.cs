@@ -1100,7 +1100,7 @@ namespace SpeakerInformationManager.Core
                             continue;
                         }
                         bool fileNeedsCopying = false;
-                        var checkFile = Path.Combine(_imagesFolder, zipFileEntry.Name);
+                        var checkFile = Path.Combine(pFirmware ? _fwFolder : _imagesFolder, zipFileEntry.Name);
                         // A file already there with the entry's size is skipped.
                         if (File.Exists(checkFile) && File.GetSize(checkFile) == zipFileEntry.Size)
                         {
@@ -1347,9 +1347,9 @@ namespace SpeakerInformationManager.Core
         private static int CompareRpcFirmware(string a, string b)
         {
             var newMajor = int.Parse(a.Substring(0, 1));
-            // The minor field is a letter mapped by its character code minus 102, then truncated
-            // to a byte, so letters below that code wrap around instead of going negative.
-            var newMinor = (byte)(a.Substring(1, 1).ToCharArray()[0]-102);
+            // The minor field is a letter mapped by its character code minus 102; letters below
+            // 'f' give negative values and so rank below it.
+            var newMinor = a.Substring(1, 1).ToCharArray()[0]-102;
             var newRevision = int.Parse(a.Substring(2));
 
             // This empty check comes after a has been parsed. Because of that, a bad a still
@@ -1360,7 +1360,7 @@ namespace SpeakerInformationManager.Core
             }
             
             var currentFirmwareVersion = int.Parse(b.Substring(0, 1));
-            var currentFirmwareHW = (byte)(b.Substring(1, 1).ToCharArray()[0] - 102);
+            var currentFirmwareHW = b.Substring(1, 1).ToCharArray()[0] - 102;
             var currentFirmwareMU = int.Parse(b.Substring(2));
 
             if (currentFirmwareVersion > newMajor)

@@ -28,7 +28,7 @@ namespace SpeakerInformationManager.Core.Concretes
                 return;
             }
             string currentUrl = ServerUrl.AbsoluteUri;
-            ServerUrl = new Uri(string.Format("{0}?{1}", currentUrl, newServerUrl));
+            ServerUrl = new Uri(string.Format("{0}{1}{2}", currentUrl, string.IsNullOrEmpty(ServerUrl.Query) ? "?" : "&", newServerUrl));
         }
 
         public override IWebRequestMessage GetWebRequestMessage()

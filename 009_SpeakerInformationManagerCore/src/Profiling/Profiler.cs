@@ -242,14 +242,17 @@ namespace SpeakerInformationManager.Core.Profiling
                 {
                     try
                     {
-                        // The Sent flags set by CreateProfilingUrl are written first, then the
-                        // file is deleted anyway once the send succeeds.
+                        // The Sent flags set by CreateProfilingUrl are written first; the file is
+                        // deleted only when no profile is left unsent.
                         using (Stream xmlStream = File.Create(_profilingXml))
                         {
                             xmlDoc.Save(xmlStream);
                         }
-                        File.Delete(_profilingXml);
-                        Logger.Info("SendUpProfiling:: Speaker Profiling success file deleted");
+                        if (xmlDoc.Descendants(Sent).All(sent => Convert.ToBoolean(sent.Value)))
+                        {
+                            File.Delete(_profilingXml);
+                            Logger.Info("SendUpProfiling:: Speaker Profiling success file deleted");
+                        }
                     }
                     catch
                     {
