@@ -61,11 +61,13 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
                 new FakeSpeakerNativeMethods(HidDiscoveryTests.T7DfuPid, new Dictionary<string, string[]>()), out identifier);
 
             var missing = new Run(dfu.GetFirmwareDriver(), Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
-            var good = new Run(dfu.GetFirmwareDriver(),
-                Package("echo 'TOTAL STEPS=2'", "echo STEP=1", "echo 50%", "echo STEP=2", "echo 50%", "echo 100%",
-                    "echo 'Read (device 1) EEPROM version: 7'", "exit 0"));
-            var lost = new Run(dfu.GetFirmwareDriver(),
-                Package("echo 'TOTAL STEPS=1'", "echo STEP=1", "echo 40%", "echo 'Failed to connect to device'", "exit 1"));
+            // Both packages are written before either run starts: a chmod run beside an upgrade
+            // program was seen under mono to leave one run without a result now and then.
+            var goodPackage = Package("echo 'TOTAL STEPS=2'", "echo STEP=1", "echo 50%", "echo STEP=2", "echo 50%", "echo 100%",
+                "echo 'Read (device 1) EEPROM version: 7'", "exit 0");
+            var lostPackage = Package("echo 'TOTAL STEPS=1'", "echo STEP=1", "echo 40%", "echo 'Failed to connect to device'", "exit 1");
+            var good = new Run(dfu.GetFirmwareDriver(), goodPackage);
+            var lost = new Run(dfu.GetFirmwareDriver(), lostPackage);
 
             Assert.True(missing.Done.Wait(0));
             Assert.Equal(FirmwareUpdateFailureEventArgs.ErrorCodes.CouldNotFindFile, missing.Failure);
