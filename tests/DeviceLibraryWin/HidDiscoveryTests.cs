@@ -15,7 +15,7 @@ using Xunit;
 namespace BluetoothUtility.Tests.DeviceLibraryWin
 {
     /// <summary>
-    /// The HID discoverer as the 006 binder builds it, over a fake T7 on the Win32 seam.
+    /// The HID discoverer as the DeviceLibrary.Win binder builds it, over a fake T7 on the Win32 seam.
     /// HidDeviceArrived asks WMI (not implemented by mono) whether the enumerated device is
     /// healthy before confirming it, so the tests run its two halves on each side of that query.
     /// </summary>

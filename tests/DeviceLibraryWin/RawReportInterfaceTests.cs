@@ -12,7 +12,7 @@ using Xunit;
 namespace BluetoothUtility.Tests.DeviceLibraryWin
 {
     /// <summary>
-    /// The Px and RPC interfaces, built by the 006 DeviceInterfaceFactory, reading their info
+    /// The Px and RPC interfaces, built by the DeviceLibrary.Win DeviceInterfaceFactory, reading their info
     /// through raw HID reports.
     /// </summary>
     public class RawReportInterfaceTests

@@ -13,7 +13,7 @@ using Xunit;
 namespace BluetoothUtility.Tests.DeviceLibraryWin
 {
     /// <summary>
-    /// The UPnP discoverer as the 006 binder builds it, with a fake finder reporting a speaker
+    /// The UPnP discoverer as the DeviceLibrary.Win binder builds it, with a fake finder reporting a speaker
     /// served over HTTP on 127.0.0.1.
     /// </summary>
     public class UPnPTests

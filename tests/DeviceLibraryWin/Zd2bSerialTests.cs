@@ -17,7 +17,7 @@ using Xunit;
 namespace BluetoothUtility.Tests.DeviceLibraryWin
 {
     /// <summary>
-    /// A ZD2B speaker on a serial line, as the serial discoverer opens it and the 006
+    /// A ZD2B speaker on a serial line, as the serial discoverer opens it and the DeviceLibrary.Win
     /// DeviceInterfaceFactory wraps it in a SerialDeviceInterface.
     /// </summary>
     public class Zd2bSerialTests

@@ -14,8 +14,8 @@ using Xunit;
 namespace BluetoothUtility.Tests.SpeakerInformation
 {
     /// <summary>
-    /// The speaker-information parts (009, 010) joined as 003 App.BuildSpeakerInfoManager joins them, with
-    /// DDSBase pointing at a stand-in started for the test and a temporary application-data folder.
+    /// The speaker-information parts (SpeakerInformationManager.Core and .Win) joined as
+    /// App.BuildSpeakerInfoManager joins them, with DDSBase pointing at a stand-in started for the test and a temporary application-data folder.
     /// Settings is the configuration the parts read (live: changes apply to the next request).
     /// The manager's state is static, so every test using it is in this one collection.
     /// </summary>

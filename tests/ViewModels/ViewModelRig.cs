@@ -31,7 +31,7 @@ namespace BluetoothUtility.Tests.ViewModels
 
     /// <summary>
     /// The view models joined as the program joins them: the real DeviceManager fed by a fake
-    /// discoverer, the real EjectHandler, the real 009 manager against the catalogue stand-in (T7 as
+    /// discoverer, the real EjectHandler, the real SpeakerInfoManager against the catalogue stand-in (T7 as
     /// USB product 11, DFU 12), and the services the program binds, here recording what they are asked.
     /// </summary>
     internal sealed class ViewModelRig : ILocator, IDeviceLibraryService, IUrlButtonService, ISpeakerInfoService,
