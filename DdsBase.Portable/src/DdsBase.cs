@@ -14,10 +14,10 @@ namespace DdsBase.Portable
     {
       // Header names with dashes map to typed properties, e.g. "User-Agent" becomes UserAgent,
       // because restricted headers cannot be set through the Headers collection.
-      PropertyInfo property = ((object) request).GetType().GetProperty(header.Replace("-", string.Empty));
+      PropertyInfo property = request.GetType().GetProperty(header.Replace("-", string.Empty));
       if (property != null)
       {
-        property.SetValue((object) request, (object) value, (object[]) null);
+        property.SetValue(request, value, null);
       }
       else
       {
