@@ -110,14 +110,14 @@ namespace DdsBase.Portable
         return input;
       }
 
-      string unused;
+      string schemeOverride;
       string scheme = input.Scheme;
       // The host can be replaced by the "DDSBase" setting, which may also supply a scheme.
-      string host = GetBaseUrl(input.Host, out unused);
+      string host = GetBaseUrl(input.Host, out schemeOverride);
 
-      if (!string.IsNullOrEmpty(unused))
+      if (!string.IsNullOrEmpty(schemeOverride))
       {
-        scheme = unused;
+        scheme = schemeOverride;
       }
 
       credentials = GetUserCredentials(input.UserInfo);
