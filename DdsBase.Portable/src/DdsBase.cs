@@ -195,7 +195,7 @@ namespace DdsBase.Portable
   {
     private static bool _initialized;
     private static IDictionary<string, string> _configuration;
-    private static string _applictionName;
+    private static string _applicationName;
     private static Version _applicationVersion;
     private static Version _osVersion;
 
@@ -205,7 +205,7 @@ namespace DdsBase.Portable
       // Calling again replaces all settings; DdsBase instances already created keep the values
       // they were given.
       _configuration = configuration;
-      _applictionName = applicationName;
+      _applicationName = applicationName;
       _applicationVersion = applicationVersion;
       _osVersion = osVersion;
       _initialized = true;
@@ -214,7 +214,7 @@ namespace DdsBase.Portable
     public static void Uninitialize()
     {
       _configuration = null;
-      _applictionName = null;
+      _applicationName = null;
       _applicationVersion = null;
       _osVersion = null;
       _initialized = false;
@@ -227,7 +227,7 @@ namespace DdsBase.Portable
         // Thrown before Initialize and after Uninitialize.
         throw new NotSupportedException("Initialize must be called before using this library");
       }
-      return new DdsBase(_configuration, _applictionName, _applicationVersion, _osVersion);
+      return new DdsBase(_configuration, _applicationName, _applicationVersion, _osVersion);
     }
   }
 }
