@@ -155,10 +155,9 @@ namespace DdsBase.Portable
     {
       // Only a user-info value containing ':' yields credentials, split into user name and
       // password around the first colon.
-      ICredentials credentials = string.IsNullOrEmpty(userInfo) || !userInfo.Contains(":")
+      return string.IsNullOrEmpty(userInfo) || !userInfo.Contains(":")
         ? null
         : new NetworkCredential(userInfo.Split(':')[0], userInfo.Split(':')[1]);
-      return credentials;
     }
 
     private string GetBaseUrl(string defaultValue, out string scheme)
