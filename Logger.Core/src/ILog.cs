@@ -32,13 +32,13 @@ namespace Logger.Core
 
         void Error(string message);
 
-        void Error(Exception message);
+        void Error(Exception exception);
 
         void ErrorFormat(string format, params object[] args);
 
         void Fatal(string message);
 
-        void Fatal(Exception message);
+        void Fatal(Exception exception);
 
         void FatalFormat(string format, params object[] args);
 

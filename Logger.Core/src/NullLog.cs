@@ -102,7 +102,7 @@ namespace Logger.Core
         /// <summary>
         /// Exceptions are dropped without being read or rethrown.
         /// </summary>
-        void ILog.Error(Exception message)
+        void ILog.Error(Exception exception)
 
         {
 
@@ -126,7 +126,7 @@ namespace Logger.Core
 
 
 
-        void ILog.Fatal(Exception message)
+        void ILog.Fatal(Exception exception)
 
         {
 
