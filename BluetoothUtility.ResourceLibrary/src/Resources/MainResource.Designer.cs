@@ -78,7 +78,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Cancel.
+        ///   Looks up a localized string similar to Close.
         /// </summary>
         public static string BTN_03 {
             get {
@@ -87,7 +87,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Update.
+        ///   Looks up a localized string similar to Close.
         /// </summary>
         public static string BTN_04 {
             get {
@@ -96,7 +96,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Download.
+        ///   Looks up a localized string similar to Retry.
         /// </summary>
         public static string BTN_05 {
             get {
@@ -105,7 +105,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Help.
+        ///   Looks up a localized string similar to OK.
         /// </summary>
         public static string BTN_06 {
             get {
@@ -114,7 +114,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Set device as Slave.
+        ///   Looks up a localized string similar to No.
         /// </summary>
         public static string BTN_07 {
             get {
@@ -123,7 +123,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Set device as Master.
+        ///   Looks up a localized string similar to Yes.
         /// </summary>
         public static string BTN_08 {
             get {
@@ -159,7 +159,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Name.
+        ///   Looks up a localized string similar to Support.
         /// </summary>
         public static string DEV_001_01 {
             get {
@@ -168,7 +168,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to MAC Address.
+        ///   Looks up a localized string similar to Settings.
         /// </summary>
         public static string DEV_001_02 {
             get {
@@ -177,7 +177,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Serial Number.
+        ///   Looks up a localized string similar to Firmware.
         /// </summary>
         public static string DEV_001_03 {
             get {
@@ -195,7 +195,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Paired device 1.
+        ///   Looks up a localized string similar to Name.
         /// </summary>
         public static string DEV_001_05 {
             get {
@@ -213,7 +213,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Paired device 3.
+        ///   Looks up a localized string similar to Paired devices: {0}.
         /// </summary>
         public static string DEV_001_07 {
             get {
@@ -240,7 +240,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Paired device.
+        ///   Looks up a localized string similar to Register.
         /// </summary>
         public static string DEV_001_10 {
             get {
@@ -285,7 +285,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Firmware.
+        ///   Looks up a localized string similar to Firmware up to date.
         /// </summary>
         public static string FMW_001_01 {
             get {
@@ -294,7 +294,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Slave.
+        ///   Looks up a localized string similar to Firmware update available.
         /// </summary>
         public static string FMW_002_01 {
             get {
@@ -303,7 +303,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Master.
+        ///   Looks up a localized string similar to Current: v{0}.
         /// </summary>
         public static string FMW_002_02 {
             get {
@@ -312,8 +312,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Slave.
-        ///Please ensure all devices are powered on and in range..
+        ///   Looks up a localized string similar to Latest: v{0}.
         /// </summary>
         public static string FMW_002_03 {
             get {
@@ -331,7 +330,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Slave is the firmware configuration for the slave/speaker device..
+        ///   Looks up a localized string similar to What's new.
         /// </summary>
         public static string FMW_002_05 {
             get {
@@ -340,7 +339,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to What kind of device is this?.
+        ///   Looks up a localized string similar to By updating you agree to the terms and conditions at {0}.
         /// </summary>
         public static string FMW_002_06 {
             get {
@@ -349,7 +348,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Updates.
+        ///   Looks up a localized string similar to Updating {0}.
         /// </summary>
         public static string FMW_003_01 {
             get {
@@ -358,7 +357,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Local updates.
+        ///   Looks up a localized string similar to Downloading firmware.
         /// </summary>
         public static string FMW_003_02 {
             get {
@@ -367,7 +366,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Update confirmation.
+        ///   Looks up a localized string similar to Installing firmware.
         /// </summary>
         public static string FMW_003_04 {
             get {
@@ -376,7 +375,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Download complete.
+        ///   Looks up a localized string similar to Installing firmware, please wait.
         /// </summary>
         public static string FMW_003_05 {
             get {
@@ -385,7 +384,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Update complete.
+        ///   Looks up a localized string similar to Finishing update.
         /// </summary>
         public static string FMW_003_06 {
             get {
@@ -394,7 +393,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Download now.
+        ///   Looks up a localized string similar to Update complete.
         /// </summary>
         public static string FMW_003_07 {
             get {
@@ -403,7 +402,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Update.
+        ///   Looks up a localized string similar to {0}.
         /// </summary>
         public static string FMW_003_08 {
             get {
@@ -412,7 +411,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Browse online.
+        ///   Looks up a localized string similar to Keep the speaker connected during the update..
         /// </summary>
         public static string FMW_003_09 {
             get {
@@ -421,7 +420,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Older software.
+        ///   Looks up a localized string similar to Keep the speaker connected and switched on during the update..
         /// </summary>
         public static string FMW_003_10 {
             get {
@@ -439,7 +438,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Not found.
+        ///   Looks up a localized string similar to support.example.com.
         /// </summary>
         public static string LNC_001_01 {
             get {
@@ -457,7 +456,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unknown.
+        ///   Looks up a localized string similar to Check for updates.
         /// </summary>
         public static string MAC_01 {
             get {
@@ -475,7 +474,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unknown MAC address.
+        ///   Looks up a localized string similar to Launch at startup.
         /// </summary>
         public static string MAC_03 {
             get {
@@ -484,7 +483,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Connected to {device} via {device-addr}.
+        ///   Looks up a localized string similar to Eject {0}.
         /// </summary>
         public static string MAC_04 {
             get {
@@ -521,8 +520,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unable to find master.
-        ///If already paired, restore factory settings....
+        ///   Looks up a localized string similar to Unable to find master. If already paired, restore factory settings.....
         /// </summary>
         public static string MAC_08 {
             get {
@@ -679,7 +677,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to rename {device-name}. Cancelled? ({exception}).
+        ///   Looks up a localized string similar to This is the name your {0} shows to other Bluetooth devices..
         /// </summary>
         public static string MSG_01_B {
             get {
@@ -706,7 +704,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Are you sure you want to rename {device-name} to {displayname}?.
+        ///   Looks up a localized string similar to The paired device list of your {0} was cleared..
         /// </summary>
         public static string MSG_02_B {
             get {
@@ -715,7 +713,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Rename device.
+        ///   Looks up a localized string similar to Paired devices cleared.
         /// </summary>
         public static string MSG_02_T {
             get {
@@ -724,7 +722,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Renamed {oldname} to {newname} successfully.
+        ///   Looks up a localized string similar to This speaker must be put into update mode by hand. Follow the steps in its manual, then connect it again..
         /// </summary>
         public static string MSG_03_B {
             get {
@@ -733,7 +731,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Rename succeeded.
+        ///   Looks up a localized string similar to Manual update needed.
         /// </summary>
         public static string MSG_03_T {
             get {
@@ -742,9 +740,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Trying to set the display name of this device is not recommended. Your device may become unstable if you try to rename this device.
-        ///
-        ///Are you sure you want to rename {device-name} to {displayname}?.
+        ///   Looks up a localized string similar to The speaker was disconnected without being ejected..
         /// </summary>
         public static string MSG_04_B {
             get {
@@ -762,7 +758,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Exception @ OpenWebsite ({exception}).
+        ///   Looks up a localized string similar to Could not reach the server. Check your internet connection and try again..
         /// </summary>
         public static string MSG_06_B {
             get {
@@ -771,7 +767,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Exception.
+        ///   Looks up a localized string similar to Error.
         /// </summary>
         public static string MSG_06_T {
             get {
@@ -780,7 +776,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to open the download web page ({exception}).
+        ///   Looks up a localized string similar to The firmware download failed. Try again?.
         /// </summary>
         public static string MSG_07_B {
             get {
@@ -789,7 +785,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Exception @ OpenDownloadsWebsite.
+        ///   Looks up a localized string similar to Download failed.
         /// </summary>
         public static string MSG_07_T {
             get {
@@ -798,7 +794,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The device requires a restart. {status}.
+        ///   Looks up a localized string similar to The firmware update failed. Reconnect the speaker and try again..
         /// </summary>
         public static string MSG_08_B {
             get {
@@ -807,7 +803,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The specified MAC address: {device-addr1} does not match the discovered MAC address: {device-addr2}.
+        ///   Looks up a localized string similar to The firmware could not be downloaded. Try again?.
         /// </summary>
         public static string MSG_09_B {
             get {
@@ -816,7 +812,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to MAC address mismatch.
+        ///   Looks up a localized string similar to Download failed.
         /// </summary>
         public static string MSG_09_T {
             get {
@@ -834,7 +830,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SN mismatch.
+        ///   Looks up a localized string similar to Update in progress.
         /// </summary>
         public static string MSG_10_T {
             get {
@@ -852,7 +848,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Are you sure you want to eject this device? This action cannot be undone. This device will no longer be shown in the paired devices list and its settings will be restored to the factory default setting..
+        ///   Looks up a localized string similar to A firmware update is in progress. Do not close the application or shut down the computer until it completes..
         /// </summary>
         public static string MSG_12_B {
             get {
@@ -879,7 +875,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Not supported on this device type..
+        ///   Looks up a localized string similar to The speaker's battery is too low to update. Charge it and try again..
         /// </summary>
         public static string MSG_14_B {
             get {
@@ -888,7 +884,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The specified name is too long. The maximum length is 15 characters of which 4 characters are reserved for the serial number..
+        ///   Looks up a localized string similar to Connect your computer to mains power to continue the update..
         /// </summary>
         public static string MSG_15_B {
             get {
@@ -897,7 +893,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Specified name too long.
+        ///   Looks up a localized string similar to Connect to mains power.
         /// </summary>
         public static string MSG_15_T {
             get {
@@ -906,7 +902,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to An undocumented error occurred. Please try again..
+        ///   Looks up a localized string similar to Start this application when you log in?.
         /// </summary>
         public static string MSG_16_B {
             get {
@@ -915,7 +911,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Undocumented error.
+        ///   Looks up a localized string similar to Launch at startup.
         /// </summary>
         public static string MSG_16_T {
             get {
@@ -924,7 +920,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to eject device {device-name} ({exception}).
+        ///   Looks up a localized string similar to This firmware needs a newer version of this application. Search for updates?.
         /// </summary>
         public static string MSG_17_B {
             get {
@@ -933,7 +929,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Eject device failed.
+        ///   Looks up a localized string similar to Application update required.
         /// </summary>
         public static string MSG_17_T {
             get {
@@ -953,7 +949,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to This will stop the search for updates. Are you sure you want to proceed?.
+        ///   Looks up a localized string similar to Press the speaker's power button to continue..
         /// </summary>
         public static string MSG_20_B {
             get {
@@ -962,7 +958,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Cancel update.
+        ///   Looks up a localized string similar to Switch on your speaker.
         /// </summary>
         public static string MSG_20_T {
             get {
@@ -971,7 +967,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Select device to upgrade.
+        ///   Looks up a localized string similar to Press the speaker's power button to start the update..
         /// </summary>
         public static string MSG_21_B {
             get {
@@ -980,7 +976,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The following firmware and/or device configuration updates are available for your speaker. Would you like to download the file(s) now?.
+        ///   Looks up a localized string similar to Press the speaker's power button to finish the update..
         /// </summary>
         public static string MSG_22_B {
             get {
@@ -989,7 +985,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Updates.
+        ///   Looks up a localized string similar to Restart your speaker.
         /// </summary>
         public static string MSG_22_T {
             get {
@@ -998,9 +994,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {device1} connected to {device2}.
-        ///
-        ///{filename}.
+        ///   Looks up a localized string similar to Press a button on the speaker to wake it..
         /// </summary>
         public static string MSG_23_B {
             get {
@@ -1009,7 +1003,7 @@ namespace BluetoothUtility.ResourceLibrary.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Install update.
+        ///   Looks up a localized string similar to Wake your speaker.
         /// </summary>
         public static string MSG_23_T {
             get {
