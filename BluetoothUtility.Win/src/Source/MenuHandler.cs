@@ -104,19 +104,19 @@ namespace BluetoothUtility.Win.Source
             }
 
             // Add a separator
-            NativeMethods.InsertMenu(_systemMenuHandle, SeparatorMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfSeparator), 0, string.Empty);
+            NativeMethods.InsertMenu(_systemMenuHandle, SeparatorMenuPosition, NativeMethods.MfByPosition | NativeMethods.MfSeparator, 0, string.Empty);
 
             _currentNetworkState = _networkService.IsNetworkAvailable;
 
             var networkFlag = _currentNetworkState ? NativeMethods.MfEnabled : NativeMethods.MfGrayed;
 
             // Add the Manual Update menu item
-            NativeMethods.InsertMenu(_systemMenuHandle, ManualUpdateMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | networkFlag), ManualUpdateSysMenuId, MainResource.MAC_01);
+            NativeMethods.InsertMenu(_systemMenuHandle, ManualUpdateMenuPosition, NativeMethods.MfByPosition | NativeMethods.MfString | networkFlag, ManualUpdateSysMenuId, MainResource.MAC_01);
 
             var autoRunFlag = _registryController.AutoRunEnabled ? NativeMethods.MfChecked : NativeMethods.MfUnchecked;
 
             // Add the Auto launch menu item
-            NativeMethods.InsertMenu(_systemMenuHandle, AutoLaunchMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | autoRunFlag), AutoLaunchSysMenuId, MainResource.MAC_03);
+            NativeMethods.InsertMenu(_systemMenuHandle, AutoLaunchMenuPosition, NativeMethods.MfByPosition | NativeMethods.MfString | autoRunFlag, AutoLaunchSysMenuId, MainResource.MAC_03);
 
             var hwndSource = HwndSource.FromHwnd(_windowHandle);
 
@@ -151,7 +151,7 @@ namespace BluetoothUtility.Win.Source
             // either alone greys it.
             var enabledOrDisabled = _enableMenuOptions && _currentNetworkState ? NativeMethods.MfEnabled : NativeMethods.MfGrayed;
 
-            NativeMethods.ModifyMenu(systemMenu, ManualUpdateMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | enabledOrDisabled), ManualUpdateSysMenuId, MainResource.MAC_01);
+            NativeMethods.ModifyMenu(systemMenu, ManualUpdateMenuPosition, NativeMethods.MfByPosition | NativeMethods.MfString | enabledOrDisabled, ManualUpdateSysMenuId, MainResource.MAC_01);
         }
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
@@ -232,7 +232,7 @@ namespace BluetoothUtility.Win.Source
             _ejectItemString = string.Format(MainResource.MAC_04, package.MetadataForKey("ProductCode"));
 
             NativeMethods.InsertMenu(_systemMenuHandle, EjectMenuPosition,
-                (int)(NativeMethods.MfByPosition | NativeMethods.MfString | NativeMethods.MfEnabled), EjectSysMenuId, _ejectItemString);
+                NativeMethods.MfByPosition | NativeMethods.MfString | NativeMethods.MfEnabled, EjectSysMenuId, _ejectItemString);
         }
 
         private void DeviceManagerOnDidLoseDevice(object sender, DeviceLostEventArgs e)
@@ -254,7 +254,7 @@ namespace BluetoothUtility.Win.Source
                 _ejectItemString = string.Empty;
 
                 // Removes by position, so it assumes nothing else was inserted above index 8.
-                NativeMethods.RemoveMenu(_systemMenuHandle, EjectMenuPosition, (int)NativeMethods.MfByPosition);
+                NativeMethods.RemoveMenu(_systemMenuHandle, EjectMenuPosition, NativeMethods.MfByPosition);
             }
         }
 
@@ -266,13 +266,13 @@ namespace BluetoothUtility.Win.Source
 
             if (_ejectMenuItemExists && state)
             {
-                NativeMethods.ModifyMenu(_systemMenuHandle, EjectMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | NativeMethods.MfEnabled),
+                NativeMethods.ModifyMenu(_systemMenuHandle, EjectMenuPosition, NativeMethods.MfByPosition | NativeMethods.MfString | NativeMethods.MfEnabled,
                     EjectSysMenuId, _ejectItemString);
             }
 
             else if (_ejectMenuItemExists && !state)
             {
-                NativeMethods.ModifyMenu(_systemMenuHandle, EjectMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | NativeMethods.MfGrayed),
+                NativeMethods.ModifyMenu(_systemMenuHandle, EjectMenuPosition, NativeMethods.MfByPosition | NativeMethods.MfString | NativeMethods.MfGrayed,
                     EjectSysMenuId, _ejectItemString);
             }
         }
@@ -305,7 +305,7 @@ namespace BluetoothUtility.Win.Source
 
             var autorunFlag = autorun ? NativeMethods.MfChecked : NativeMethods.MfUnchecked;
 
-            NativeMethods.ModifyMenu(_systemMenuHandle, AutoLaunchMenuPosition, (int)(NativeMethods.MfByPosition | NativeMethods.MfString | autorunFlag), AutoLaunchSysMenuId, MainResource.MAC_03);
+            NativeMethods.ModifyMenu(_systemMenuHandle, AutoLaunchMenuPosition, NativeMethods.MfByPosition | NativeMethods.MfString | autorunFlag, AutoLaunchSysMenuId, MainResource.MAC_03);
 
             if (autorun)
             {
