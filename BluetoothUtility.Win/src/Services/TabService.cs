@@ -16,7 +16,7 @@ namespace BluetoothUtility.Win.Services
 
         public TabService(ILocator vmLocator)
         {
-            var collection = new List<TabModel>
+            _tabCollection = new List<TabModel>
             {
                 new TabModel
                 {
@@ -31,8 +31,6 @@ namespace BluetoothUtility.Win.Services
                     AnimationName = "TabSwitchToFirmware"
                 }
             };
-
-            _tabCollection = collection;
         }
 
         IEnumerable<TabModel> ITabService.TabCollection => _tabCollection;
