@@ -27,12 +27,12 @@ namespace BluetoothUtility.Win.Services
         /// </summary>
         MessageBoxResult IMessageBoxService.Display(string title, string content, string confirmButtonString, string declineButtonString)
         {
-            var window = _provider.GetMessageBox();
-            window.Title = title;
-            window.Content = content;
-            window.ConfirmButtonString = confirmButtonString;
-            window.DeclineButtonString = declineButtonString;
-            return SpawnMessageBox(window);
+            var messageBox = _provider.GetMessageBox();
+            messageBox.Title = title;
+            messageBox.Content = content;
+            messageBox.ConfirmButtonString = confirmButtonString;
+            messageBox.DeclineButtonString = declineButtonString;
+            return SpawnMessageBox(messageBox);
         }
 
         /// <summary>
@@ -41,21 +41,21 @@ namespace BluetoothUtility.Win.Services
         /// </summary>
         MessageBoxResult IMessageBoxService.Display(string title, string content, string confirmButtonString, Action confirmButtonAction)
         {
-            var window = _provider.GetMessageBox(confirmButtonAction);
-            window.Title = title;
-            window.Content = content;
-            window.ConfirmButtonString = confirmButtonString;
-            return SpawnMessageBox(window);
+            var messageBox = _provider.GetMessageBox(confirmButtonAction);
+            messageBox.Title = title;
+            messageBox.Content = content;
+            messageBox.ConfirmButtonString = confirmButtonString;
+            return SpawnMessageBox(messageBox);
         }
 
         MessageBoxResult IMessageBoxService.Display(string title, string content, string confirmButtonString, string declineButtonString, Action confirmButtonAction, Action declineButtonAction)
         {
-            var window = _provider.GetMessageBox(confirmButtonAction, declineButtonAction);
-            window.Title = title;
-            window.Content = content;
-            window.ConfirmButtonString = confirmButtonString;
-            window.DeclineButtonString = declineButtonString;
-            return SpawnMessageBox(window);
+            var messageBox = _provider.GetMessageBox(confirmButtonAction, declineButtonAction);
+            messageBox.Title = title;
+            messageBox.Content = content;
+            messageBox.ConfirmButtonString = confirmButtonString;
+            messageBox.DeclineButtonString = declineButtonString;
+            return SpawnMessageBox(messageBox);
         }
 
         /// <summary>
@@ -64,21 +64,21 @@ namespace BluetoothUtility.Win.Services
         /// </summary>
         void IMessageBoxService.DisplayAsync(string title, string content, string confirmButtonString, string declineButtonString)
         {
-            var window = _provider.GetMessageBox();
-            window.Title = title;
-            window.Content = content;
-            window.ConfirmButtonString = confirmButtonString;
-            window.DeclineButtonString = declineButtonString;
-            SpawnAsyncMessageBox(window);
+            var messageBox = _provider.GetMessageBox();
+            messageBox.Title = title;
+            messageBox.Content = content;
+            messageBox.ConfirmButtonString = confirmButtonString;
+            messageBox.DeclineButtonString = declineButtonString;
+            SpawnAsyncMessageBox(messageBox);
         }
 
         void IMessageBoxService.DisplayAsync(string title, string content, string confirmButtonString, Action confirmButtonAction)
         {
-            var window = _provider.GetMessageBox(confirmButtonAction);
-            window.Title = title;
-            window.Content = content;
-            window.ConfirmButtonString = confirmButtonString;
-            SpawnAsyncMessageBox(window);
+            var messageBox = _provider.GetMessageBox(confirmButtonAction);
+            messageBox.Title = title;
+            messageBox.Content = content;
+            messageBox.ConfirmButtonString = confirmButtonString;
+            SpawnAsyncMessageBox(messageBox);
         }
 
         /// <summary>
@@ -86,37 +86,37 @@ namespace BluetoothUtility.Win.Services
         /// </summary>
         void IMessageBoxService.DisplayAsync(string title, string content, Uri imageLocation)
         {
-            var window = _provider.GetMessageBox();
-            window.Title = title;
-            window.Content = content;
+            var messageBox = _provider.GetMessageBox();
+            messageBox.Title = title;
+            messageBox.Content = content;
             var image = new BitmapImage(imageLocation);
             // Freezing makes the bitmap read-only and usable from threads other than the one that
             // created it.
             image.Freeze();
-            window.ImageSource = image;
-            SpawnAsyncMessageBox(window);
+            messageBox.ImageSource = image;
+            SpawnAsyncMessageBox(messageBox);
         }
 
         void IMessageBoxService.DisplayAsync(string title, string content, Uri imageLocation, string confirmButtonString, Action confirmButtonAction)
         {
-            var window = _provider.GetMessageBox(confirmButtonAction);
-            window.Title = title;
-            window.Content = content;
-            window.ConfirmButtonString = confirmButtonString;
+            var messageBox = _provider.GetMessageBox(confirmButtonAction);
+            messageBox.Title = title;
+            messageBox.Content = content;
+            messageBox.ConfirmButtonString = confirmButtonString;
             var image = new BitmapImage(imageLocation);
             image.Freeze();
-            window.ImageSource = image;
-            SpawnAsyncMessageBox(window);
+            messageBox.ImageSource = image;
+            SpawnAsyncMessageBox(messageBox);
         }
 
         void IMessageBoxService.DisplayAsync(string title, string content, string confirmButtonString, string declineButtonString, Action confirmButtonAction, Action declineButtonAction)
         {
-            var window = _provider.GetMessageBox(confirmButtonAction, declineButtonAction);
-            window.Title = title;
-            window.Content = content;
-            window.ConfirmButtonString = confirmButtonString;
-            window.DeclineButtonString = declineButtonString;
-            SpawnAsyncMessageBox(window);
+            var messageBox = _provider.GetMessageBox(confirmButtonAction, declineButtonAction);
+            messageBox.Title = title;
+            messageBox.Content = content;
+            messageBox.ConfirmButtonString = confirmButtonString;
+            messageBox.DeclineButtonString = declineButtonString;
+            SpawnAsyncMessageBox(messageBox);
         }
 
         /// <summary>
