@@ -49,7 +49,7 @@ namespace BluetoothUtility.Win
 
         private bool _disposed;
 
-        private static EventWaitHandle _sEventInstall;
+        private static EventWaitHandle _installerStartupEvent;
 
         [DllImport("USER32.DLL", EntryPoint = "FindWindow", CharSet = CharSet.Unicode)]
         private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
@@ -382,7 +382,7 @@ namespace BluetoothUtility.Win
             bool createdNew;
 
             // A second guard: a named event already created by another process also ends this one.
-            _sEventInstall = new EventWaitHandle(false, EventResetMode.ManualReset, "bwbtutilinstaller#startup", out createdNew);
+            _installerStartupEvent = new EventWaitHandle(false, EventResetMode.ManualReset, "bwbtutilinstaller#startup", out createdNew);
 
             if (!createdNew)
             {
