@@ -296,7 +296,7 @@ namespace BluetoothUtility.Win
 
             // The prompt appears only while the registry says autorun has not been checked; the
             // checked flag is written whatever the answer.
-            if (!registry.CheckForAutoRun())
+            if (!registry.HasCheckedAutoRun())
             {
                 var result = _binder.Get<IMessageBoxService>().Display(MainResource.MSG_16_T, MainResource.MSG_16_B, MainResource.BTN_08, MainResource.BTN_07);
 

@@ -25,11 +25,11 @@ namespace BluetoothUtility.Tests.Program
         [Fact]
         public void RecordsTheCheckedStateAndRunsTheInstalledLauncherAtLogIn()
         {
-            Assert.False(_registry.CheckForAutoRun());
+            Assert.False(_registry.HasCheckedAutoRun());
             _registry.SetCheckedAutoRun();
-            Assert.True(_registry.CheckForAutoRun());
+            Assert.True(_registry.HasCheckedAutoRun());
             _registry.SetCheckedAutoRun(0);
-            Assert.False(_registry.CheckForAutoRun());
+            Assert.False(_registry.HasCheckedAutoRun());
 
             // nothing to run while no launcher is installed
             _registry.SetAutoRunTo(true);

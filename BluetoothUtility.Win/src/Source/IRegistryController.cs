@@ -7,7 +7,7 @@ namespace BluetoothUtility.Win.Source
     {
         bool AutoRunEnabled { get; }
 
-        bool CheckForAutoRun();
+        bool HasCheckedAutoRun();
         void SetCheckedAutoRun(int state = 1);
         void SetAutoRunTo(bool state);
         string GetLauncherLocation();

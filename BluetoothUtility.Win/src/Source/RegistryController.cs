@@ -35,7 +35,7 @@ namespace BluetoothUtility.Win.Source
         /// <summary>
         /// True once the user has been asked about autorun (the checked flag is 1).
         /// </summary>
-        public bool CheckForAutoRun()
+        public bool HasCheckedAutoRun()
         {
             using (var key = Registry.CurrentUser.OpenSubKey(RegistryLocations.DefaultRegistryLocation))
             {
