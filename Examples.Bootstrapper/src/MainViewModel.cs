@@ -343,7 +343,7 @@ namespace Examples.Bootstrapper
         {
             OperatingSystem osInfo = Environment.OSVersion;
             Version version = osInfo.Version;
-            Boolean isVaildOS = false;
+            Boolean isValidOS = false;
             Bootstrapper.Engine.Log(LogLevel.Standard, String.Format("Os {0} :: {1} :: {2}", osInfo.Platform, version, osInfo.ServicePack));
             if (osInfo.Platform == PlatformID.Win32NT)
             {
@@ -351,17 +351,17 @@ namespace Examples.Bootstrapper
                 {
                     if (version.Minor != 0)
                     {
-                        isVaildOS = true;
+                        isValidOS = true;
                     }
                 }
 
                 else if (version.Major > 6)
                 {
-                    isVaildOS = true;
+                    isValidOS = true;
                 }
             }
 
-            return isVaildOS;
+            return isValidOS;
         }
         
         private String ApplyFailMessage 
