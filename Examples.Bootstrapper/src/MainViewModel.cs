@@ -51,7 +51,7 @@ namespace Examples.Bootstrapper
         /// Named handles are kept in static fields so the OS objects live as long as the process;
         /// other instances test for them by name.
         /// </summary>
-        private static EventWaitHandle _sEvent;
+        private static EventWaitHandle _startupEvent;
         private static EventWaitHandle _uninstallEvent;
         private static EventWaitHandle _installEvent;
         private Option Option { get; set; }
@@ -333,7 +333,7 @@ namespace Examples.Bootstrapper
             bool createdNew;
             // Named startup event held for the whole run; it is closed only after a successful
             // non-upgrade install.
-            _sEvent = new EventWaitHandle(false, EventResetMode.ManualReset, @"bwbtutilinstaller#startup", out createdNew);
+            _startupEvent = new EventWaitHandle(false, EventResetMode.ManualReset, @"bwbtutilinstaller#startup", out createdNew);
         }
 
         /// <summary>
@@ -626,7 +626,7 @@ namespace Examples.Bootstrapper
                     if(Bootstrapper.Command.Relation != RelationType.Upgrade)
                     {
                         MainBodyText = MainResource.INS_004_01;                   
-                        _sEvent.Close();
+                        _startupEvent.Close();
                     }
                 }
                 else
