@@ -225,7 +225,7 @@ namespace Examples.Bootstrapper
                 // When the app is running the install waits: a worker polls until it exits, then a
                 // timer starts the plan.
                 ApplicationHasClosedEvent += MainViewModel_ApplicationHasClosed;
-                ThreadPool.QueueUserWorkItem(OnApplicationHasClosed);
+                ThreadPool.QueueUserWorkItem(WaitForApplicationToClose);
             }
             else
             {
@@ -738,7 +738,7 @@ namespace Examples.Bootstrapper
             }
         }
 
-        private void OnApplicationHasClosed(object sender)
+        private void WaitForApplicationToClose(object state)
         {
             const bool isOpen = true;
             SetCloseButtonState(true);
