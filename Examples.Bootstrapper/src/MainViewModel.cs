@@ -740,11 +740,10 @@ namespace Examples.Bootstrapper
 
         private void WaitForApplicationToClose(object state)
         {
-            const bool isOpen = true;
             SetCloseButtonState(true);
             // Busy-waits with no sleep until the app exits, which keeps one thread pool thread at
             // full load.
-            while (isOpen && IsExeRunning()){}
+            while (IsExeRunning()){}
             if (ApplicationHasClosedEvent != null)
             {
                 ApplicationHasClosedEvent();
