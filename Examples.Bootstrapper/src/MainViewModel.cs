@@ -321,7 +321,7 @@ namespace Examples.Bootstrapper
             Bootstrapper.ApplyComplete += OnApplyComplete;
             Bootstrapper.DetectPackageComplete += OnDetectPackageComplete;
             Bootstrapper.PlanComplete += OnPlanComplete;
-            Bootstrapper.DetectRelatedBundle += OnDetectRelatedBundleComplete;
+            Bootstrapper.DetectRelatedBundle += OnDetectRelatedBundle;
             Bootstrapper.CacheAcquireProgress += Bootstrapper_CacheAcquireProgress;
             Bootstrapper.ExecuteProgress += Bootstrapper_ExecuteProgress;
             Bootstrapper.ResolveSource += Bootstrapper_OnResolveSource;
@@ -705,7 +705,7 @@ namespace Examples.Bootstrapper
             }
         }
         
-        private void OnDetectRelatedBundleComplete(object sender, DetectRelatedBundleEventArgs e)
+        private void OnDetectRelatedBundle(object sender, DetectRelatedBundleEventArgs e)
         {
             switch (e.Operation)
             {
