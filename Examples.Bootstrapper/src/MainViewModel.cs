@@ -755,11 +755,11 @@ namespace Examples.Bootstrapper
             // we only want to allow download if there is a download url
             if (!string.IsNullOrEmpty(e.DownloadSource))
             {
-                // With no download URL the engine is told to keep looking locally.
                 e.Result = Result.Download;
             }
             else
             {
+                // With no download URL the engine is told to keep looking locally.
                 e.Result = Result.Ok;
             }
             Bootstrapper.Engine.Log(LogLevel.Standard, string.Format("OnResolveSource: Result - {0}", e.Result));
