@@ -46,13 +46,13 @@ namespace Logger.log4net
 
         public void Error(string message) => _log.Error(message);
 
-        public void Error(Exception message) => _log.Error(message.Message, message);
+        public void Error(Exception exception) => _log.Error(exception.Message, exception);
 
         public void ErrorFormat(string format, params object[] args) => _log.ErrorFormat(format, args);
 
         public void Fatal(string message) => _log.Fatal(message);
 
-        public void Fatal(Exception message) => _log.Fatal(message.Message, message);
+        public void Fatal(Exception exception) => _log.Fatal(exception.Message, exception);
 
         public void FatalFormat(string format, params object[] args) => _log.FatalFormat(format, args);
 
