@@ -53,7 +53,7 @@ namespace SpeakerInformationManager.Core.Concretes
         private async Task<IWebResponseMessage> _Send(IWebRequestMessage request)
         {
             // Send blocks on this task, so the continuation must not need the caller's context.
-            var response = await HttpClient.SendAsync(request.ResponseMessage).ConfigureAwait(false);
+            var response = await HttpClient.SendAsync(request.RequestMessage).ConfigureAwait(false);
             return new WebResponseMessage(response);
         }
 

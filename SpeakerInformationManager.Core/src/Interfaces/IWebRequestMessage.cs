@@ -10,7 +10,7 @@ namespace SpeakerInformationManager.Core.Interfaces
     public interface IWebRequestMessage : IDisposable
     {
 
-        HttpRequestMessage ResponseMessage { get; set; }
+        HttpRequestMessage RequestMessage { get; set; }
 
         string Method { get; set; }
 
