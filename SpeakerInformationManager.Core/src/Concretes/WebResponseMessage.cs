@@ -20,12 +20,9 @@ namespace SpeakerInformationManager.Core.Concretes
         {
         }
 
-        /// <summary>
-        /// The argument is stored as the response message despite its parameter name.
-        /// </summary>
-        public WebResponseMessage(HttpResponseMessage requestMessage)
+        public WebResponseMessage(HttpResponseMessage responseMessage)
         {
-            this.ResponseMessage = requestMessage;
+            this.ResponseMessage = responseMessage;
         }
 
         #endregion
