@@ -444,7 +444,7 @@ namespace SpeakerInformationManager.Core
             }
             else
             {
-                CallSpeakerInfoXmlError(this, 400, pPath);
+                CallSpeakerInfoXmlError(this, SpeakerInfoErrorEventArgs.IOReadError, pPath);
             }
             // A refresh from the server is always attempted afterwards, even when the local file
             // was missing.
@@ -648,7 +648,7 @@ namespace SpeakerInformationManager.Core
                         }
                         else
                         {
-                            CallSpeakerInfoXmlError(this, 201, server.ServerUrl.AbsoluteUri);
+                            CallSpeakerInfoXmlError(this, SpeakerInfoErrorEventArgs.ServerUnreachable, server.ServerUrl.AbsoluteUri);
                             success = false;
                         }
                     }
@@ -674,12 +674,12 @@ namespace SpeakerInformationManager.Core
                 HttpWebResponse response = (HttpWebResponse)((WebException)ex).Response;
                 if (response == null)
                 {
-                    CallSpeakerInfoXmlError(this, 201, "");
+                    CallSpeakerInfoXmlError(this, SpeakerInfoErrorEventArgs.ServerUnreachable, "");
                     found = true;
                 }
                 else if (response.StatusCode == HttpStatusCode.NotFound)
                 {
-                    CallSpeakerInfoXmlError(this, 200, "");
+                    CallSpeakerInfoXmlError(this, SpeakerInfoErrorEventArgs.ServerError, "");
                     found = true;
                 }
             }
@@ -687,7 +687,7 @@ namespace SpeakerInformationManager.Core
             // including non-web exceptions, is reported as 300.
             if (found == false)
             {
-                CallSpeakerInfoXmlError(this, 300, "");
+                CallSpeakerInfoXmlError(this, SpeakerInfoErrorEventArgs.DownloadInterrupted, "");
             }
             _logger.FatalFormat("{0}", ex);
         }
@@ -704,7 +704,7 @@ namespace SpeakerInformationManager.Core
             }
             catch
             {
-                CallSpeakerInfoXmlError(this, 501, doc);
+                CallSpeakerInfoXmlError(this, SpeakerInfoErrorEventArgs.XmlParseError, doc);
                 return false;
             }
 
@@ -716,7 +716,7 @@ namespace SpeakerInformationManager.Core
                 // that as 501.
                 if (xmlElements.ElementAt(0).Name != "version")
                 {
-                    CallSpeakerInfoXmlError(this, 501, doc);
+                    CallSpeakerInfoXmlError(this, SpeakerInfoErrorEventArgs.XmlParseError, doc);
                     return false;
                 }
                 // The background check and CacheFirmwareXml may parse at once; one at a time
@@ -730,7 +730,7 @@ namespace SpeakerInformationManager.Core
             }
             catch
             {
-                CallSpeakerInfoXmlError(this, 501, doc);
+                CallSpeakerInfoXmlError(this, SpeakerInfoErrorEventArgs.XmlParseError, doc);
                 success = false;
             }
             return success;

@@ -303,7 +303,7 @@ namespace SpeakerInformationManager.Core
             {
                 if (SpeakerInfoDownloadError != null)
                 {
-                    SpeakerInfoDownloadError(this, new SpeakerInfoDownloadErrorEventArgs(101, ""));
+                    SpeakerInfoDownloadError(this, new SpeakerInfoDownloadErrorEventArgs(SpeakerInfoErrorEventArgs.NoDownloadParameters, ""));
                 }
                 return;
             }
@@ -940,7 +940,7 @@ namespace SpeakerInformationManager.Core
                 {
                     _logger.Error("DownloadFileAsync:: Download was cancelled");
                 }
-                    CallSpeakerInfoDownloadError(this, 300, "", HttpStatusCode.Unused);
+                    CallSpeakerInfoDownloadError(this, SpeakerInfoErrorEventArgs.DownloadInterrupted, "", HttpStatusCode.Unused);
             }
         }
         private void HandleWebException(WebException webEx)
@@ -951,11 +951,11 @@ namespace SpeakerInformationManager.Core
             {
                 if (null == response)
                 {
-                    CallSpeakerInfoDownloadError(this, 201, "", HttpStatusCode.NotFound);
+                    CallSpeakerInfoDownloadError(this, SpeakerInfoErrorEventArgs.ServerUnreachable, "", HttpStatusCode.NotFound);
                 }
                 else
                 {
-                    CallSpeakerInfoDownloadError(this, 200, "", response.StatusCode);
+                    CallSpeakerInfoDownloadError(this, SpeakerInfoErrorEventArgs.ServerError, "", response.StatusCode);
                 }
             }
         }
@@ -975,7 +975,7 @@ namespace SpeakerInformationManager.Core
                 if (!(bool)DownloadParams.OptionalMethod(DownloadParams.DownloadFile))
                 {
                     successful = false;
-                    CallSpeakerInfoDownloadError(this, 301, DownloadParams.DownloadFile, HttpStatusCode.Unused);
+                    CallSpeakerInfoDownloadError(this, SpeakerInfoErrorEventArgs.DownloadChecksumFailure, DownloadParams.DownloadFile, HttpStatusCode.Unused);
                 }
             }
             if (successful)
@@ -1019,7 +1019,7 @@ namespace SpeakerInformationManager.Core
             SpeakerDownloadDataModel downloadParams;
             if (input == null)
             {
-                CallSpeakerInfoDownloadError(this, 101);
+                CallSpeakerInfoDownloadError(this, SpeakerInfoErrorEventArgs.NoDownloadParameters);
                 return null;
             }
             downloadParams = (SpeakerDownloadDataModel)input;
@@ -1034,7 +1034,7 @@ namespace SpeakerInformationManager.Core
                 }
                 catch
                 {
-                    CallSpeakerInfoDownloadError(this, 404, downloadParams.DownloadFile);
+                    CallSpeakerInfoDownloadError(this, SpeakerInfoErrorEventArgs.IODeleteError, downloadParams.DownloadFile);
                     return null;
                 }
             }
@@ -1134,7 +1134,7 @@ namespace SpeakerInformationManager.Core
                 // silent.
                 if(pFirmware)
                 {
-                    CallSpeakerInfoDownloadError(this, 403, pSource, HttpStatusCode.Unused);
+                    CallSpeakerInfoDownloadError(this, SpeakerInfoErrorEventArgs.IOExtractFailed, pSource, HttpStatusCode.Unused);
                 }
             }
             finally
