@@ -23,7 +23,7 @@ namespace SpeakerInformationManager.Core.Profiling
         private readonly IDictionary<string, DateTime> _profiledSpeakers;
         private static readonly ILog Logger = LogManager.GetLogger<Profiler>();
         private readonly IWebClientFactory _clientFactory;
-        private readonly IWebRequestMessageFactory _requestRequestFactory;
+        private readonly IWebRequestMessageFactory _requestFactory;
         public static IFile File { get; set; }
         
 
@@ -39,7 +39,7 @@ namespace SpeakerInformationManager.Core.Profiling
             _profilingXml = profilingXml;
             _profiledSpeakers = profiledSpeakers;
             _clientFactory = clientFactory;
-            _requestRequestFactory = requestFactory;
+            _requestFactory = requestFactory;
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace SpeakerInformationManager.Core.Profiling
             {
                 using (IWebClient client = _clientFactory.Create())
                 {
-                    using (var webRequestMessage = _requestRequestFactory.Create(CreateProfilingUrl(xmlDoc, packages), "GET"))
+                    using (var webRequestMessage = _requestFactory.Create(CreateProfilingUrl(xmlDoc, packages), "GET"))
                     {
                         using (IWebResponseMessage response = client.Send(webRequestMessage))
                         {
@@ -303,7 +303,7 @@ namespace SpeakerInformationManager.Core.Profiling
 
             // The base address comes from FirmwareXmlServer, so its configured overrides apply
             // here as well.
-            var serverUrl = new FirmwareXmlServer(_clientFactory, _requestRequestFactory).GetWebRequestMessage().RequestUri.AbsoluteUri + "?";
+            var serverUrl = new FirmwareXmlServer(_clientFactory, _requestFactory).GetWebRequestMessage().RequestUri.AbsoluteUri + "?";
 
             //Build the data parameters for profiling
             foreach (KeyValuePair<string, List<SpeakerProfileModel>> entry in speakerProfiles.Where(entry => entry.Value.Count > 0))
