@@ -143,15 +143,15 @@ namespace SpeakerInformationManager.Core.Profiling
             
             foreach (XElement speaker in profilesXml.Elements("Speaker"))
             {
-                string xmmac = "";
+                string xmlMac = "";
                 string fw = "";
                 try
                 {
-                    xmmac = speaker.Elements(Mac).FirstOrDefault().Value;
+                    xmlMac = speaker.Elements(Mac).FirstOrDefault().Value;
                     fw = speaker.Elements(FirmwareVersion).FirstOrDefault().Value;
                 }
                 catch { }
-                if (last6 == xmmac && firmwareVersion == fw)
+                if (last6 == xmlMac && firmwareVersion == fw)
                 {
                     return false;
                 }
