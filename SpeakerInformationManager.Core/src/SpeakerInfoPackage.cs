@@ -1099,14 +1099,14 @@ namespace SpeakerInformationManager.Core
                             _logger.InfoFormat("SpeakerInfoPackage::UnpackZipFile:: Skipping entry {0}", zipFileEntry.Name);
                             continue;
                         }
-                        bool fileNeedsCopying = false;
+                        bool fileAlreadyUnpacked = false;
                         var checkFile = Path.Combine(pFirmware ? _fwFolder : _imagesFolder, zipFileEntry.Name);
                         // A file already there with the entry's size is skipped.
                         if (File.Exists(checkFile) && File.GetSize(checkFile) == zipFileEntry.Size)
                         {
-                            fileNeedsCopying = true;
+                            fileAlreadyUnpacked = true;
                         }
-                        if (!fileNeedsCopying)
+                        if (!fileAlreadyUnpacked)
                         {
                             byte[] buffer = new byte[4096];
                             Stream zipStream = zipFile.GetInputStream(zipFileEntry);
