@@ -436,15 +436,15 @@ namespace SpeakerInformationManager.Core
             else
             {
                 _logger.InfoFormat(@"SpeakerInfoPackage::GetSpeakerImage:: Image --{0}-- does not exist", imageName);
-                var   tmpZipFile = ImageZipFile;
-                var   tmpZipFile2 = Path.Combine(Directory.GetParent(Directory.GetParent(_imagesFolder)), string.Format(CultureInfo.InvariantCulture,
+                var downloadedZipFile = ImageZipFile;
+                var productZipFile = Path.Combine(Directory.GetParent(Directory.GetParent(_imagesFolder)), string.Format(CultureInfo.InvariantCulture,
  "{0}.zip", Metadata[ProductCode]));
                 // A local zip is tried before downloading: first the zip FetchImage left in downloads, then
                 // "<ProductCode>.zip" two levels above the images folder. A download is started
                 // only when neither exists.
-                if (File.Exists(tmpZipFile))
+                if (File.Exists(downloadedZipFile))
                 {
-                    UnpackZipFile(tmpZipFile, false);
+                    UnpackZipFile(downloadedZipFile, false);
                     if (File.Exists(imagePath))
                     {
                         _logger.Info("SpeakerInfoPackage::GetSpeakerImage:: Unpacked image");
@@ -454,9 +454,9 @@ namespace SpeakerInformationManager.Core
                         CheckPackageState();
                     }
                 }
-                else if (File.Exists(tmpZipFile2))
+                else if (File.Exists(productZipFile))
                 {
-                    UnpackZipFile(tmpZipFile2, false);
+                    UnpackZipFile(productZipFile, false);
                     if (File.Exists(imagePath))
                     {
                         _logger.Info("SpeakerInfoPackage::GetSpeakerImage:: Unpacked image");
