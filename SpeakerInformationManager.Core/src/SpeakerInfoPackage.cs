@@ -896,7 +896,7 @@ namespace SpeakerInformationManager.Core
 
                     _logger.WarnFormat("AggregateException Item : {0}", x);
                     //So far only WebExceptions or HttpRequestException till have meaning to us here
-                    bool exrHandled = false;
+                    bool innerHandled = false;
                     var httpRequestEx = x as HttpRequestException;
                     var webEx = x as WebException;
                     if (httpRequestEx != null)
@@ -908,11 +908,11 @@ namespace SpeakerInformationManager.Core
                     if (webEx != null)
                     {
                         HandleWebException(webEx);
-                        exrHandled = true;
+                        innerHandled = true;
                         handled = true;
                     }
 
-                    _logger.WarnFormat("Aggregate exception handled - [{0}]", exrHandled);
+                    _logger.WarnFormat("Aggregate exception handled - [{0}]", innerHandled);
 
                     return true;
                 });
