@@ -392,9 +392,9 @@ namespace SpeakerInformationManager.Core
             {
                 // Every dictionary must have a "firmware" key, or the indexer throws.
                 // MatchesFirmware and BestMatchFirmware rely on the same rule.
-                var pFirmComparison = CompareFirmwareVersion(firmVersion, firmwareDict[FwVersion]);
+                var firmwareComparison = CompareFirmwareVersion(firmVersion, firmwareDict[FwVersion]);
 
-                if (pFirmComparison == 1)
+                if (firmwareComparison == 1)
                 {
                     string minVersion;
                     firmwareDict.TryGetValue(FwMinVersion, out minVersion);
