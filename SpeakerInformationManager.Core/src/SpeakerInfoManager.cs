@@ -462,8 +462,8 @@ namespace SpeakerInformationManager.Core
             // With no cached manifest the download goes straight to the cache path; otherwise it
             // lands in the temp directory so it can be compared against the cached copy before
             // replacing it.
-            String downloadedLoad = !File.Exists(_firmwareXmlCache)? _firmwareXmlCache : Path.Combine( FileSystem.TempDirectory, "firmware.xml");
-            DownloadFirmwareXmlCheckVersionTask(downloadedLoad);
+            String downloadPath = !File.Exists(_firmwareXmlCache)? _firmwareXmlCache : Path.Combine( FileSystem.TempDirectory, "firmware.xml");
+            DownloadFirmwareXmlCheckVersionTask(downloadPath);
         }
 
         private async void DownloadFirmwareXmlCheckVersionTask(object pPath)
