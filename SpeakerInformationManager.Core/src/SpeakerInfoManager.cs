@@ -183,13 +183,11 @@ namespace SpeakerInformationManager.Core
                     // dictionary while enumerating it throws.
                     List<String> removedSpeakers = _profiledSpeakers.Where((pairs) =>
                     {
-                        KeyValuePair<String, DateTime> kva = pairs;
                         // Speakers profiled more than seven days ago are removed.
-                        return DateTime.Now - kva.Value > new TimeSpan(7, 0, 0, 0);
+                        return DateTime.Now - pairs.Value > new TimeSpan(7, 0, 0, 0);
                     }).Select((pairs)=>
                     {
-                        KeyValuePair<String, DateTime> kva = pairs;
-                        return kva.Key;
+                        return pairs.Key;
                     }).ToList();
 
                     foreach (String mac in removedSpeakers)
