@@ -789,7 +789,7 @@ namespace SpeakerInformationManager.Core
                         // Images are fetched or unzipped only for the first colour of a product in
                         // this pass; the other colours are marked out of date, which raises
                         // Available for them further down.
-                        if (productCodes.Contains((String)speakerNode.Name.LocalName) == false)
+                        if (productCodes.Contains(speakerNode.Name.LocalName) == false)
                         {
                             // The backslash separator must match the key CacheImages built with
                             // Path.Combine, or the pre-supplied zip is never found; the entry is
