@@ -935,7 +935,7 @@ namespace BluetoothUtility.Core
 
             var currentDevice = _libraryService.CurrentDevice;
 
-            var eepromInterface = currentDevice?.BestInterfaceForProtocol<IEepromDeviceInteface>();
+            var eepromInterface = currentDevice?.BestInterfaceForProtocol<IEepromDeviceInterface>();
             eepromInterface?.PushInEepromVersion(e.EepromVersion);
 
             // Check new firmware number of Px so we can confirm whether PxFtm worked or not

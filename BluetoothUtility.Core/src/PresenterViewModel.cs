@@ -244,7 +244,7 @@ namespace BluetoothUtility.Core
 
 						_boxService.CloseMessageBoxes();
 
-						var eeprom = e.NewDevice.BestInterfaceForProtocol<IEepromDeviceInteface>();
+						var eeprom = e.NewDevice.BestInterfaceForProtocol<IEepromDeviceInterface>();
 						if (eeprom != null && !eeprom.IsValidEepromVersion())
 						{
 							// With an invalid EEPROM version, the device is sent to FTM and not

@@ -548,7 +548,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                             // device can pick it up after it leaves FTM and comes back with its
                             // normal PID.
                             _locationToEeprom.Add(id, BitConverter.ToInt32(data, 4));
-                            ((IEepromDeviceInteface)deviceInterface).ExitFTM();
+                            ((IEepromDeviceInterface)deviceInterface).ExitFTM();
                             return;
                         }
                         else
@@ -556,12 +556,12 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                             var id = hidInteractor.GetLocationId(hidModel.Path);
                             if (!_locationToEeprom.ContainsKey(id))
                             {
-                                ((IEepromDeviceInteface)deviceInterface).EnterFTM();
+                                ((IEepromDeviceInterface)deviceInterface).EnterFTM();
                                 // Returning here leaves the device unregistered on purpose. It is
                                 // expected to reappear under the FTM PID.
                                 return;
                             }
-                            ((IEepromDeviceInteface)deviceInterface).PushInEepromVersion(_locationToEeprom[id]);
+                            ((IEepromDeviceInterface)deviceInterface).PushInEepromVersion(_locationToEeprom[id]);
                             _locationToEeprom.Remove(id);
                         }
                     }

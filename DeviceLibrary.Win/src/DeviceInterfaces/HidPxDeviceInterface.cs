@@ -10,7 +10,7 @@ using DeviceLibrary.Win.Hid;
 namespace DeviceLibrary.Win.DeviceInterfaces
 {
     // ReSharper disable once InconsistentNaming
-    internal class HidPxDeviceInterface : HidPWirelessDeviceInterface, ICypressDeviceInterface, IInfoDeviceInterface, IEepromDeviceInteface
+    internal class HidPxDeviceInterface : HidPWirelessDeviceInterface, ICypressDeviceInterface, IInfoDeviceInterface, IEepromDeviceInterface
     {
         /// <summary>
         /// Every raw command on this interface is sent and read under this one report id.
@@ -210,24 +210,24 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
         #endregion //IInfoDeviceInterface
 
-        #region IEepromDeviceInteface
+        #region IEepromDeviceInterface
 
-        void IEepromDeviceInteface.EnterFTM()
+        void IEepromDeviceInterface.EnterFTM()
         {
             Wrapper.SendRawCommand(DeviceRef, ReportId, (byte)PxCommand.EnterFtm, InputReportLength, 0x01);
         }
-        void IEepromDeviceInteface.ExitFTM()
+        void IEepromDeviceInterface.ExitFTM()
         {
             Wrapper.SendRawCommand(DeviceRef, ReportId, (byte)PxCommand.ExitFtm, InputReportLength, 0x01);
         }
 
-        bool IEepromDeviceInteface.IsValidEepromVersion()
+        bool IEepromDeviceInterface.IsValidEepromVersion()
         {
             // Zero means no EEPROM version has been pushed.
             return _eepromVersion != 0;
         }
 
-        void IEepromDeviceInteface.PushInEepromVersion(int eepromVersion)
+        void IEepromDeviceInterface.PushInEepromVersion(int eepromVersion)
         {
             _eepromVersion = eepromVersion;
         }

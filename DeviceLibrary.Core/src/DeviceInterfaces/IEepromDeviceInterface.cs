@@ -3,7 +3,7 @@ namespace DeviceLibrary.Core.DeviceInterfaces
     /// <summary>
     /// This does not extend IDeviceInterface, so it can be implemented on its own.
     /// </summary>
-    public interface IEepromDeviceInteface
+    public interface IEepromDeviceInterface
 	{
 		void EnterFTM();
 		void ExitFTM();
