@@ -906,7 +906,7 @@ namespace BluetoothUtility.Core
             Log.DebugFormat("Update failure - {0}", e.ErrorCode);
 
             var fwDriver = (IFirmwareDriver) sender;
-            fwDriver.FirmwareProgessChanged -= FirmwareUpdateProgessChanged;
+            fwDriver.FirmwareProgressChanged -= FirmwareUpdateProgessChanged;
             fwDriver.FirmwareUpdateFailure -= FirmwareUpdateFailure;
             fwDriver.FirmwareUpdateSucceeded -= FirmwareUpdateSucceeded;
 
@@ -961,7 +961,7 @@ namespace BluetoothUtility.Core
             }
 
             var fwDriver = (IFirmwareDriver) sender;
-            fwDriver.FirmwareProgessChanged -= FirmwareUpdateProgessChanged;
+            fwDriver.FirmwareProgressChanged -= FirmwareUpdateProgessChanged;
             fwDriver.FirmwareUpdateFailure -= FirmwareUpdateFailure;
             fwDriver.FirmwareUpdateSucceeded -= FirmwareUpdateSucceeded;
 
@@ -1026,7 +1026,7 @@ namespace BluetoothUtility.Core
 
                 _driver = firmwareInterface.GetFirmwareDriver();
 
-                _driver.FirmwareProgessChanged += FirmwareUpdateProgessChanged;
+                _driver.FirmwareProgressChanged += FirmwareUpdateProgessChanged;
                 _driver.FirmwareUpdateFailure += FirmwareUpdateFailure;
                 _driver.FirmwareUpdateSucceeded += FirmwareUpdateSucceeded;
 

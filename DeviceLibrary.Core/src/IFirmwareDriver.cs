@@ -5,7 +5,7 @@ namespace DeviceLibrary.Core
 	public interface IFirmwareDriver
 	{
         event System.EventHandler<FirmwareUpdateSucceededEventArgs> FirmwareUpdateSucceeded;
-        event System.EventHandler<FirmwareProgressEventArgs> FirmwareProgessChanged;
+        event System.EventHandler<FirmwareProgressEventArgs> FirmwareProgressChanged;
         event System.EventHandler<FirmwareUpdateFailureEventArgs> FirmwareUpdateFailure;
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
 
             public Run(IFirmwareDriver driver, string package)
             {
-                driver.FirmwareProgessChanged += (sender, args) => Progress.Enqueue(args.CurrentProgress);
+                driver.FirmwareProgressChanged += (sender, args) => Progress.Enqueue(args.CurrentProgress);
                 driver.FirmwareUpdateSucceeded += (sender, args) =>
                 {
                     Eeprom = args.EepromVersion;

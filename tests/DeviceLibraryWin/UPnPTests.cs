@@ -80,7 +80,7 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
 
                 var reported = new BlockingCollection<int>();
                 var succeeded = new ManualResetEventSlim();
-                driver.FirmwareProgessChanged += (sender, args) => reported.Add(args.CurrentProgress);
+                driver.FirmwareProgressChanged += (sender, args) => reported.Add(args.CurrentProgress);
                 driver.FirmwareUpdateSucceeded += (sender, args) => succeeded.Set();
                 driver.ApplyFirmware(string.Empty);
                 var steps = Enumerable.Range(0, 4).Select(i => reported.TryTake(out var step, 10000) ? step : -1).ToArray();

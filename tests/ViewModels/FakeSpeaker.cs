@@ -208,7 +208,7 @@ namespace BluetoothUtility.Tests.ViewModels
         public Action OnApply { get; set; }
 
         public event EventHandler<FirmwareUpdateSucceededEventArgs> FirmwareUpdateSucceeded;
-        public event EventHandler<FirmwareProgressEventArgs> FirmwareProgessChanged;
+        public event EventHandler<FirmwareProgressEventArgs> FirmwareProgressChanged;
         public event EventHandler<FirmwareUpdateFailureEventArgs> FirmwareUpdateFailure;
 
         public override void Init()
@@ -232,7 +232,7 @@ namespace BluetoothUtility.Tests.ViewModels
 
         public void Progress(int percent)
         {
-            FirmwareProgessChanged?.Invoke(this, new FirmwareProgressEventArgs(percent));
+            FirmwareProgressChanged?.Invoke(this, new FirmwareProgressEventArgs(percent));
         }
 
         public void Succeed()

@@ -19,7 +19,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public event EventHandler<FirmwareUpdateSucceededEventArgs> FirmwareUpdateSucceeded;
-        public event EventHandler<FirmwareProgressEventArgs> FirmwareProgessChanged;
+        public event EventHandler<FirmwareProgressEventArgs> FirmwareProgressChanged;
         public event EventHandler<FirmwareUpdateFailureEventArgs> FirmwareUpdateFailure;
 
         private bool _lostDevice;
@@ -319,9 +319,9 @@ namespace DeviceLibrary.Win.FirmwareDrivers
 
         private void RaiseFirmwareProgressChanged(int progress)
         {
-            if (FirmwareProgessChanged != null)
+            if (FirmwareProgressChanged != null)
             {
-                FirmwareProgessChanged(this, new FirmwareProgressEventArgs(progress));
+                FirmwareProgressChanged(this, new FirmwareProgressEventArgs(progress));
             }
         }
 
