@@ -222,7 +222,7 @@ namespace DeviceLibrary.Core
                 interfacesToRemove.Add(deviceInterface);
             }
 
-            interfacesToRemove.ForEach(c => device.RemoveInterface((IDeviceInterface) c));
+            interfacesToRemove.ForEach(c => device.RemoveInterface(c));
 
             if (device.HasInterfaces() || _resettingDevices.Contains(oldKey) || _retainingDevices.Contains(oldKey))
             {
@@ -233,10 +233,10 @@ namespace DeviceLibrary.Core
             
             // The interfaces are put back only while the lost event fires, so handlers can still
             // read what the device exposed, then removed again.
-            interfacesToRemove.ForEach(c => device.AddInterface((IDeviceInterface) c));
+            interfacesToRemove.ForEach(c => device.AddInterface(c));
             _devices.Remove(oldKey);
             CallDidLoseDevice(device);
-            interfacesToRemove.ForEach(c => device.RemoveInterface((IDeviceInterface) c));
+            interfacesToRemove.ForEach(c => device.RemoveInterface(c));
         }
 
         /// <summary>
