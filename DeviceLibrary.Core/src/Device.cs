@@ -107,7 +107,7 @@ namespace DeviceLibrary.Core
                     {
                         // Interfaces not derived from DeviceInterface rank lowest, alongside
                         // NoPriority.
-                        return 0;
+                        return DeviceInterface.NoPriority;
                     }
                     //return the device's registered priority for the interface
                     return deviceInterface.PriorityForInterface(interfaceName);
