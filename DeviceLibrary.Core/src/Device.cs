@@ -133,11 +133,11 @@ namespace DeviceLibrary.Core
                 }
 
                 var message = string.Empty;
-                var deviceInterface = Interfaces[interfaceName];
-                if (deviceInterface != null)
+                var interfaceList = Interfaces[interfaceName];
+                if (interfaceList != null)
                 {
                     message = " removing [" + interfaceName + "],";
-                    deviceInterface.Remove(remInterface);
+                    interfaceList.Remove(remInterface);
                 }
                 // An empty list is removed rather than kept so BestInterfaceForProtocol never
                 // indexes into an empty list.
@@ -179,11 +179,11 @@ namespace DeviceLibrary.Core
             }
 
             //if both devices have an Info interface then compare their MAC addresses
-            var localDevice = ((IDevice) this).BestInterfaceForProtocol<IInfoDeviceInterface>();
-            var otherDevice = ((IDevice)device).BestInterfaceForProtocol<IInfoDeviceInterface>();
-            if (localDevice != null && otherDevice != null)
+            var localInfo = ((IDevice) this).BestInterfaceForProtocol<IInfoDeviceInterface>();
+            var otherInfo = ((IDevice)device).BestInterfaceForProtocol<IInfoDeviceInterface>();
+            if (localInfo != null && otherInfo != null)
             {
-                return string.Compare(localDevice.MacAddress, otherDevice.MacAddress, StringComparison.OrdinalIgnoreCase) == 0;
+                return string.Compare(localInfo.MacAddress, otherInfo.MacAddress, StringComparison.OrdinalIgnoreCase) == 0;
             }
 
             //no else, all cases are already covered
