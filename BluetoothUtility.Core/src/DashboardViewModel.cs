@@ -105,8 +105,8 @@ namespace BluetoothUtility.Core
 		public override void Cleanup()
 		{
 			Log.Debug("Cleanup called");
-			((ViewModelBase)(object)SideBarControl).Cleanup();
-			((ViewModelBase)(object)TabControl).Cleanup();
+			((ViewModelBase)SideBarControl).Cleanup();
+			((ViewModelBase)TabControl).Cleanup();
 			base.Cleanup();
 		}
 

@@ -92,7 +92,7 @@ namespace BluetoothUtility.Core
 			Log.Debug("Cleanup called");
 			foreach (var item in SettingViews)
 			{
-				((ViewModelBase)(object)item).Cleanup();
+				((ViewModelBase)item).Cleanup();
 			}
 			
 			base.Cleanup();

@@ -41,7 +41,7 @@ namespace BluetoothUtility.Core.Source
 				}
 				else
 				{
-					package = simService.GetPackage((Int16) usbVid, (Int16) usbPid);
+					package = simService.GetPackage(usbVid, usbPid);
 					Log.InfoFormat("Using package from [VID:{0} PID:{1}]", usbInterface.VendorId, usbInterface.ProductId);
 				}
 			}
