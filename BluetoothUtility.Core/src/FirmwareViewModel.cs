@@ -120,9 +120,7 @@ namespace BluetoothUtility.Core
                         }
                     }
 
-                    var package = _package;
-
-                    if (package.IsNewerFirmwareAvailable(infoInterface.FirmwareVersion))
+                    if (_package.IsNewerFirmwareAvailable(infoInterface.FirmwareVersion))
                     {
                         // update required
                         DisplayUpdateRequiredScreen(ParseDisplayFirmwareVersion(infoInterface.FirmwareVersion), _package.GetLatestFirmwareVersion(infoInterface.FirmwareVersion));

@@ -274,9 +274,7 @@ namespace BluetoothUtility.Core
 		private ISpeakerInfoPackage GetPackageForFoundDevice(IDevice device)
 		{
 			Log.Info("Checking if found device is supported");
-			var package = device.GetPackage(_simService);
-
-			return package;
+			return device.GetPackage(_simService);
 		}
 
 		/// <summary>
