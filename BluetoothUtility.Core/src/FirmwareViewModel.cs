@@ -972,9 +972,9 @@ namespace BluetoothUtility.Core
 
             // If the updated device is not yet reporting info, this waits for it to reappear
             // through the device-found message.
-            var infoInterface2 = currentDevice?.BestInterfaceForProtocol<IInfoDeviceInterface>();
+            var updatedInfoInterface = currentDevice?.BestInterfaceForProtocol<IInfoDeviceInterface>();
 
-            if (infoInterface2 != null)
+            if (updatedInfoInterface != null)
             {
                 DeviceFoundAfterUpdate(currentDevice);
             }
@@ -1043,9 +1043,9 @@ namespace BluetoothUtility.Core
                 {
                     // device had been retried and hit Cancel and entered Dfu fast - attempt to enter firmware mode again
                     Log.Info("Found an info interface - attempting to put into dfu mode again");
-                    var firmwareInterface2 = newDevice.BestInterfaceForProtocol<IFirmwareModeDeviceInterface>();
+                    var firmwareModeInterface = newDevice.BestInterfaceForProtocol<IFirmwareModeDeviceInterface>();
 
-                    firmwareInterface2?.EnterFirmwareMode();
+                    firmwareModeInterface?.EnterFirmwareMode();
                 }
             }
         }
