@@ -443,10 +443,10 @@ namespace BluetoothUtility.Core
                         return;
                     }
 
-                    int fakeBattery;
+                    int batteryLevel;
                     // An unparseable battery level skips the check entirely and lets the update
                     // continue.
-                    if (int.TryParse(infoInterface.BatteryLevel, out fakeBattery))
+                    if (int.TryParse(infoInterface.BatteryLevel, out batteryLevel))
                     {
                         // The default minimum is 26 percent, and the application config can
                         // override it.
@@ -457,7 +457,7 @@ namespace BluetoothUtility.Core
                             batteryThreshold = (int) _appConfig.FakeBatteryThreshold;
                         }
 
-                        if (fakeBattery < batteryThreshold)
+                        if (batteryLevel < batteryThreshold)
                         {
                             _boxService.Display(MainResource.MSG_06_T, MainResource.MSG_14_B, MainResource.BTN_06, "");
                             return;

@@ -136,7 +136,7 @@ namespace BluetoothUtility.Core
 			{
 				// Stays true when there is no mode interface or the device is in Service
 				// or Dfu mode. Only then does the package check run.
-				var newPackageFound = true;
+				var checkPackage = true;
 
 				var modeInterface = e.NewDevice.BestInterfaceForProtocol<IModeInfoDeviceInterface>();
 
@@ -145,7 +145,7 @@ namespace BluetoothUtility.Core
 					// A device in normal firmware mode skips the package, Cypress and DFU checks.
 					// It is only put into service mode, so it never becomes current through this
 					// path.
-					newPackageFound = false;
+					checkPackage = false;
 					var version = e.NewDevice.BestInterfaceForProtocol<IInfoDeviceInterface>()?.FirmwareVersion;
 					// Devices on firmware 6.1.x are refused. Sending
 					// ManualModeSwitchRequest reaches RequestManualDeviceModeChange,
@@ -164,7 +164,7 @@ namespace BluetoothUtility.Core
 				}
 
 				// Do package check
-				if (newPackageFound && GetPackageForFoundDevice(e.NewDevice) != null)
+				if (checkPackage && GetPackageForFoundDevice(e.NewDevice) != null)
 				{
 					Log.Info("Found device and matching package");
 
@@ -174,7 +174,7 @@ namespace BluetoothUtility.Core
 					if (cypressDevice != null)
 					{
 						bool updatePlease = false;
-						bool cypressValid = false;
+						bool displayedPowerButtonMessage = false;
 
 						// A running poll keeps its token; a second loop would replace it and run beside it.
 						if (_tokenSource != null && !_tokenSource.IsCancellationRequested)
@@ -208,13 +208,13 @@ namespace BluetoothUtility.Core
 							// Shows the power-on prompt only on the first poll that finds the
 							// version invalid. DisplayAsync is not awaited, so polling goes on
 							// while the box is open.
-							if (!cypressValid)
+							if (!displayedPowerButtonMessage)
 							{
 								_boxService.DisplayAsync(Prop.MSG_20_T, Prop.MSG_20_B, new Uri("pack://application:,,,/Assets/icon-power-on-px.png"), Prop.BTN_03, delegate
 								{
 									_tokenSource.Cancel();
 								});
-								cypressValid = true;
+								displayedPowerButtonMessage = true;
 							}
 
 							try
