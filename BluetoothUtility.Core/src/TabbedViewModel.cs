@@ -29,7 +29,7 @@ namespace BluetoothUtility.Core
 
 		private IEnumerable<TabModel> _tabs;
 
-		public TabbedViewModel(ITabService tabCollection, IDevice device, ISpeakerInfoService simService)
+		public TabbedViewModel(ITabService tabService, IDevice device, ISpeakerInfoService simService)
 		{
 			Log.Debug("Instantiating");
 			_device = device;
@@ -40,9 +40,9 @@ namespace BluetoothUtility.Core
 			Messenger.Default.Register<TabModel>(this, SwitchTab);
 			Messenger.Default.Register<object>(this, MessengerTokens.CheckFirmwareAvailable, CheckFirmwareEllipse);
 
-			Tabs = tabCollection.TabCollection;
+			Tabs = tabService.TabCollection;
 
-			if (tabCollection.TabCollection != null && tabCollection.TabCollection.Any())
+			if (tabService.TabCollection != null && tabService.TabCollection.Any())
 			{
 				TabModel model;
 
@@ -52,13 +52,13 @@ namespace BluetoothUtility.Core
 				if (cypressInterface != null &&
 				    (cypressInterface.IsCapsenseInBootloader() || cypressInterface.IsCypressInBootloader()))
 				{
-					model = tabCollection.TabCollection.Last();
+					model = tabService.TabCollection.Last();
 				}
 				else
 				{
 					model = _device.BestInterfaceForProtocol<IInfoDeviceInterface>() != null
-						? tabCollection.TabCollection.First()
-						: tabCollection.TabCollection.Last();
+						? tabService.TabCollection.First()
+						: tabService.TabCollection.Last();
 				}
 
 				CurrentTabControl = model.ViewToLoad;
