@@ -27,7 +27,7 @@ namespace BluetoothUtility.Core
 		
 		#region Constructors
 		
-		public DashboardViewModel(ILocator locator, IUrlButtonService urlButtonService, IDevice device, BluetoothUtility.Core.Interfaces.ISpeakerInfoService simService, IDdsProvider ddsProvider)
+		public DashboardViewModel(ILocator locator, IUrlButtonService urlButtonService, IDevice device, ISpeakerInfoService simService, IDdsProvider ddsProvider)
 		{
 			Log.Debug("Instantiating");
 			
