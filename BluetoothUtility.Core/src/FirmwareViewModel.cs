@@ -892,7 +892,7 @@ namespace BluetoothUtility.Core
             }
         }
 
-        private void FirmwareUpdateProgessChanged(object sender, FirmwareProgressEventArgs e)
+        private void FirmwareUpdateProgressChanged(object sender, FirmwareProgressEventArgs e)
         {
             // Firmware apply progress fills the remaining 20 to 100 percent of the bar. For
             // example, 50 percent from the driver shows as 40 + 20 = 60 percent.
@@ -904,7 +904,7 @@ namespace BluetoothUtility.Core
             Log.DebugFormat("Update failure - {0}", e.ErrorCode);
 
             var fwDriver = (IFirmwareDriver) sender;
-            fwDriver.FirmwareProgressChanged -= FirmwareUpdateProgessChanged;
+            fwDriver.FirmwareProgressChanged -= FirmwareUpdateProgressChanged;
             fwDriver.FirmwareUpdateFailure -= FirmwareUpdateFailure;
             fwDriver.FirmwareUpdateSucceeded -= FirmwareUpdateSucceeded;
 
@@ -959,7 +959,7 @@ namespace BluetoothUtility.Core
             }
 
             var fwDriver = (IFirmwareDriver) sender;
-            fwDriver.FirmwareProgressChanged -= FirmwareUpdateProgessChanged;
+            fwDriver.FirmwareProgressChanged -= FirmwareUpdateProgressChanged;
             fwDriver.FirmwareUpdateFailure -= FirmwareUpdateFailure;
             fwDriver.FirmwareUpdateSucceeded -= FirmwareUpdateSucceeded;
 
@@ -1024,7 +1024,7 @@ namespace BluetoothUtility.Core
 
                 _driver = firmwareInterface.GetFirmwareDriver();
 
-                _driver.FirmwareProgressChanged += FirmwareUpdateProgessChanged;
+                _driver.FirmwareProgressChanged += FirmwareUpdateProgressChanged;
                 _driver.FirmwareUpdateFailure += FirmwareUpdateFailure;
                 _driver.FirmwareUpdateSucceeded += FirmwareUpdateSucceeded;
 
