@@ -24,8 +24,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
         private const byte T7Pid = 0x0B;
         private const byte T7DfuPid = 0x0C;
-        private readonly byte[] _normalPids = { 11, 13, 26, 33, 36, 38, 37, 39 };
-        private readonly byte[] _dfuPids = { 12, 14, 27, 34 };
+        private readonly byte[] _normalPids = { T7Pid, P5Pid, P7Pid, PxPid, MobileProPid, CommuterPid, BusinessClassPid, VersatilityPid };
+        private readonly byte[] _dfuPids = { T7DfuPid, P5DfuPid, P7DfuPid, PxDfuPid };
         private const byte P5Pid = 0x0D;
         private const byte P5DfuPid = 0x0E;
         private const byte P7Pid = 0x1A;
@@ -38,9 +38,9 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         private const byte BusinessClassPid = 0x25;
         private const byte VersatilityPid = 0x27;
 
-        private readonly byte[] _sharePids = { 33, 34, 35, 36, 38, 37, 39 };
-        private readonly byte[] _ftmPids = {35};
-        private readonly byte[] _rpcPids = { 36, 38, 37, 39 };
+        private readonly byte[] _sharePids = { PxPid, PxDfuPid, PxFtmPid, MobileProPid, CommuterPid, BusinessClassPid, VersatilityPid };
+        private readonly byte[] _ftmPids = {PxFtmPid};
+        private readonly byte[] _rpcPids = { MobileProPid, CommuterPid, BusinessClassPid, VersatilityPid };
 
         private const byte PxReportId = 0x02;
         private const ushort PxUsagePage = 0xFFA0;
@@ -311,10 +311,10 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                     case PxFtmPid:
                         CreateInfoPx(hidInteractor, hidModel);
                         break;
-                    // The literals 36 and 37 together with Commuter and Versatility cover the
-                    // whole RPC PID list.
-                    case 36:
-                    case 37:
+                    // MobilePro, BusinessClass, Commuter and Versatility cover the whole RPC PID
+                    // list.
+                    case MobileProPid:
+                    case BusinessClassPid:
                     case CommuterPid:
                     case VersatilityPid:
                         CreateInfoRpc(hidInteractor, hidModel);
