@@ -152,7 +152,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             // since the device re-enumerates when it changes mode.
             RaiseExpectLossOfInterfaces(DeviceIdentifierModel);
 
-            Wrapper.SendRawCommand(DeviceRef, ReportId, T7Pid, InputReportLength, 0x00);
+            Wrapper.SendRawCommand(DeviceRef, ReportId, (byte)PxCommand.DfuMode, InputReportLength, 0x00);
         }
 
         void IFirmwareModeDeviceInterface.ExitFirmwareMode()
