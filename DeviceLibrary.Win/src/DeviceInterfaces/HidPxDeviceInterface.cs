@@ -122,13 +122,13 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             var response = PerformHidCommand(PxCommand.GetCypressMode, ExpectedPxCommandResult.GetCypressMode);
             // Byte 1 is already known to be 0x0E from PerformHidCommand; byte 2 being 0x02 marks
             // bootloader mode.
-            return response.Length != 0 && (response[1] == 0x0E && response[2] == 0x02);
+            return response.Length != 0 && (response[1] == (byte) ExpectedPxCommandResult.GetCypressMode && response[2] == 0x02);
         }
 
         bool ICypressDeviceInterface.IsCapsenseInBootloader()
         {
             var response = PerformHidCommand(PxCommand.GetCapsenseMode, ExpectedPxCommandResult.GetCapsenseMode);
-            return response.Length != 0 && (response[1] == 0x27 && response[2] == 0x02);
+            return response.Length != 0 && (response[1] == (byte) ExpectedPxCommandResult.GetCapsenseMode && response[2] == 0x02);
         }
 
         // Note: This could somehow be combined with ExitCapsenseBootloader and provide an api called ExitBootLoader, but it goes against what would traditinally be considered encapsulation and clean code

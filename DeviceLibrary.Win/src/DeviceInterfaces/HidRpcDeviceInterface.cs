@@ -392,7 +392,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
         private string GetFirmwareVersion()
         {
-            var response = PerformHidCommand(RpcEnums.EMRPCNamespace.EMRPCNamespaceGeneral, 0x01, null);
+            var response = PerformHidCommand(RpcEnums.EMRPCNamespace.EMRPCNamespaceGeneral, (byte)RpcEnums.EMRPCGeneralCommand.EMRPCGeneralCommandGetSoftwareVersion, null);
              var result = "";
             if (response != null)
             {
@@ -427,7 +427,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
         private string GetLocalName()
         {
-            var response = PerformHidCommand(RpcEnums.EMRPCNamespace.EMRPCNamespaceBT, 0x01, null);
+            var response = PerformHidCommand(RpcEnums.EMRPCNamespace.EMRPCNamespaceBT, (byte)RpcEnums.EMRPCBTCommand.EMRPCBTCommandGetLocalName, null);
             var result = "";
             if (response != null)
             {
