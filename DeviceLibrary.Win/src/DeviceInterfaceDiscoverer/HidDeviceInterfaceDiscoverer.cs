@@ -396,7 +396,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             // the new interface is cleaned up instead of replacing it.
             if (!_hidDeviceInterfaces.Any(pair => pair.Key.IsEqual(deviceId)))
             {
-                var deviceInterfaces = new List<IDeviceInterface>{ (IDeviceInterface)deviceInterface};
+                var deviceInterfaces = new List<IDeviceInterface>{ deviceInterface};
                 var identifer = new DeviceIdentifier(new Dictionary<string, string>{ { "path", deviceId} });
                 deviceInterface.DeviceIdentifierModel = identifer;
                 lock (_modifyLock)
@@ -430,7 +430,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
                 ((IEjectDeviceInterface)deviceInterface).DeviceEjected += OnDeviceEjected;
 
-                var deviceInterfaces = new List<IDeviceInterface> { (IDeviceInterface) deviceInterface};
+                var deviceInterfaces = new List<IDeviceInterface> { deviceInterface};
                 lock (_modifyLock)
                 {
                     _hidDeviceInterfaces.Add(identifer, deviceInterfaces);
@@ -463,7 +463,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
                 ((IEjectDeviceInterface)deviceInterface).DeviceEjected += OnDeviceEjected;
 
-                var deviceInterfaces = new List<IDeviceInterface> { (IDeviceInterface)deviceInterface };
+                var deviceInterfaces = new List<IDeviceInterface> { deviceInterface };
                 lock (_modifyLock)
                 {
                     _hidDeviceInterfaces.Add(identifer, deviceInterfaces);
@@ -498,7 +498,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                 });
                 deviceInterface.DeviceIdentifierModel = identifer;
 
-                var deviceInterfaces = new List<IDeviceInterface> { (IDeviceInterface)deviceInterface };
+                var deviceInterfaces = new List<IDeviceInterface> { deviceInterface };
                 lock (_modifyLock)
                 {
                     _hidDeviceInterfaces.Add(identifer, deviceInterfaces);
@@ -575,7 +575,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                     });
                     deviceInterface.DeviceIdentifierModel = identifer;
 
-                    var deviceInterfaces = new List<IDeviceInterface> { (IDeviceInterface)deviceInterface };
+                    var deviceInterfaces = new List<IDeviceInterface> { deviceInterface };
                     lock (_modifyLock)
                     {
                         _hidDeviceInterfaces.Add(identifer, deviceInterfaces);
@@ -620,7 +620,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                     });
                     deviceInterface.DeviceIdentifierModel = identifer;
 
-                    var deviceInterfaces = new List<IDeviceInterface> { (IDeviceInterface)deviceInterface };
+                    var deviceInterfaces = new List<IDeviceInterface> { deviceInterface };
                     lock (_modifyLock)
                     {
                         _hidDeviceInterfaces.Add(identifer, deviceInterfaces);
