@@ -252,8 +252,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         {
             // Only model number "ZD2B" is supported. GetUPnPCommandObject must have a matching
             // case.
-            var isSupported = foundDevice.ModelNumber == "ZD2B";
-            return isSupported;
+            return foundDevice.ModelNumber == "ZD2B";
         }
 
         private IUPnPInteraction GetUPnPCommandObject(IUPnPDevice foundDevice)

@@ -284,8 +284,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
                 // An empty reply to the version query is taken to mean the headset is asleep.
                 var response = _hid.GetDataForCommand(_deviceRef, FirmareVersion, _inputReportLength,
                     _outputReportLength);
-                var result = string.IsNullOrEmpty(response);
-                return result;
+                return string.IsNullOrEmpty(response);
             }
         }
 

@@ -399,8 +399,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
                 using (var memoryStream = new MemoryStream(response, 9, response.Length - 9))
                 {
                     var unpacker = MessagePackSerializer.Get<string>();
-                    var version = unpacker.Unpack(memoryStream);
-                    result = version;
+                    result = unpacker.Unpack(memoryStream);
                 }
             }
             return result;
