@@ -392,34 +392,34 @@ namespace DeviceLibrary.Win.Hid
             var devicePath = GetShortPath(path);
             var searcher = new ManagementObjectSearcher("select * from Win32_USBControllerDevice ");
             var foundDevicePath = false;
-            var path1 = "";
+            var usbPath = "";
             using (searcher)
             using (var results = searcher.Get())
             foreach (var mObject in results)
             using (mObject)
             {
-                var shareText = mObject.GetText(TextFormat.Mof);
-                if (_normalPids.Any(pid => shareText.Contains($"{pid:X4}")) || _dfuPids.Any(pid => shareText.Contains($"{pid:X4}")))
+                var mofText = mObject.GetText(TextFormat.Mof);
+                if (_normalPids.Any(pid => mofText.Contains($"{pid:X4}")) || _dfuPids.Any(pid => mofText.Contains($"{pid:X4}")))
                 {
-                    var path2 = mObject.Properties["Dependent"].Value.ToString();
+                    var dependent = mObject.Properties["Dependent"].Value.ToString();
 
                     // An HID entry only marks a match; the location comes from the matching USB
                     // entry. An HID entry after the match is treated like any other entry.
-                    if (!foundDevicePath && path2.Contains("HID"))
+                    if (!foundDevicePath && dependent.Contains("HID"))
                     {
-                        if (path2.Contains(devicePath))
+                        if (dependent.Contains(devicePath))
                         {
                             foundDevicePath = true;
                         }
                     }
-                    else if (path2.Contains("USB"))
+                    else if (dependent.Contains("USB"))
                     {
-                        var index = path2.LastIndexOf("\\", StringComparison.Ordinal);
-                        path1 = path2.Substring(index + 1).Trim('"');
+                        var index = dependent.LastIndexOf("\\", StringComparison.Ordinal);
+                        usbPath = dependent.Substring(index + 1).Trim('"');
                     }
                 }
                 // Stops once the device has been matched and a USB location seen, in either order.
-                if (!foundDevicePath || string.IsNullOrEmpty(path1))
+                if (!foundDevicePath || string.IsNullOrEmpty(usbPath))
                 {
                     continue;
                 }
@@ -428,7 +428,7 @@ namespace DeviceLibrary.Win.Hid
             }
             if (foundDevicePath)
             {
-                result = path1;
+                result = usbPath;
             }
             if (!string.IsNullOrEmpty(result)) { return result; }
             return GetFallbackPath(path);

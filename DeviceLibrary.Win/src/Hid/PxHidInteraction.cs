@@ -38,32 +38,32 @@ namespace DeviceLibrary.Win.Hid
                 foreach (var usbDevice in usbDeviceCollection)
                 using (usbDevice)
                 {
-                    var shareText = usbDevice.GetText(TextFormat.Mof);
+                    var mofText = usbDevice.GetText(TextFormat.Mof);
 
                     // A PID is matched as four uppercase hex digits anywhere in the MOF text, so a
                     // match can also come from unrelated parts of the text.
-                    if (_normalPids.Any(pid => shareText.Contains(string.Format("{0:X4}", pid))) ||
-                        _dfuPids.Any(pid => shareText.Contains(string.Format("{0:X4}", pid))) ||
-                        _ftmPids.Any(pid => shareText.Contains(string.Format("{0:X4}", pid))))
+                    if (_normalPids.Any(pid => mofText.Contains(string.Format("{0:X4}", pid))) ||
+                        _dfuPids.Any(pid => mofText.Contains(string.Format("{0:X4}", pid))) ||
+                        _ftmPids.Any(pid => mofText.Contains(string.Format("{0:X4}", pid))))
                     {
-                        var antecedent = usbDevice.Properties["Dependent"].Value.ToString();
+                        var dependent = usbDevice.Properties["Dependent"].Value.ToString();
 
                         // Once the HID entry has been seen, later HID entries fall through to the
                         // USB branch instead of being checked again.
-                        if (!foundHidPath && antecedent.Contains("HID"))
+                        if (!foundHidPath && dependent.Contains("HID"))
                         {
-                            if (antecedent.Contains(shortPath))
+                            if (dependent.Contains(shortPath))
                             {
                                 foundHidPath = true;
                             }
                         }
-                        else if (antecedent.Contains("USB"))
+                        else if (dependent.Contains("USB"))
                         {
                             // The USB instance id is the last backslash-separated segment of the
                             // Dependent path, with surrounding quotes stripped.
-                            var pos = antecedent.LastIndexOf("\\", System.StringComparison.Ordinal);
+                            var pos = dependent.LastIndexOf("\\", System.StringComparison.Ordinal);
 
-                            usbPath = antecedent.Substring(pos + 1).Trim(new[] { '"' });
+                            usbPath = dependent.Substring(pos + 1).Trim(new[] { '"' });
                         }
                     }
 
