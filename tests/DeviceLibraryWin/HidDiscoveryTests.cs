@@ -46,7 +46,7 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
             InterfaceFoundEventArgs found = null;
             ((IDeviceInterfaceDiscoverer) discoverer).DidDiscoverDeviceInterface += (sender, args) => found = args;
 
-            var path = ((IEnumerable<string>) Invoke(discoverer, "IsFoundDeviceCompatibleType")).Single();
+            var path = ((IEnumerable<string>) Invoke(discoverer, "GetSupportedDevicePaths")).Single();
             Assert.Equal(speaker.Path.ToUpperInvariant(), path);
             Invoke(discoverer, "ConfirmDeviceFound", path);
 
@@ -107,7 +107,7 @@ namespace BluetoothUtility.Tests.DeviceLibraryWin
             speaker.MorePaths.Add(second);
 
             Assert.Equal(new[] { speaker.Path.ToUpperInvariant(), second.ToUpperInvariant() },
-                (IEnumerable<string>) Invoke(Discoverer(speaker), "IsFoundDeviceCompatibleType"));
+                (IEnumerable<string>) Invoke(Discoverer(speaker), "GetSupportedDevicePaths"));
         }
 
         [Fact]

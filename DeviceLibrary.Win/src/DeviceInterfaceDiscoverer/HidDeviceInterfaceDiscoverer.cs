@@ -166,7 +166,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         {
                 // Every supported path comes back from the enumeration. The WMI pass below then
                 // only decides whether those paths get confirmed.
-                var supportedDevicePaths = IsFoundDeviceCompatibleType();
+                var supportedDevicePaths = GetSupportedDevicePaths();
                 if (supportedDevicePaths.Count > 0)
                 {
                     ManagementScope Scope = new ManagementScope(@"\\" + Environment.MachineName + @"\root\CIMV2");
@@ -189,10 +189,10 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                             // This builds the same pattern for every listed PID. For example, 33
                             // becomes "VID_19B5&PID_0021". An entry counts if any one of its
                             // hardware IDs contains a normal, DFU or FTM pattern.
-                            var built =
+                            var matches =
                                 hardwareIds.Where(
                                     hardware => _normalPids.Any(pid => hardware.Contains($"VID_19B5&PID_{pid:X4}")) || _dfuPids.Any(pid => hardware.Contains($"VID_19B5&PID_{pid:X4}")) || _ftmPids.Any(pid => hardware.Contains($"VID_19B5&PID_{pid:X4}"))).Any();
-                            if (built)
+                            if (matches)
                             {
                                 // A nonzero ConfigManagerErrorCode means Windows reports a problem
                                 // with the device. Such entries are logged and never confirmed.
@@ -644,7 +644,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             }
         }
 
-        private List<string> IsFoundDeviceCompatibleType()
+        private List<string> GetSupportedDevicePaths()
         {
             var supportedDevicePaths = new List<string>();
 
