@@ -281,15 +281,15 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
         protected virtual string GetBatteryPercent()
         {
-            var battpercent = PerformHidCommand(PxCommand.GetBattCurrCharge);
+            var reply = PerformHidCommand(PxCommand.GetBattCurrCharge);
             // Bytes 2 and 3 form a big-endian raw battery value, for example 0x0E 0xD8 gives 3800.
             // An empty reply reads as 0.
-            var invalidPercent = battpercent.Length == 0 ? 0 : battpercent[2] << 8 | battpercent[3];
+            var reading = reply.Length == 0 ? 0 : reply[2] << 8 | reply[3];
             // If the value is below the threshold and there is no earlier reading, the code falls
             // through to the scale below, which clamps the result to "0".
-            if (invalidPercent < InvalidBatteryThreshold)
+            if (reading < InvalidBatteryThreshold)
             {
-                Logger.WarnFormat(@"Could not parse value - [{0}]", battpercent);
+                Logger.WarnFormat(@"Could not parse value - [{0}]", reply);
                 if (!string.IsNullOrEmpty(LastKnownBattery))
                 {
                     Logger.WarnFormat(@"_lastKnownBattery has a value, using [{0}]", LastKnownBattery);
@@ -301,21 +301,21 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             // Piecewise scale: 3650 gives 5, 3750 gives 30, and 3850 gives 60. The top two bands
             // use integer division, so 3950 gives 70 + 5 = 75. Results are clamped to the range 0
             // to 100.
-            if (invalidPercent <= 3700)
+            if (reading <= 3700)
             {
-                percent = ((invalidPercent - 3600) / 10.0);
+                percent = ((reading - 3600) / 10.0);
             }
-            else if (invalidPercent <= 3800)
+            else if (reading <= 3800)
             {
-                percent = (10.0 + ((invalidPercent - 3700) / 2.5));
+                percent = (10.0 + ((reading - 3700) / 2.5));
             }
-            else if (invalidPercent <= 3900)
+            else if (reading <= 3900)
             {
-                percent = (50 + ((invalidPercent - 3800) / 5));
+                percent = (50 + ((reading - 3800) / 5));
             }
             else
             {
-                percent = (70 + ((invalidPercent - 3900) / 10));
+                percent = (70 + ((reading - 3900) / 10));
             }
 
 

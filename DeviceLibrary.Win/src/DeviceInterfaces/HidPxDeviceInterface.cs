@@ -240,9 +240,9 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         /// </summary>
         protected override string GetBatteryPercent()
         {
-            var behaviour = PerformHidCommand(PxCommand.GetBattCurrCharge, ExpectedPxCommandResult.GetBattCurCharge);
+            var reply = PerformHidCommand(PxCommand.GetBattCurrCharge, ExpectedPxCommandResult.GetBattCurCharge);
             int response; // sometimes this value returns 0x0000, so just ignore it and move on (or use last known percentage)
-            if (behaviour.Length == 0)
+            if (reply.Length == 0)
             {
                 response = 0;
             }
@@ -250,14 +250,14 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             {
                 // Example: bytes 0x0F 0xF0 give 4080, and (4080 - 3680) / 520 * 100 is about 76.9,
                 // which becomes "77".
-                response = (behaviour[0x02] << 0x08) | behaviour[0x03];
+                response = (reply[0x02] << 0x08) | reply[0x03];
             }
 
             // A zero reading returns the last known battery value when there is one. Otherwise it
             // falls through and is clamped to "0".
             if (response == 0)
             {
-                Logger.WarnFormat("Could not parse value - [{0}]", behaviour);
+                Logger.WarnFormat("Could not parse value - [{0}]", reply);
 
                 // if already have some battery percent value, return this instead
                 if (!string.IsNullOrEmpty(LastKnownBattery))

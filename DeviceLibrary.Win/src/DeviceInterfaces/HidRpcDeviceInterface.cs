@@ -355,16 +355,16 @@ namespace DeviceLibrary.Win.DeviceInterfaces
                 using (var memoryStream = new MemoryStream(response, 9, response.Length - 9))
                 {
                     var unpacker = MessagePackSerializer.Get<string>();
-                    var serialNum = unpacker.Unpack(memoryStream);
+                    var mac = unpacker.Unpack(memoryStream);
                     // Uses fixed character positions and skips the character at index 4. With
                     // "001122x33445566", this gives "00:11:22:33:44:55". A string shorter than 14
                     // characters throws.
-                    result = (serialNum.Substring(0, 2) + ":" +
-                              serialNum.Substring(2, 2) + ":" +
-                              serialNum.Substring(5, 2) + ":" +
-                              serialNum.Substring(8, 2) + ":" +
-                              serialNum.Substring(10, 2) + ":" +
-                              serialNum.Substring(12, 2)).ToUpper();
+                    result = (mac.Substring(0, 2) + ":" +
+                              mac.Substring(2, 2) + ":" +
+                              mac.Substring(5, 2) + ":" +
+                              mac.Substring(8, 2) + ":" +
+                              mac.Substring(10, 2) + ":" +
+                              mac.Substring(12, 2)).ToUpper();
                 }
             }
 
@@ -415,10 +415,10 @@ namespace DeviceLibrary.Win.DeviceInterfaces
                 using (var memoryStream = new MemoryStream(response, 9, response.Length - 9))
                 {
                     var unpacker = MessagePackSerializer.Get<int>();
-                    var version = unpacker.Unpack(memoryStream);
+                    var percent = unpacker.Unpack(memoryStream);
                     // Stores the integer as decimal text, so it can be compared with
                     // LastKnownBattery as a string.
-                    result = String.Format("{0}", version);
+                    result = String.Format("{0}", percent);
                 }
             }
             return result;
