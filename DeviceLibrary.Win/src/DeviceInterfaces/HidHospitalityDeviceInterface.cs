@@ -142,12 +142,12 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             // instead of returning a default.
             for (var i = 0; i < 2; i++)
             {
-                var outputStream = _hid.GetDataForCommand(_deviceRef, Commands[HospitalityCommand.GetMaxVolume], _inputReportLength, _outputReportLength);
+                var reply = _hid.GetDataForCommand(_deviceRef, Commands[HospitalityCommand.GetMaxVolume], _inputReportLength, _outputReportLength);
                 int volume;
                 // Only the first two hex characters of the reply are read, giving 0..255. A raw
                 // value of 16 gives (16/32)*100 = 50. Values above 32 give more than 100.
-                if (outputStream != null && outputStream.Length >= 2 &&
-                    int.TryParse(outputStream.Substring(0, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out volume))
+                if (reply != null && reply.Length >= 2 &&
+                    int.TryParse(reply.Substring(0, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out volume))
                 {
                     //Hospitality v2 (AB1/BT) devices will support 32 volume states
 
@@ -176,10 +176,10 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             //Hospitality v2 (AB1/BT) devices will support 32 volume states
 
             //this means we get a value out of 100, so cover to out of 32
-            var hexPercent = (Math.Round((((double) percent)/100)*32d));
+            var volumeState = (Math.Round((((double) percent)/100)*32d));
 
             //cast to byte in order to keep two hex digits
-            var byteVal = (byte)hexPercent;
+            var byteVal = (byte)volumeState;
 
             // The same two-digit byte is repeated four times, making an eight-hex-character
             // parameter.

@@ -172,12 +172,12 @@ namespace DeviceLibrary.Win.FirmwareDrivers
 
             if(data.Contains("%"))
             {
-                var index = data.Substring(0, data.IndexOf("%", StringComparison.Ordinal));
+                var percentText = data.Substring(0, data.IndexOf("%", StringComparison.Ordinal));
                 int progress;
 
                 // A failed parse leaves progress at 0, which is then ignored, so 0% is never
                 // reported.
-                int.TryParse(index, out progress);
+                int.TryParse(percentText, out progress);
 
                 if (progress != 0)
                 {

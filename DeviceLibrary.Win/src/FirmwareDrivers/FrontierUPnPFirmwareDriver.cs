@@ -82,9 +82,9 @@ namespace DeviceLibrary.Win.FirmwareDrivers
         /// Blocks its thread until the device reappears on discovery, polling fails or about five
         /// minutes pass after the last progress step; this is the only place a result is raised.
         /// </summary>
-        private void BeginFirmwareProcess(FrontierUPnPInteraction driver)
+        private void BeginFirmwareProcess(FrontierUPnPInteraction interaction)
         {
-            driver.StartIsuUpdate();
+            interaction.StartIsuUpdate();
 
             var oldProgress = 0;
             var errorProduced = false;
@@ -107,7 +107,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
                 }
 
                 var progress = 0;
-                var lessThan = 0;
+                var previousReading = 0;
                 var attemptTimes = 0;
                 var sameProgressCount = 0;
 
@@ -123,7 +123,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
 
                     // Three failed reads in a row abort the update; a successful change in
                     // reported progress resets the count.
-                    if (!int.TryParse(driver.GetIsuProgress(), out progress))
+                    if (!int.TryParse(interaction.GetIsuProgress(), out progress))
                     {
                         attemptTimes++;
                         Logger.ErrorFormat("Error calling GetNode occurred - Attempts now at [{0}]", attemptTimes);
@@ -139,7 +139,7 @@ namespace DeviceLibrary.Win.FirmwareDrivers
 
                     // One hundred identical readings with 500 ms sleeps, about 50 s without
                     // change, is treated as stalled.
-                    if (lessThan == progress)
+                    if (previousReading == progress)
                     {
                         sameProgressCount++;
 
@@ -159,12 +159,12 @@ namespace DeviceLibrary.Win.FirmwareDrivers
                         break;
                     }
 
-                    if (lessThan > progress && oldProgress < 50)
+                    if (previousReading > progress && oldProgress < 50)
                     {
                         oldProgress = 50;
                     }
 
-                    lessThan = progress;
+                    previousReading = progress;
 
                     // Zero readings are skipped before the stall counter resets, so a service
                     // stuck at 0 still counts toward the stall limit.

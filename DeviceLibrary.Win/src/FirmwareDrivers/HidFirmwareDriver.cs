@@ -188,10 +188,10 @@ namespace DeviceLibrary.Win.FirmwareDrivers
 
             if (data.Contains("%"))
             {
-                var index = data.Substring(0, data.IndexOf("%", StringComparison.Ordinal));
+                var percentText = data.Substring(0, data.IndexOf("%", StringComparison.Ordinal));
                 int progress;
 
-                int.TryParse(index, out progress);
+                int.TryParse(percentText, out progress);
 
                 if (progress != 0)
                 {
