@@ -305,19 +305,19 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                 _speakerInteractions.Remove(comPort);
             }
 
-            IDeviceIdentifier foundInterfaces = null;
+            IDeviceIdentifier foundIdentifier = null;
             // If several identifiers share this port, the last match is used.
             foreach (var interfaceKey in _serialDeviceInterfaces.Keys)
             {
                 if (interfaceKey.DeviceIdentifierData.ContainsKey("com_port") &&
                     interfaceKey.DeviceIdentifierData["com_port"] == comPort)
                 {
-                    foundInterfaces = interfaceKey;
+                    foundIdentifier = interfaceKey;
                 }
             }
-            if (foundInterfaces != null)
+            if (foundIdentifier != null)
             {
-                var serialInterfaces = _serialDeviceInterfaces[foundInterfaces];
+                var serialInterfaces = _serialDeviceInterfaces[foundIdentifier];
                 bool callbackRemoved = false;
                 bool resetRemoved = false;
                 foreach (var deviceInterface in serialInterfaces)
@@ -342,10 +342,10 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                     }
                     deviceInterface.Cleanup();
                 }
-                _serialDeviceInterfaces.Remove(foundInterfaces);
+                _serialDeviceInterfaces.Remove(foundIdentifier);
                 if (DidLoseDeviceInterface != null)
                 {
-                        DidLoseDeviceInterface(this,new InterfaceLostEventArgs(serialInterfaces, foundInterfaces));
+                        DidLoseDeviceInterface(this,new InterfaceLostEventArgs(serialInterfaces, foundIdentifier));
                 }
             }
             else

@@ -28,7 +28,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
         private readonly object _syncLock = new object();
         private bool _scanning;
         private bool _listenForCallbacks;
-        private int _upnpDevicesCode;
+        private int _findHandle;
         private readonly IUPnPDeviceFinder _deviceFinder;
         private readonly IUPnPInteractionFactory _interactionFactory;
         private readonly IDeviceInterfaceFactory _interfaceFactory;
@@ -60,7 +60,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
 
 
 
-        #region IDeviceInterfaceFinder Implementation
+        #region IDeviceInterfaceDiscoverer Implementation
 
         void IDeviceInterfaceDiscoverer.StartInterfaceDiscovery()
         {
@@ -73,8 +73,8 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             _scanning = true;
             _listenForCallbacks = true;
             // The returned find handle is kept for the later cancel and restart calls.
-            _upnpDevicesCode = _deviceFinder.CreateAsyncFind(_service, 0, this);
-            _deviceFinder.StartAsyncFind(_upnpDevicesCode);
+            _findHandle = _deviceFinder.CreateAsyncFind(_service, 0, this);
+            _deviceFinder.StartAsyncFind(_findHandle);
             _missingDeviceTimer.Elapsed += MissingDeviceTimerOnElapsed;
             _missingDeviceTimer.Start();
         }
@@ -89,7 +89,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             Logger.Info("Stopping interface discovery");
             _scanning = false;
             _listenForCallbacks = false;
-            _deviceFinder.CancelAsyncFind(_upnpDevicesCode);
+            _deviceFinder.CancelAsyncFind(_findHandle);
             _missingDeviceTimer.Elapsed -= MissingDeviceTimerOnElapsed;
             _missingDeviceTimer.Stop();
         }
@@ -100,7 +100,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
             if (_scanning)
             {
                 // Runs only while discovery is running, reusing the last find handle.
-                _deviceFinder.StartAsyncFind(_upnpDevicesCode);
+                _deviceFinder.StartAsyncFind(_findHandle);
             }
         }
         #endregion
@@ -231,7 +231,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                             if (_deviceFinder.FindByUDN(string.Format("uuid:{0}", uuid)) == null)
                             {
                                 Logger.InfoFormat("Could not find [{0}], calling remove", uuid);
-                                ((IUPnPDeviceFinderCallback)this).DeviceRemoved(_upnpDevicesCode, uuid);
+                                ((IUPnPDeviceFinderCallback)this).DeviceRemoved(_findHandle, uuid);
                             }
                         }));
                 }
