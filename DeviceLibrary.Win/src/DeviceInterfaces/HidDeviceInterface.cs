@@ -20,7 +20,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
     {
         private const string MacAddress = "bt1_get_bt_mac";
         private const string SerialNumber = "bt1_get_serial_nos";
-        private const string FirmareVersion = "bt1_get_version";
+        private const string FirmwareVersion = "bt1_get_version";
         private const string BatteryLevel = "bt1_get_batt_cap";
 
         private const string UserReset = "bt1_user_reset";
@@ -85,7 +85,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         {
             _deviceDetails.Add(MacAddress, PerformHidCommand(MacAddress));
             _deviceDetails.Add(SerialNumber, PerformHidCommand(SerialNumber));
-            _deviceDetails.Add(FirmareVersion, PerformHidCommand(FirmareVersion));
+            _deviceDetails.Add(FirmwareVersion, PerformHidCommand(FirmwareVersion));
             // The battery value is added to the dictionary after the paired-device read, but it
             // must be stored in _lastKnownBattery before the timer starts, because the handler
             // calls Equals on it.
@@ -103,7 +103,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
 
         string IInfoDeviceInterface.SerialNumber => TryGetDictionaryValue(SerialNumber);
 
-        string IInfoDeviceInterface.FirmwareVersion => TryGetDictionaryValue(FirmareVersion);
+        string IInfoDeviceInterface.FirmwareVersion => TryGetDictionaryValue(FirmwareVersion);
 
         string IInfoDeviceInterface.DeviceName => "Harlow Audio T7";
 
@@ -282,7 +282,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
             get
             {
                 // An empty reply to the version query is taken to mean the headset is asleep.
-                var response = _hid.GetDataForCommand(_deviceRef, FirmareVersion, _inputReportLength,
+                var response = _hid.GetDataForCommand(_deviceRef, FirmwareVersion, _inputReportLength,
                     _outputReportLength);
                 return string.IsNullOrEmpty(response);
             }

@@ -23,7 +23,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         private const string LimboMode = "bt1_limbo_mode";
         private const string ServMode = "bt1_serv_mode";
         private const string FactoryReset = "bt1_factory_reset_storage";
-        private const string FirmareVersion = "bt1_get_version";
+        private const string FirmwareVersion = "bt1_get_version";
         private const string UserReset = "bt1_user_reset";
 
         /// <summary>
@@ -322,7 +322,7 @@ namespace DeviceLibrary.Win.DeviceInterfaces
         bool ILimboModeDeviceInterface.IsAsleep
         {
             // An empty or null reply to the version query is taken to mean the device is asleep.
-            get { return string.IsNullOrEmpty(_hid.GetDataForCommand(_deviceRef, FirmareVersion, _inputReportLength, _outputReportLength)); }
+            get { return string.IsNullOrEmpty(_hid.GetDataForCommand(_deviceRef, FirmwareVersion, _inputReportLength, _outputReportLength)); }
         }
 
         void ILimboModeDeviceInterface.EnterLimboMode()
