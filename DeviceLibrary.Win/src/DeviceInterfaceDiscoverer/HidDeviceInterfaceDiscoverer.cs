@@ -779,7 +779,7 @@ namespace DeviceLibrary.Win.DeviceInterfaceDiscoverer
                 return false;
             }
 
-            var broadcastInterface = new NativeMethods.DEV_BROADCAST_DEVICEINTERFACE_1();
+            var broadcastInterface = new NativeMethods.DEV_BROADCAST_DEVICEINTERFACE();
             var hdr = new NativeMethods.DEV_BROADCAST_HDR();
             // The header is read first so that only device-interface broadcasts are parsed as the
             // longer structure.
